@@ -1,0 +1,50 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Okta.Devices.SDK.Communication
+{
+    /// <summary>
+    /// Server interface to advertise and respond to scans from client for communications.
+    /// </summary>
+    public interface IServer
+    {
+        /// <summary>
+        /// Event is fired when the communication method encounters an error.
+        /// </summary>
+        event EventHandler<Exception> Error;
+
+        /// <summary>
+        /// Event is fired when advertising has started.
+        /// </summary>
+        event EventHandler<Guid> Advertising;
+
+        /// <summary>
+        /// Event is fired when a client subscribes to communication channel.
+        /// </summary>
+        event EventHandler<IChannel> ClientSubscribed;
+
+        /// <summary>
+        /// Tells the communication stack to begin the advertising process.
+        /// </summary>
+        /// <remarks>Synchronus due to Windows API.</remarks>
+        /// <returns>Task that is completed when communication starts.</returns>
+        Task StartAdvertising();
+
+        /// <summary>
+        /// Tells the communication stack to stop all advertisements.
+        /// </summary>
+        void StopAdvertising();
+
+        /// <summary>
+        /// Determines if the communication method is turned on.
+        /// </summary>
+        /// <returns>True communication method is on.</returns>
+        Task<bool> IsCommunicationMethodOn();
+
+        /// <summary>
+        /// Tells the communication stack to turn on the method being used to send advertisements.
+        /// </summary>
+        /// <returns>True if success.</returns>
+        Task<bool> TurnOnCommunicationMethod();
+    }
+}

@@ -1,0 +1,71 @@
+using System.Net.Http.Headers;
+
+namespace Okta.Devices.SDK
+{
+    /// <summary>
+    /// A representation of an encoded Okta OTDT required to enroll a device.
+    /// </summary>
+    public class OktaOTDT : IDeviceToken
+    {
+        private const string TokenType = "OTDT";
+
+        /// <summary>
+        /// Creates an <see cref="OktaOTDT"/> instance.
+        /// </summary>
+        /// <param name="token">The encoded string representation of the Okta OTDT.</param>
+        public OktaOTDT(string token)
+        {
+            // Stored as given, with no validation of the token format.
+            TokenValue = token;
+        }
+
+        /// <summary>
+        /// The encoded string representation of the Okta OTDT.
+        /// </summary>
+        public string TokenValue { get; private set; }
+
+        /// <summary>
+        /// A value suitable to be used as an Authroization header.
+        /// </summary>
+        /// <seealso cref="AuthenticationHeaderValue"/>
+        public AuthenticationHeaderValue AuthorizationHeader => new AuthenticationHeaderValue(
+                OktaOTDT.TokenType, this.TokenValue);
+
+        /// <summary>
+        /// An encoded string value complete with token type and the encoded Okta OTDT.
+        /// </summary>
+        /// <example>
+        /// <code>
+        /// string encodedToken = token.Encoded;
+        /// </code>
+        /// </example>
+        public string Encoded
+        {
+            get
+            {
+                // Example: token "a.b.c" gives "OTDT a.b.c".
+                return OktaOTDT.TokenType + " " + this.TokenValue;
+            }
+        }
+
+        /// <inheritdoc/>
+        public override string ToString()
+        {
+            if (string.IsNullOrWhiteSpace(TokenValue))
+            {
+                return "<Empty Token>";
+            }
+
+            // A JWT is in the form of "header.payload.signature"
+            var encodedParts = TokenValue.Split('.');
+            if (encodedParts.Length != 3)
+            {
+                return "<Invalid Token>";
+            }
+
+            // The signature part is left out, so logs show only header and payload. Example:
+            // "h.p.s" gives "h.p".
+            return $"{encodedParts[0]}.{encodedParts[1]}";
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Okta.Devices.SDK.Serialization
+{
+    /// <summary>
+    /// Payload for a management hint token; it adds only a nonce to the standard claims.
+    /// </summary>
+    [DataContract]
+    internal class ManagementHintTokenPayload : JsonWebTokenPayload
+    {
+        /// <summary>
+        ///     Initializes a new instance of the <see cref="ManagementHintTokenPayload"/> class.
+        /// </summary>
+        public ManagementHintTokenPayload()
+        {
+        }
+
+        /// <summary>
+        ///     Initializes a new instance of the <see cref="ManagementHintTokenPayload"/> class.
+        /// </summary>
+        /// <param name="subject">
+        ///     The subject value to set for parameter <see cref="JsonWebTokenPayload.Subject"/>.
+        /// </param>
+        /// <param name="issuer">
+        ///     The issuer value to set for property <see cref="JsonWebTokenPayload.Issuer"/>.
+        /// </param>
+        /// <param name="audience">
+        ///     The audience value to set for property <see cref="JsonWebTokenPayload.Audience"/>.
+        /// </param>
+        /// <param name="nonce">
+        ///     The nonce value to set for parameter <see cref="ManagementHintTokenPayload.Nonce"/>.
+        /// </param>
+        /// <param name="id">
+        ///     The id value to set for property to <see cref="JsonWebTokenPayload.Id"/>.
+        /// </param>
+        /// <param name="issuedAt">
+        ///     The UTC timestamp to record as date of issuance for parameter <see cref="JsonWebTokenPayload.IssuedAt"/>.
+        /// </param>
+        /// <param name="validSeconds">
+        ///     The validity of the token in number of seconds to set into parameter <see cref="JsonWebTokenPayload.ExpirationTime"/>.
+        /// </param>
+        /// <param name="backDatingSeconds">
+        ///     The back dating in number of seconds to set into parameter <see cref="JsonWebTokenPayload.NotBefore"/>.
+        /// </param>
+        public ManagementHintTokenPayload(string subject, string issuer, string audience, string nonce,
+                                          string id = default, DateTime? issuedAt = default, int validSeconds = 150, int backDatingSeconds = 150) : 
+            base(subject, issuer, audience, id, issuedAt, validSeconds, backDatingSeconds)
+        {
+            // A null nonce is left out of the JSON because EmitDefaultValue is false.
+            Nonce = nonce;
+        }
+
+        /// <summary>
+        /// Serialized as "nonce"; omitted entirely when null.
+        /// </summary>
+        [DataMember(Name = "nonce", EmitDefaultValue = false)]
+        public string Nonce { get; set; }
+    }
+}
