@@ -261,7 +261,7 @@ namespace RenteNo
             get
             {
                 return string.IsNullOrEmpty(detectedVersion) ? string.Empty :
-                    Properties.Resources.DetectedVersionLabel + ": " + detectedVersion;
+                    String.Format(CultureInfo.CurrentCulture, Properties.Resources.DetectedVersionLabel, detectedVersion);
             }
             set
             {
@@ -304,7 +304,7 @@ namespace RenteNo
                 if (this.mainViewModelAction == MainViewModelAction.Downgrade)
                 {
                     this.messageTitle = Properties.Resources.MessageTitleDowngrade;
-                    this.messageText = Properties.Resources.MessageTextDowngrade;
+                    this.messageText = String.Format(CultureInfo.CurrentCulture, Properties.Resources.MessageTextDowngrade, this.detectedVersion);
                 }
                 else
                 {

@@ -7,6 +7,8 @@ using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using RenteNo.Properties;
 
+[assembly: BootstrapperApplication(typeof(RenteNo.OktaVerifyBootstrapperApplication))]
+
 namespace RenteNo
 {
     /// <summary>
@@ -216,6 +218,11 @@ namespace RenteNo
                 // Turns the HRESULT into a readable system message for the error text.
                 this.mainViewModel.ErrorText = new Win32Exception(e.Status).Message;
                 this.mainViewModel.State = MainViewModelState.Done;
+                // No Apply follows, so without a full window Run is unblocked here.
+                if (Command.Display != Display.Full)
+                {
+                    BootstrapperDispatcher.InvokeShutdown();
+                }
             }
         }
 
@@ -318,6 +325,8 @@ namespace RenteNo
                     // A downgrade is never planned: Done leaves only the Close path.
                     launchAction = LaunchAction.Unknown;
                     this.mainViewModel.Action = MainViewModelAction.Downgrade;
+                    // The downgrade message names the installed version, so it is passed on first.
+                    this.mainViewModel.UpdateVersion(this.currentVersion.Value, this.detectedVersion);
                     this.mainViewModel.State = MainViewModelState.Done;
                     break;
                 default:
