@@ -1,15 +1,10 @@
 using Microsoft.Win32;
-using Okta.DeviceAccess.Core.Analytics.Events.FlowEvent;
-using Okta.DeviceAccess.Core.Analytics.Events.LifeCycleEvent;
 using Okta.DeviceAccess.Core.Configuration;
-using Okta.DeviceAccess.Core.Constants;
-using Okta.DeviceAccess.Core.Extensions;
 using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Logging;
 using Okta.DeviceAccess.Core.Registry;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.Devices.SDK;
-using Okta.Devices.SDK.Core.Helpers;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.InterprocessCommunication;
 using Okta.IdentityService.Injector;

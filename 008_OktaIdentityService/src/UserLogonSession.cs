@@ -9,7 +9,6 @@ using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Logging;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.DeviceAccess.Core.Types;
-using Okta.DeviceAccess.Core.TypesExtensions;
 using Okta.Devices.SDK;
 using Okta.Devices.SDK.Extensions;
 using Okta.IdentityService.Bridge;
@@ -150,7 +149,7 @@ namespace Okta.IdentityService
             // The activity starts while sessionId is still the previous value (empty on a new
             // instance); the new GUID is assigned only after the policy checks pass.
             this.traceId = this.activityManager.StartActivity(
-                ActivityType.Login,
+                ActivityType.Authentication,
                 true,
                 ("SessionId", this.sessionId));
 
@@ -177,7 +176,7 @@ namespace Okta.IdentityService
                 this.logger.WriteInfo($"user message: {loginMessage}");
                 // A denied logon ends the telemetry activity here; CompleteLogon is not needed to
                 // close it.
-                this.activityManager.EndActivity(this.traceId, ActivityStatus.Failure, ("ErrorMessage", loginMessage));
+                this.activityManager.EndActivity(this.traceId, ActivityStatus.Failed, ("ErrorMessage", loginMessage));
                 return (shouldAllowLogon, loginMessage);
             }
 
@@ -214,7 +213,7 @@ namespace Okta.IdentityService
             }
 
             // Any non-zero result counts as a failure in telemetry.
-            this.activityManager.EndActivity(this.traceId, result == 0 ? ActivityStatus.Success : ActivityStatus.Failure);
+            this.activityManager.EndActivity(this.traceId, result == 0 ? ActivityStatus.Succeeded : ActivityStatus.Failed);
 
             // Update factor counter if applicable
             if (result == 0)

@@ -6,7 +6,7 @@ namespace Okta.DeviceAccess.Core.DPAPIHelper
     /// </summary>
     public interface IDpapiHelper
     {
-        byte[] Encrypt(byte[] dataToEncrypt, byte[] entropy);
-        byte[] Decrypt(byte[] dataToDecrypt, byte[] entropy);
+        byte[] Encrypt(byte[] dataToEncrypt, byte[] entropy = null);
+        byte[] Decrypt(byte[] dataToDecrypt, byte[] entropy = null);
     }
 }

@@ -14,9 +14,10 @@ namespace Okta.DeviceAccess.Core.Registry
         /// </summary>
         bool TryGetRegistryValue<T>(Microsoft.Win32.RegistryKey rootKey, string path, string valueName, Func<object, T> converter, out T value);
         /// <summary>
-        /// Returns defaultValue in place of reporting failure.
+        /// Returns defaultValue in place of reporting failure. Without a converter the raw value is
+        /// cast to T.
         /// </summary>
-        T GetRegistryValueOrDefault<T>(Microsoft.Win32.RegistryKey rootKey, string path, string valueName, Func<object, T> converter, T defaultValue);
+        T GetRegistryValueOrDefault<T>(Microsoft.Win32.RegistryKey rootKey, string path, string valueName, Func<object, T> converter = null, T defaultValue = default);
         void SetRegistryValue(Microsoft.Win32.RegistryKey rootKey, string path, string valueName, object value, Microsoft.Win32.RegistryValueKind registryValueKind);
     }
 }

@@ -1,5 +1,6 @@
 using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Logging;
+using OpenTelemetry.Trace;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -43,11 +44,11 @@ namespace Okta.DeviceAccess.Core.Telemetry
         /// <returns>String representing the trace ID of this activity.</returns>
         public string StartActivity(ActivityType type,
             bool includeInLocalReport = false,
-            params (string Key, object Value)[] metadata)
+            params (string propertyName, object value)[] metadata)
         {
-            // None is never tracked, and the empty ID it returns is rejected by every other method
-            // here.
-            if (type == ActivityType.None)
+            // Unknown is never tracked, and the empty ID it returns is rejected by every other
+            // method here.
+            if (type == ActivityType.Unknown)
             {
                 return string.Empty;
             }
@@ -91,7 +92,7 @@ namespace Okta.DeviceAccess.Core.Telemetry
         /// <param name="traceId">The trace ID associated with the activity.</param>
         /// <param name="metadata">The list of tags to report.</param>
         /// <returns>Returns true if it is able update the activity for the provided tag.</returns>
-        public bool UpdateActivityMetadata(string traceId, params (string Key, object Value)[] metadata)
+        public bool UpdateActivityMetadata(string traceId, params (string propertyName, object value)[] metadata)
         {
             // Only activities still tracked can change; after EndActivity or shutdown this returns
             // false.
@@ -122,9 +123,9 @@ namespace Okta.DeviceAccess.Core.Telemetry
         /// <returns>Returns true if it is able to record the activity event.</returns>
         public bool RecordActivityEvent(string traceId, ActivityInnerEvent innerEvent)
         {
-            // A None event is refused even when the activity is tracked.
+            // An Unknown event is refused even when the activity is tracked.
             if (string.IsNullOrEmpty(traceId) ||
-                innerEvent == ActivityInnerEvent.None ||
+                innerEvent == ActivityInnerEvent.Unknown ||
                 !trackedActivities.TryGetValue(traceId, out var activity))
             {
                 logger.WriteWarning($"Event {innerEvent} for activity {traceId} will not be recorded");
@@ -152,7 +153,7 @@ namespace Okta.DeviceAccess.Core.Telemetry
         /// <param name="traceId">The trace ID associated with the activity.</param>
         /// <param name="status">The final status of the operation.</param>
         /// <param name="metadata">Optional parameter for an array of additional tags associated with this activity.</param>
-        public void EndActivity(string traceId, ActivityStatus status, params (string Key, object Value)[] metadata)
+        public void EndActivity(string traceId, ActivityStatus status, params (string propertyName, object value)[] metadata)
         {
             // Removing first means only one caller can end an activity. A repeated end finds
             // nothing and only logs, and the entry is gone even if the steps below throw.

@@ -58,8 +58,8 @@ namespace Okta.IdentityService.FactorManagementHandler
             return (
                 EnrolledFactor,
                 success
-                    ? ResultCode.Offline_SuccessfullyCompleted
-                    : ResultCode.Offline_Failure,
+                    ? ResultCode.Success
+                    : ResultCode.FailedToSaveFactor,
                 success ? null : "Failed to save factor to storage.");
         }
 

@@ -64,7 +64,7 @@ namespace Okta.IdentityService.FactorManagementHandler
         {
             switch (factorType)
             {
-                case OfflineFactorType.TimeOTP:
+                case OfflineFactorType.Totp:
                     return new TotpFactorManagementHandler(logger, storageManager, oktaDeviceAccessDependencyContainer.GetInstance<ITotpMfaUserChallenge>(), userName);
 
                 case OfflineFactorType.YubiKey:

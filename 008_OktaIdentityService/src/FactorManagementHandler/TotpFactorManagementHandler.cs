@@ -10,7 +10,7 @@ using Okta.IdentityService.FactorManagementHandler;
 namespace Okta.IdentityService.FactorManagementHandler
 {
     /// <summary>
-    /// TOTP factors begin as Registered and become Active only after the user proves a code from
+    /// TOTP factors begin as Pending and become Active only after the user proves a code from
     /// the shared secret.
     /// </summary>
     internal class TotpFactorManagementHandler : BaseFactorManagementHandler
@@ -30,9 +30,9 @@ namespace Okta.IdentityService.FactorManagementHandler
             this.totpMfaUserChallenge = totpMfaUserChallenge;
         }
 
-        public override OfflineFactorType FactorType { get; } = OfflineFactorType.TimeOTP;
+        public override OfflineFactorType FactorType { get; } = OfflineFactorType.Totp;
 
-        protected override OfflineFactorStatus InitialFactorStatus => OfflineFactorStatus.Registered;
+        protected override OfflineFactorStatus InitialFactorStatus => OfflineFactorStatus.Pending;
 
         /// <summary>
         /// Only a Valid result activates the factor; any other result leaves storage untouched and
@@ -52,12 +52,12 @@ namespace Okta.IdentityService.FactorManagementHandler
 
                 var success = await storageManager.PutDataAsync(EnrolledFactor.Name, EnrolledFactor);
                 return success ?
-                    (ResultCode.Offline_SuccessfullyCompleted, null) :
-                    (ResultCode.Offline_Failure, $"Failed to activate offline factor {EnrolledFactor.Name} FactorToSave={EnrolledFactor.ToString()}.");
+                    (ResultCode.Success, null) :
+                    (ResultCode.FailedToSaveFactor, $"Failed to activate offline factor {EnrolledFactor.Name} FactorToSave={EnrolledFactor.ToString()}.");
             }
 
             logger.WriteWarningEx($"Failed to validate offline factor {EnrolledFactor.ToString()} Result={validationResult}");
-            return (ResultCode.Offline_EnrollmentFailed, $"Failed to validate offline factor {EnrolledFactor.ToString()} Result={validationResult}.");
+            return (ResultCode.FactorVerificationFailed, $"Failed to validate offline factor {EnrolledFactor.ToString()} Result={validationResult}.");
         }
     }
 }

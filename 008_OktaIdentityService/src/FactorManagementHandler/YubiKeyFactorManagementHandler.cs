@@ -64,12 +64,12 @@ namespace Okta.IdentityService.FactorManagementHandler
             if (connectedYubiKeys.Count() > 1)
             {
                 logger.WriteWarningEx($"More than 1 (${connectedYubiKeys.Count()}) yubikeys attached.");
-                return (null, ResultCode.Offline_OperationRequiresNoMoreThanOneYubiKey, "Insert only 1 yubikey for enrollment.");
+                return (null, ResultCode.MoreThanOneYubiKeyFound, "Insert only 1 yubikey for enrollment.");
             }
             else if (!connectedYubiKeys.Any())
             {
                 logger.WriteWarningEx("No yubikeys attached.");
-                return (null, ResultCode.Offline_OperationRequireYubiKeyAttached, "Insert a yubikey to enroll.");
+                return (null, ResultCode.NoYubiKeyFoundForEnrollment, "Insert a yubikey to enroll.");
             }
 
             // Create Mfactor in yubikey.
@@ -112,7 +112,7 @@ namespace Okta.IdentityService.FactorManagementHandler
             {
                 var errorMessage = "Could not save credential, YubiKey locked by password";
                 logger.WriteErrorEx(errorMessage);
-                return (null, ResultCode.Offline_OperationForbidded_YubikeyPasswordProtected, errorMessage);
+                return (null, ResultCode.YubiKeyPasswordProtected, errorMessage);
             }
 
             // Store it locally.
@@ -121,7 +121,7 @@ namespace Okta.IdentityService.FactorManagementHandler
             var response = await base.CreateFactorAsync(displayName);
             // If saving fails, the credential just written is removed again so the key and storage
             // stay consistent.
-            if (response.Item2 != ResultCode.Offline_SuccessfullyCompleted)
+            if (response.Item2 != ResultCode.Success)
             {
                 // Delete the credential in YubiKey if it can't save into storage.
                 yubiKeyHelper.DeleteYubiKeyCredential(yubiKeyBeingEnrolled.SerialNumber, EnrolledFactor.GetIssuerNameForYubiKey(), UserName);
@@ -137,7 +137,7 @@ namespace Okta.IdentityService.FactorManagementHandler
         /// </summary>
         public override Task<(ResultCode, string)> ActivateFactorAsync(string userResponse)
         {
-            return Task.FromResult((EnrolledFactor.Status == OfflineFactorStatus.Active ? ResultCode.Offline_SuccessfullyCompleted : ResultCode.Offline_FactorNotActive, (string)null));
+            return Task.FromResult((EnrolledFactor.Status == OfflineFactorStatus.Active ? ResultCode.Success : ResultCode.AwaitingActivation, (string)null));
         }
 
         protected override OfflineFactorStatus InitialFactorStatus => OfflineFactorStatus.Active;

@@ -93,7 +93,7 @@ namespace Okta.IdentityService.MfaUserChallenge
                     Key = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20)),
                     Name = factorName,
                     UserName = userName,
-                    Status = OfflineFactorStatus.ACTIVE,
+                    Status = OfflineFactorStatus.Active,
                     Type = factorType,
                     DisplayName = displayName
                 }

@@ -27,6 +27,32 @@ namespace Okta.DeviceAccess.Core.DataContracts.OfflineFactorManagementContracts
     {
     }
 
+    /// <summary>
+    /// Base of every offline factor request; requests are read as this type.
+    /// </summary>
+    [DataContract(Name = "BaseOfflineFactorManagementDataContract")]
+    public class BaseOfflineFactorManagementDataContract : BaseDataContract
+    {
+    }
+
+    [DataContract(Name = "ActivateOfflineFactorRequest")]
+    public class ActivateOfflineFactorRequest : BaseOfflineFactorManagementDataContract
+    {
+        [DataMember]
+        public string Name { get; set; }
+
+        /// <summary>
+        /// The code the user typed to prove the factor.
+        /// </summary>
+        [DataMember]
+        public string UserResponse { get; set; }
+    }
+
+    [DataContract(Name = "ActivateOfflineFactorResponse")]
+    public class ActivateOfflineFactorResponse : BaseOfflineFactorManagementResultDataContract
+    {
+    }
+
     [DataContract(Name = "CreateOfflineFactorRequest")]
     public class CreateOfflineFactorRequest : BaseOfflineFactorManagementDataContract
     {
