@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Okta.DeviceAccess.Core.Configuration;
+using Okta.DeviceAccess.Core.Logging;
+using Okta.DeviceAccess.Core.Telemetry;
+using Okta.Devices.SDK;
+using Xunit;
+
+namespace Security.Tests.Core
+{
+    public class LoggingAndTelemetryTests : IDisposable
+    {
+        private readonly TestLogConfiguration configuration = new TestLogConfiguration();
+
+        public void Dispose()
+        {
+            Directory.Delete(this.configuration.FileLogFolder, true);
+        }
+
+        [Fact]
+        public void FileLoggerLinesLandInItsFolder()
+        {
+            using (var logger = new OktaDeviceAccessFileLogger(this.configuration))
+            {
+                logger.WriteInfo("Starting BraviVik...");
+                ((ILogger)logger).WriteError("Storage", "Failed to save factor to storage.");
+            }
+
+            var log = File.ReadAllText(Directory.GetFiles(this.configuration.FileLogFolder).Single());
+            Assert.Contains("[Info]", log);
+            Assert.Contains("LoggingAndTelemetryTests.FileLoggerLinesLandInItsFolder: Starting BraviVik...", log);
+            Assert.Contains("[Error] [", log);
+            Assert.Contains("Storage: Failed to save factor to storage.", log);
+        }
+
+        [Fact]
+        public void FinishedActivitiesReachAnalyticsAsSucceededAndFailedEvents()
+        {
+            using (var logger = new OktaDeviceAccessFileLogger(this.configuration))
+            {
+                var activityManager = new ActivityManager(new AnalyticsManager(logger), logger);
+                var succeeded = activityManager.StartActivity(ActivityType.Authentication, true, ("SessionId", "s1"));
+                activityManager.EndActivity(succeeded, ActivityStatus.Succeeded);
+                var failed = activityManager.StartActivity(ActivityType.Enrollment);
+                activityManager.EndActivity(failed, ActivityStatus.Failed, ("ErrorMessage", "denied"));
+
+                var log = this.WaitForLog(logger, "AuthenticationSucceeded", "EnrollmentFailed");
+                Assert.Contains("Analytics event AuthenticationSucceeded LocalReport=True SessionId=s1", log);
+                Assert.Contains("Analytics event EnrollmentFailed LocalReport=False ErrorMessage=denied", log);
+                activityManager.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The exporter reports finished activities on the thread pool.
+        /// </summary>
+        private string WaitForLog(IOktaDeviceAccessFileLogger logger, params string[] expected)
+        {
+            var logFile = Directory.GetFiles(logger.LogDirectory).Single();
+            var log = string.Empty;
+            for (var attempt = 0; attempt < 100 && !expected.All(log.Contains); attempt++)
+            {
+                Thread.Sleep(50);
+                using (var reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    log = reader.ReadToEnd();
+                }
+            }
+
+            return log;
+        }
+
+        private sealed class TestLogConfiguration : ILogConfiguration
+        {
+            public string EventLogName => "Security.Tests";
+
+            public string EventLogSource => "Security.Tests";
+
+            public LogLevel LogLevel => LogLevel.Info;
+
+            public string FileLogFolder { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            public string FileLogName => "OktaDeviceAccessLog";
+        }
+    }
+}
