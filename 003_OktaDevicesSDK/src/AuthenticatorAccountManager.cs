@@ -469,8 +469,8 @@ namespace Okta.Devices.SDK
 
         /// <summary>
         /// Returns Success only when every method was saved. A method whose type is not
-        /// signed_nonce leaves its result false, which makes the overall status Failed. An empty
-        /// array yields Success.
+        /// signed_nonce leaves its result false, which makes the overall status ClientError. An
+        /// empty array yields Success.
         /// </summary>
         internal async Task<TelemetryEventStatus> UpdateAndPersistAuthenticatorMethods(OktaAuthenticatorMethod[] authenticatorMethods, IDeviceCredentialIdentifier possessionKey, IDeviceCredentialIdentifier verificationKey, IDeviceCredentialIdentifier uvBioOrPinKey)
         {
@@ -496,7 +496,7 @@ namespace Okta.Devices.SDK
                 result &= methodResult;
             }
 
-            return result ? TelemetryEventStatus.Success : TelemetryEventStatus.Failed;
+            return result ? TelemetryEventStatus.Success : TelemetryEventStatus.ClientError;
         }
 
         internal async Task<OktaAuthenticatorDevice> GenerateDeviceInformationPayload(OrganizationInformation orgInfo, string requester, string correlationId)

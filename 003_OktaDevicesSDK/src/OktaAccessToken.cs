@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http.Headers;
 
 namespace Okta.Devices.SDK
@@ -45,6 +46,15 @@ namespace Okta.Devices.SDK
             {
                 // Example: token "a.b.c" gives "Bearer a.b.c".
                 return OktaAccessToken.TokenType + " " + this.TokenValue;
+            }
+        }
+
+        /// <inheritdoc/>
+        public string EncodedAsBody
+        {
+            get
+            {
+                throw new NotSupportedException("OktaAccessToken only supports header generation");
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http.Headers;
 
 namespace Okta.Devices.SDK
@@ -45,6 +46,15 @@ namespace Okta.Devices.SDK
             {
                 // Example: token "a.b.c" gives "OTDT a.b.c".
                 return OktaOTDT.TokenType + " " + this.TokenValue;
+            }
+        }
+
+        /// <inheritdoc/>
+        public string EncodedAsBody
+        {
+            get
+            {
+                throw new NotSupportedException("OktaOTDT only supports header generation");
             }
         }
 

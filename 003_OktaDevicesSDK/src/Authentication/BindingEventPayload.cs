@@ -112,6 +112,17 @@ namespace Okta.Devices.SDK.Authentication
         {
         }
 
+        /// <summary>
+        /// Constructs a new instance of <see cref="BindingEventPayload"/>
+        /// </summary>
+        /// <param name="bindingEvent">The binding event this telemetry payload is for.</param>
+        /// <param name="enrollment">The enrollment selected for the event, or null before one is selected.</param>
+        internal BindingEventPayload(IBindingEvent bindingEvent, IDeviceEnrollment enrollment)
+            : this(bindingEvent.OrgId, GetOrgUrl(bindingEvent), bindingEvent.RequestReferrer, enrollment?.UserId ?? bindingEvent.UserId,
+                bindingEvent.AppName, enrollment?.AuthenticatorEnrollmentId, bindingEvent.TransactionId, bindingEvent.LoginHint, bindingEvent.UserMediation)
+        {
+        }
+
 
 
         /// <summary>

@@ -834,7 +834,7 @@ namespace Okta.Devices.SDK.Authentication
             this.IsSuccess = true;
             // Leaves any recorded failure in place, so after a fallback IsSuccess and HasError can
             // both be true.
-            this.resultEvent = this.IsNewEnrollment ? BindingEventType.RequestProcessNewEnrollmentSucceeded : BindingEventType.RequestProcessSucceeded;
+            this.resultEvent = this.IsNewEnrollment ? BindingEventType.RequestProcessWithEnrollmentSucceeded : BindingEventType.RequestProcessSucceeded;
         }
     }
 }

@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 
 namespace Okta.Devices.SDK.Authentication
 {
-    using Okta.Devices.SDK.Signals.Integrations.Device;
 
     /// <summary>
     /// Manager class for various services that the Okta Device SDK will use.
@@ -280,10 +279,9 @@ namespace Okta.Devices.SDK.Authentication
         {
             try
             {
-                // Only certificates whose private key is reachable and expected to be
-                // non-exportable are used; any other certificate yields null so the next candidate
-                // can be tried.
-                if (!this.CertificateFetcher.CanAccessPrivateKey(signingCertificate, expectNonExportable: true))
+                // Only certificates whose private key is reachable without any prompt are used; any
+                // other certificate yields null so the next candidate can be tried.
+                if (!this.CertificateFetcher.CanAccessPrivateKey(signingCertificate, requireSilent: true))
                 {
                     OktaAuthenticator.Logger.WriteInfoEx($"Skipping certificate {signingCertificate.Thumbprint} because the private key cannot be accessed.");
                     return null;
@@ -395,7 +393,7 @@ namespace Okta.Devices.SDK.Authentication
                     s => !string.IsNullOrEmpty(s),
                     timeout).ConfigureAwait(false);
 
-                operation?.SetStatus(string.IsNullOrEmpty(managementAssertion) ? TelemetryEventStatus.Failure : TelemetryEventStatus.Success);
+                operation?.SetStatus(string.IsNullOrEmpty(managementAssertion) ? TelemetryEventStatus.ClientError : TelemetryEventStatus.Success);
 
                 return managementAssertion;
             }

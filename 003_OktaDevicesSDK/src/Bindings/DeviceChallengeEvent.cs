@@ -14,7 +14,7 @@ namespace Okta.Devices.SDK.Bindings
     /// <summary>
     /// Basic implementation of <see cref="IDeviceChallengeEvent"/>
     /// </summary>
-    public abstract class DeviceChallengeEvent : IDeviceChallengeEvent
+    public abstract class DeviceChallengeEvent : IDeviceChallengeEvent, IDisposable
     {
         private readonly ITrackedOperation trackedOperation;
         private bool disposed = false;
@@ -29,7 +29,7 @@ namespace Okta.Devices.SDK.Bindings
             
             this.Receiver = receiver.Name;
             this.BindingType = receiver.Type;
-            this.Result = null;
+            this.Result = default;
 
             // The timed operation starts here, so the measured duration covers the event from
             // construction onward, not only from Initialize.

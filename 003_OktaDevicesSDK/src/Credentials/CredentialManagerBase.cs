@@ -4,7 +4,6 @@ namespace Okta.Devices.SDK.Credentials
     using Okta.Devices.SDK.Exceptions;
     using Okta.Devices.SDK.Extensions;
     using Okta.Devices.SDK.Extensions.Error;
-    using Okta.Devices.SDK.Util;
 
     /// <summary>
     /// Base class for accessing the credential on different platforms.

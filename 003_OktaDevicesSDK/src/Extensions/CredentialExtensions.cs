@@ -91,7 +91,7 @@ namespace Okta.Devices.SDK.Extensions
             }
         }
 
-        internal static string GetKeyRequesterName(IOrganizationInformation orgInfo, IDeviceEnrollment enrollment)
+        internal static string GetKeyRequesterName(this IOrganizationInformation orgInfo, IDeviceEnrollment enrollment)
         {
             string externalUrl = null;
 
@@ -103,14 +103,14 @@ namespace Okta.Devices.SDK.Extensions
             return GetKeyRequesterName(orgInfo, externalUrl);
         }
 
-        internal static string GetKeyRequesterName(IOrganizationInformation orgInfo, string externalUrl = null)
+        internal static string GetKeyRequesterName(this IOrganizationInformation orgInfo, string externalUrl = null)
         {
             ValidationExtensions.EnsureNotNull(orgInfo, nameof(orgInfo));
 
             return GetKeyRequesterName(orgInfo.InternalUrl, externalUrl);
         }
 
-        internal static string GetKeyRequesterName(string internalUrl, string externalUrl = null)
+        internal static string GetKeyRequesterName(this string internalUrl, string externalUrl = null)
         {
             ValidationExtensions.EnsureNotNullOrBlank(internalUrl, nameof(internalUrl));
 

@@ -37,7 +37,7 @@ namespace Okta.Devices.SDK.Extensions
             }
         }
 
-        internal static async Task CheckAndGenerateSignalAsync(this IDeviceSignals signals, string signalName, Func<Task<object>> signalGeneration, IEnumerable<string> requestedSignals, bool allowEmpty)
+        internal static async Task CheckAndGenerateSignalAsync(this IDeviceSignals signals, string signalName, Func<Task<object>> signalGeneration, IEnumerable<string> requestedSignals, bool allowEmpty = false)
         {
             if (requestedSignals.Contains(signalName))
             {

@@ -111,7 +111,7 @@ namespace Okta.Devices.SDK.Extensions
             return Encoding.UTF8.GetBytes(data).CreateSha256Hash();
         }
 
-        internal static string RemoveHtmlTagsFromString(string value)
+        internal static string RemoveHtmlTagsFromString(this string value)
         {
             // Each run of '<' or '>' characters is replaced by a single underscore; for example,
             // "a<<b>" becomes "a_b_".

@@ -117,7 +117,7 @@ namespace Okta.Devices.SDK.Extensions
         /// equal or less than maxLength, or a truncated thisString if its
         /// length is greater than maxLength.
         /// </summary>
-        public static string AutoTruncate(string message, int maxLength)
+        public static string AutoTruncate(this string message, int maxLength)
         {
             // Null and empty input are returned as is, before maxLength is checked.
             if (string.IsNullOrEmpty(message))
@@ -147,7 +147,7 @@ namespace Okta.Devices.SDK.Extensions
         /// </summary>
         /// <param name="value">The pii value.</param>
         /// <returns>The string representing the pii value as an id.</returns>
-        public static string PiiToId(string value)
+        public static string PiiToId(this string value)
         {
             // The id is an unpadded base64 SHA-256 of the UTF-8 text, so the same value always
             // maps to the same 43-character id. A null value throws.

@@ -113,7 +113,7 @@ namespace Okta.Devices.SDK.Extensions
         /// <param name="address">The url.</param>
         /// <param name="url">The output.</param>
         /// <returns>False if the input url was not a valid absolute url.</returns>
-        public static bool TryGetUrlNoPath(string address, out string url)
+        public static bool TryGetUrlNoPath(this string address, out string url)
         {
             if (Uri.TryCreate(address, UriKind.Absolute, out var uri))
             {
@@ -248,7 +248,7 @@ namespace Okta.Devices.SDK.Extensions
         /// <param name="component">User agent component.</param>
         /// <param name="maxLength">The maximum length of the string.</param>
         /// <returns>Normalized user agent component, if the input is null or empty the input is returned.</returns>
-        public static string NormalizeUserAgentComponent(string component, int maxLength = UserAgentComponentMaxLength)
+        public static string NormalizeUserAgentComponent(this string component, int maxLength = UserAgentComponentMaxLength)
         {
             // With the component as its own default, null or empty input is returned as given.
             return NormalizeUserAgentComponent(component, component, maxLength);
@@ -263,7 +263,7 @@ namespace Okta.Devices.SDK.Extensions
         /// <param name="maxLength">The maximum length of the string.</param>
         /// <returns>Normalized user agent component, if the input is null or empty the default value is returned.</returns>
         public static string NormalizeUserAgentComponent(
-            string component,
+            this string component,
             string defaultValue,
             int maxLength = UserAgentComponentMaxLength)
         {
@@ -495,7 +495,7 @@ namespace Okta.Devices.SDK.Extensions
             }
         }
 
-        internal static Uri BuildUri(Uri baseUri, string path, string query = null)
+        internal static Uri BuildUri(this Uri baseUri, string path, string query = null)
         {
             var uriBuilder = new UriBuilder(baseUri)
             {

@@ -73,7 +73,7 @@ namespace Okta.Devices.SDK.Extensions
             return DateTimeOffset.FromUnixTimeSeconds(value).UtcDateTime;
         }
 
-        internal static string JsonSerializeEnum(object value, Type enumType)
+        internal static string JsonSerializeEnum(this object value, Type enumType)
         {
             string name = Enum.GetName(enumType, value);
             // Values that are not a defined member, including combined flags, serialize as null.

@@ -18,7 +18,7 @@ namespace Okta.Devices.SDK.Extensions
         private static int ivLength;
         private const char TypeDelimiter = '|';
 
-        internal static T DeserializeAndDecrypt<T>(string value, IEncryptionManager encryptionManager) where T : new()
+        internal static T DeserializeAndDecrypt<T>(this string value, IEncryptionManager encryptionManager) where T : new()
         {
             var valueBytes = Convert.FromBase64String(value);
             // Blob layout is IV followed by ciphertext, Base64-encoded. The IV length must match
@@ -34,7 +34,7 @@ namespace Okta.Devices.SDK.Extensions
             }
         }
 
-        internal static string SerializeAndEncrypt<T>(T obj, IEncryptionManager encryptionManager) where T : new()
+        internal static string SerializeAndEncrypt<T>(this T obj, IEncryptionManager encryptionManager) where T : new()
         {
             var knownTypes = GetKnownTypesForType<T>();
 
@@ -61,7 +61,7 @@ namespace Okta.Devices.SDK.Extensions
         /// <param name="text">The text to deserialize.</param>
         /// <param name="type">The object type.</param>
         /// <returns>The deserialized object</returns>
-        internal static object Deserialize(string text, Type type)
+        internal static object Deserialize(this string text, Type type)
         {
             // Format is either "base64" or "TypeFullName|base64". The type name never holds '|',
             // and Base64 has no '|' either.
@@ -120,7 +120,7 @@ namespace Okta.Devices.SDK.Extensions
         /// </summary>
         /// <param name="data">The data to be serialized</param>
         /// <returns>The text blob of the serialized object.</returns>
-        internal static string Serialize(object data)
+        internal static string Serialize(this object data)
         {
             var desType = data.GetType();
             var knownTypes = GetKnownTypesForType(desType);

@@ -51,14 +51,14 @@ namespace Okta.Devices.SDK.Telemetry
         /// </summary>
         /// <param name="name">Event name</param>
         /// <param name="eventData">Event data</param>
-        void TrackEvent(string name, params (string, object)[] eventData);
+        void TrackEvent(string name, params (string key, object value)[] eventData);
 
         /// <summary>
         /// Report an error.
         /// </summary>
         /// <param name="message">Error message</param>
         /// <param name="eventData">Event data</param>
-        void ReportError(string message, params (string, object)[] eventData);
+        void ReportError(string message, params (string key, object value)[] eventData);
 
         /// <summary>
         /// Report an error with its exception.
@@ -66,19 +66,19 @@ namespace Okta.Devices.SDK.Telemetry
         /// <param name="message">Error message</param>
         /// <param name="ex">Exception</param>
         /// <param name="eventData">Event data</param>
-        void ReportError(string message, Exception ex, params (string, object)[] eventData);
+        void ReportError(string message, Exception ex, params (string key, object value)[] eventData);
 
         /// <summary>
         /// Add data to the current operation.
         /// </summary>
         /// <param name="operationData">Operation data</param>
-        void AddOperationData(params (string, object)[] operationData);
+        void AddOperationData(params (string key, object value)[] operationData);
 
         /// <summary>
         /// Add data to the current scenario.
         /// </summary>
         /// <param name="scenarioData">Scenario data</param>
-        void AddScenarioData(params (string, object)[] scenarioData);
+        void AddScenarioData(params (string key, object value)[] scenarioData);
 
         /// <summary>
         /// Get the scenario data for the key or add the supplied value.

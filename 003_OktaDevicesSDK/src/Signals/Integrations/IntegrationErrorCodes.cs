@@ -78,6 +78,16 @@ namespace Okta.Devices.SDK.Signals.Integrations
         /// <summary>
         /// Server failure.
         /// </summary>
-        ServerFailure = -2147467256
+        ServerFailure = -2147467256,
+
+        /// <summary>
+        /// The integration answered with an unsuccessful HTTP status.
+        /// </summary>
+        HttpError = -2147467255,
+
+        /// <summary>
+        /// The plugin reported an exception it expects, such as an unsupported configuration.
+        /// </summary>
+        ExpectedPluginSignalExceptionCode = -2147467254
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Okta.Devices.SDK.Constants;
 using Okta.Devices.SDK.Extensions;
 using Okta.Devices.SDK.Extensions.Error;
 using Okta.Devices.SDK.Telemetry;

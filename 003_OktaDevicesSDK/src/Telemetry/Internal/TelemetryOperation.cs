@@ -100,7 +100,7 @@ namespace Okta.Devices.SDK.Telemetry.Internal
         ///  Includes all scenario related data and operation data from all started operations in a flat key-value
         ///  set.
         /// </remarks>
-        public IEnumerable<(string, object)> ScenarioData => this.rootScenario.scenarioDataBag;
+        public IEnumerable<(string key, object value)> ScenarioData => this.rootScenario.scenarioDataBag;
 
         /// <summary>
         /// Gets the current elapsed time for this operation

@@ -31,7 +31,7 @@ namespace Okta.Devices.SDK.SDK.Extensions.FileSystem
         /// </summary>
         /// <param name="path">File or Directory path.</param>
         /// <returns>True if path is a directory. False - it is a file. Null (nullable bool) if path is null.</returns>
-        public static bool? PathIsDirectory(string path)
+        public static bool? PathIsDirectory(this string path)
         {
             // A null path yields null rather than false, so callers can tell "no path" apart from
             // "not a directory".
@@ -49,7 +49,7 @@ namespace Okta.Devices.SDK.SDK.Extensions.FileSystem
         /// </summary>
         /// <param name="path">File or directory path.</param>
         /// <returns>True if path is a local path. False - it is a remote/share path.</returns>
-        public static bool PathIsLocalAndInternal(string path)
+        public static bool PathIsLocalAndInternal(this string path)
         {
             // Paths rooted at a slash, including UNC shares such as \\server\share, are treated as
             // not local before DriveInfo is consulted.
@@ -78,7 +78,7 @@ namespace Okta.Devices.SDK.SDK.Extensions.FileSystem
         /// </summary>
         /// <param name="fullPath">The full path to check.</param>
         /// <returns>If pattern match, string with the environment variable.</returns>
-        public static string ReplaceWellknownLocationsInPath(string fullPath)
+        public static string ReplaceWellknownLocationsInPath(this string fullPath)
         {
             string path;
             // Order matters: SYSTEMROOT and USERPROFILE come first, and PROGRAMFILES(X86) is tried
