@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Xml;
 
 namespace Okta.Devices.SDK.Serialization
 {
@@ -74,10 +76,11 @@ namespace Okta.Devices.SDK.Serialization
             {
                 return CreateSerializer(type).ReadObject(stream);
             }
-            catch (System.Xml.XmlException ex)
+            catch (Exception ex) when (ex is XmlException || ex is TargetInvocationException)
             {
-                // Malformed JSON is reported like any other content that does not fit the type.
-                throw new SerializationException($"Invalid JSON for {type.Name}: {ex.Message}", ex);
+                // Malformed JSON is reported like any other content that does not fit the type,
+                // whichever way the serializer surfaces the reader's error.
+                throw new SerializationException($"Invalid JSON for {type.Name}: {(ex.InnerException ?? ex).Message}", ex);
             }
         }
 
