@@ -129,6 +129,8 @@ namespace Okta.Devices.SDK.Extensions
                 return TelemetryEventStatus.Success;
             }
 
+            // The codes that BindingRequestTask turns into failure reasons get the status that
+            // BindingRequestResult gives those reasons.
             switch (errorCode)
             {
                 case PlatformErrorCode.UserCancelled:
@@ -147,12 +149,12 @@ namespace Okta.Devices.SDK.Extensions
                 case PlatformErrorCode.KeyTemporarilyNotAvailable:
                     return TelemetryEventStatus.ClientNotReady;
 
-                case PlatformErrorCode.SandboxUpdateRequiredError:
-                    return TelemetryEventStatus.ClientConfigurationError;
+                case PlatformErrorCode.KeyNotFound:
+                    return TelemetryEventStatus.NoAccount;
 
+                case PlatformErrorCode.SandboxUpdateRequiredError:
                 case PlatformErrorCode.InternalError:
                 case PlatformErrorCode.IntermittentInternalError:
-                case PlatformErrorCode.KeyNotFound:
                     return TelemetryEventStatus.ClientError;
 
                 default:
