@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 
 namespace Okta.Devices.SDK.Authentication
 {
-
     /// <summary>
     /// Manager class for various services that the Okta Device SDK will use.
     /// </summary>
