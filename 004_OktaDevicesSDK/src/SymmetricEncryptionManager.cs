@@ -41,7 +41,7 @@ namespace Okta.Devices.SDK
         /// </summary>
         /// <param name="data">The input to encrypt</param>
         /// <returns>A tuple of the encrypted output data and the initialization vector (IV) used during encryption</returns>
-        public (byte[] encryptedData, byte[] iv) EncryptData(byte[] data)
+        public (byte[] EncryptedData, byte[] IV) EncryptData(byte[] data)
         {
             // The IV is generated per call and returned with the ciphertext, so callers must store
             // it to decrypt. Checked throws on a native failure.

@@ -183,7 +183,7 @@ namespace Okta.Devices.SDK.Windows
             }
 
             // check if the HSM bit is on in the provider status
-            return (providerStatus & KeyProviderImplementationTypes.Hardware) != 0;
+            return (providerStatus & KeyProviderImplementationTypes.KeyProviderTypeHardware) != 0;
         }
 
         #endregion

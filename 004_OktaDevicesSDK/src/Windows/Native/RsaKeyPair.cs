@@ -109,6 +109,28 @@ namespace Okta.Devices.SDK.Windows.Native
         }
 
         [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
+        internal byte[] EncryptData(byte[] data)
+        {
+            if (!IsKeyInitialized)
+            {
+                throw new InvalidOperationException("No key loaded.");
+            }
+
+            return CryptoLibrary.EncryptData(keyHandle, data).Checked();
+        }
+
+        [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
+        internal byte[] DecryptData(byte[] encryptedData)
+        {
+            if (!IsKeyInitialized)
+            {
+                throw new InvalidOperationException("No key loaded.");
+            }
+
+            return CryptoLibrary.DecryptData(keyHandle, encryptedData).Checked();
+        }
+
+        [SecurityPermission(SecurityAction.Demand, UnmanagedCode = true)]
         internal void VerifySignature(byte[] data, byte[] signature, string algorithm)
         {
             if (!IsKeyInitialized)

@@ -97,6 +97,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                         (uint)data.Length,
                         null,
                         size,
+                        out size,
                         CryptoLibraryMethods.BCRYPT_HASH_FLAGS.None,
                         pswAlgorithm);
                 var output = new SafeProcessHeapByteArrayHandle((int)size);
@@ -108,6 +109,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                         (uint)data.Length,
                         output,
                         size,
+                        out size,
                         CryptoLibraryMethods.BCRYPT_HASH_FLAGS.None,
                         pswAlgorithm);
 
@@ -194,16 +196,17 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             }, "HashAndSignData");
         }
 
-        public static NativeOperationResult<(byte[] encryptedData, byte[] tag)> EncryptData(byte[] data, byte[] hash, int tagSize = 0, ChainingMode chainingMode = ChainingMode.CBC)
+        public static NativeOperationResult<(byte[] encryptedData, byte[] iv)> EncryptData(byte[] data, byte[] hash, int tagSize = 0, ChainingMode chainingMode = ChainingMode.CBC)
         {
             data.EnsureNotNull(nameof(data));
             hash.EnsureNotNull(nameof(hash));
 
-            // Returns the ciphertext and a tag whose length is reported through tagLength.
-            return NativeMethods.SafeUse((out uint tagLength, ref uint size) =>
+            // Returns the ciphertext (in GCM followed by its tag) and the IV it was made with.
+            return NativeMethods.SafeUse((out uint ivLength, ref uint size) =>
             {
                 size = 0; // must initialize size here
                 IntPtr paddingInfo = IntPtr.Zero;
+                var iv = CryptoLibraryMethods.GenerateRandom(chainingMode == ChainingMode.GCM ? 12 : 16);
                 var info = new CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO();
 
                 if (chainingMode == ChainingMode.GCM)
@@ -211,9 +214,11 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     // Chaining and Flags are static state shared by every call, so concurrent
                     // encrypt or decrypt calls in different modes can disturb each other.
                     CryptoLibraryMethods.BCryptAlgorithm.Chaining = CryptoLibraryMethods.BCRYPT_CHAIN_MODE_GCM;
-                    // In GCM mode only the tag length is set here; no nonce is supplied.
+                    // In GCM mode the IV is the nonce; the tag follows the ciphertext.
                     info = new CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO()
                     {
+                        pbNonce = iv,
+                        cbNonce = (uint)iv.Length,
                         dwVersion = CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO_VERSION,
                         dwInfoVersion = CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO_VERSION,
                         cbSize = (uint)Marshal.SizeOf<CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO>(),
@@ -238,65 +243,43 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     data,
                     (uint)data.Length,
                     paddingInfo,
-                    null,
-                    0,
+                    iv,
+                    (uint)iv.Length,
                     null,
                     (uint)size,
                     out size,
                     CryptoLibraryMethods.BCryptAlgorithm.Flags | CryptoLibraryMethods.BCRYPT_BLOCK_PADDING);
-                var output = new SafeProcessHeapByteArrayHandle((int)size);
+                var output = new SafeProcessHeapByteArrayHandle((int)size + iv.Length);
+                Marshal.Copy(iv, 0, output.DangerousGetHandle() + (int)size, iv.Length);
                 var status = CryptoLibraryMethods.BCryptEncrypt(
                     hash,
                     data,
                     (uint)data.Length,
                     paddingInfo,
-                    null,
-                    0,
+                    iv,
+                    (uint)iv.Length,
                     output,
                     size,
                     out size,
                     CryptoLibraryMethods.BCryptAlgorithm.Flags | CryptoLibraryMethods.BCRYPT_BLOCK_PADDING);
 
-                // The requested tag size is echoed back; with the default tagSize of 0 the
-                // reported tag length is 0.
-                tagLength = info.cbTag;
+                // The IV sits in the buffer right after the ciphertext.
+                ivLength = (uint)iv.Length;
                 return status;
             }, "EncryptData");
         }
 
         public static NativeOperationResult<(byte[] privateData, byte[] publicData)> GenerateECDHKeyPair()
         {
-            return NativeMethods.SafeUse((out uint publicLength, ref uint secretLength) =>
+            return NativeMethods.SafeUse(() =>
             {
-                // The key blob is built from the shared ECDH magic value.
-                var magics = CryptoLibraryMethods.BCryptAlgorithm.ECDH.Magic;
-                // Coordinate length used to size the import buffer: blob header + secretLength + 2
-                // * publicLength bytes, with publicLength fixed at 4.
-                publicLength = 0x4;
-                var blob = new CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB
+                // An ephemeral key of the ECDH curve, made exportable, and its two key blobs.
+                using (var privatePublicKey = CreateEphemeralKey(CryptoLibraryMethods.AsymmetricAlgorithms.ECDH))
                 {
-                    Magic = magics,
-                    KeyLength = (uint)secretLength
-                };
-                IntPtr lpParameter = blob.To<CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB>();
-                // The import result is not checked; failures only appear through the export status
-                // returned below.
-                NCryptLibraryMethods.NCryptImportKeyPair(
-                    IntPtr.Zero,
-                    IntPtr.Zero,
-                    CryptoLibraryMethods.AsymmetricAlgorithms.ECDH,
-                    out SafeNCryptHandle privatePublicKey,
-                    lpParameter, 
-                    (uint)Marshal.SizeOf<CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB>() + secretLength + 2 * publicLength,
-                    CryptoLibraryMethods.NCryptImportFlags.NCRYPT_NO_KEY_VALIDATION); 
-
-                var privateData = ExportKeyBlob(privatePublicKey, "ECCPrivateBlob");  
-                var publicData = ExportKeyBlob(privatePublicKey, "ECCPublicBlob" ); 
-
-                // Only the private export's status is returned; a failed public export does not
-                // change the result.
-                return privateData.Code; 
-
+                    var privateData = ExportKeyBlob(privatePublicKey, CryptoLibraryMethods.BCRYPT_ECCPRIVATE_BLOB);
+                    var publicData = ExportKeyBlob(privatePublicKey, CryptoLibraryMethods.BCRYPT_ECCPUBLIC_BLOB);
+                    return (privateData.Checked(), publicData.Checked());
+                }
             }, "GenerateECDHKeyPair");
         }
 
@@ -307,38 +290,28 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
  
             return NativeMethods.SafeUse((ref uint secretLength) =>
             {
-                var publicLength = (uint)otherPublicKey.Length; 
-                // Recovers the private scalar length from the blob size: total length minus header
-                // minus two coordinates. For example 104 - 8 - 2 * 32 = 32 when publicLength is
-                // 32.
-                secretLength = (uint)(privateKey.Length - Marshal.SizeOf<CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB>() - 2 * publicLength);
-                var keyBlob = new CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB
-                {
-                    Magic = CryptoLibraryMethods.BCryptAlgorithm.ECDH.Magic,
-                    KeyLength = (uint)secretLength
-                };
-
-                IntPtr lpParameter = keyBlob.To<CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB>();
-                NCryptLibraryMethods.NCryptImportKeyPair(
+                // Both keys are blobs as GenerateECDHKeyPair exports them: the other party's public
+                // blob is imported here, the private blob by the agreement call.
+                CryptoLibraryMethods.ThrowIfFailed(NCryptLibraryMethods.NCryptImportKeyPair(
                     IntPtr.Zero,
                     IntPtr.Zero,
-                    CryptoLibraryMethods.AsymmetricAlgorithms.ECDH,
+                    CryptoLibraryMethods.BCRYPT_ECCPUBLIC_BLOB,
                     out SafeNCryptHandle secretImportKey,
-                    lpParameter,
-                    (uint)Marshal.SizeOf<CryptoLibraryStructs.BCRYPT_ECCKEY_BLOB>() + secretLength + 2 * publicLength,
-                    CryptoLibraryMethods.NCryptImportFlags.NCRYPT_NO_KEY_VALIDATION);
+                    otherPublicKey,
+                    (uint)otherPublicKey.Length,
+                    CryptoLibraryMethods.NCryptImportFlags.NCRYPT_NONE), "NCryptImportKeyPair");
 
-                // The agreement call overwrites secretLength, so the value computed above only
-                // sizes the import.
-                CryptoLibraryMethods.NCryptSecretAgreement(
+                // The agreement call sets secretLength to the raw secret's length; the derived
+                // key's length replaces it below.
+                CryptoLibraryMethods.ThrowIfFailed(CryptoLibraryMethods.NCryptSecretAgreement(
                     privateKey,
                     secretImportKey,
                     out SafeNCryptHandle secretAgreementHandle,
                     out secretLength,
-                    CryptoLibraryMethods.NCryptSecretAgreementFlags.NCRYPT_NONE); 
+                    CryptoLibraryMethods.NCryptSecretAgreementFlags.NCRYPT_NONE), "NCryptSecretAgreement"); 
 
-                // A single buffer of type KDF_SECRET_PREPEND is passed, pointing at the marshalled
-                // SHA-256 value.
+                // A single buffer of type KDF_HASH_ALGORITHM names SHA-256 as the hash of the
+                // secret, so the derived key is 32 bytes.
                 var kdfInfo = new CryptoLibraryStructs.BCryptBufferDesc
                 {
                     ulVersion = CryptoLibraryMethods.BCRYPTBUFFER_VERSION,
@@ -346,13 +319,13 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     pBuffers = new CryptoLibraryStructs.BCryptBuffer
                     {
                         cbBuffer = (uint)Marshal.SizeOf<CryptoLibraryMethods.BCryptAlgorithm>(),
-                        BufferType = CryptoLibraryMethods.KDF_SECRET_PREPEND,
+                        BufferType = CryptoLibraryMethods.KDF_HASH_ALGORITHM,
                         pvBuffer = CryptoLibraryMethods.BCryptAlgorithm.SHA256.To()
                     }
                 }.To();
 
                 // Two-pass sizing again: the first call with a null output only reports
-                // secretResultLength, and the managed array is then allocated at that size.
+                // secretResultLength, and the buffer is then allocated at that size.
                 CryptoLibraryMethods.NCryptDeriveKey(
                     secretAgreementHandle,
                     CryptoLibraryMethods.KDF_HASH,
@@ -361,7 +334,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     0x0,
                     out uint secretResultLength,
                     CryptoLibraryMethods.NCryptSecretAgreementFlags.NCRYPT_NONE); 
-                var result = new byte[secretResultLength]; 
+                var result = new SafeProcessHeapByteArrayHandle((int)secretResultLength); 
                 var status = CryptoLibraryMethods.NCryptDeriveKey(
                     secretAgreementHandle,
                     CryptoLibraryMethods.KDF_HASH,
@@ -371,8 +344,6 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     out secretLength,
                     CryptoLibraryMethods.NCryptSecretAgreementFlags.NCRYPT_NONE); 
 
-                // Only the derive status is returned; the import and agreement results are not
-                // checked on their own.
                 return status;
 
             }, "GenerateECDHSharedSecret");
@@ -382,7 +353,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         {
             data.EnsureNotNull(nameof(data));
             hash.EnsureNotNull(nameof(hash));
-            // The IV is required even in CBC mode, where it is never passed to BCryptDecrypt.
+            // The IV is the CBC IV or the GCM nonce.
             iv.EnsureNotNull(nameof(iv)); 
 
             return NativeMethods.SafeUse((ref uint size) =>
@@ -422,8 +393,8 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     data,
                     (uint)data.Length,
                     paddingInfo,
-                    null,
-                    (uint)0,
+                    iv,
+                    (uint)iv.Length,
                     null,
                     (uint)size,
                     out size,
@@ -434,8 +405,8 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     data,
                     (uint)data.Length,
                     paddingInfo,
-                    null,
-                    (uint)0,
+                    iv,
+                    (uint)iv.Length,
                     output,
                     size,
                     out size,
