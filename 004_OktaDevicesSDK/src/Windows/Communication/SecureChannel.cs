@@ -74,7 +74,7 @@ namespace Okta.Devices.SDK.Windows.Communication
 
         private byte[] Encrypt(byte[] data)
         {
-            EnsureNotNull(data, nameof(data));
+            data.EnsureNotNull(nameof(data));
 
             // Empty payloads are rejected; at least one byte must be encrypted.
             if (data.Length < 1)
@@ -82,7 +82,7 @@ namespace Okta.Devices.SDK.Windows.Communication
                 throw new ArgumentOutOfRangeException(nameof(data));
             }
 
-            WriteDebugEx(OktaAuthenticator.Logger, "Encrypting data.");
+            OktaAuthenticator.Logger.WriteDebugEx("Encrypting data.");
 
             (byte[] enc, byte[] iv) = CryptoLibrary.EncryptData(data, this.key, this.tagLength, this.chainingMode).Checked();
 
@@ -100,7 +100,7 @@ namespace Okta.Devices.SDK.Windows.Communication
 
         private byte[] Decrypt(byte[] data)
         {
-            EnsureNotNull(data, nameof(data));
+            data.EnsureNotNull(nameof(data));
             // The message must hold the full IV and at least one more byte. With the default IV
             // length, anything shorter than 13 bytes is rejected.
             if (data.Length < this.ivLength + 1)
@@ -108,7 +108,7 @@ namespace Okta.Devices.SDK.Windows.Communication
                 throw new ArgumentOutOfRangeException(nameof(data));
             }
 
-            WriteDebugEx(OktaAuthenticator.Logger, "Decrypting data.");
+            OktaAuthenticator.Logger.WriteDebugEx("Decrypting data.");
             var iv = data.Take(this.ivLength).ToArray();
             // Tag length and chaining mode must match the sender's settings, or decryption fails.
             return CryptoLibrary.DecryptData(data.Skip(this.ivLength).ToArray(), this.key, iv, this.tagLength, this.chainingMode).Checked();
@@ -116,7 +116,7 @@ namespace Okta.Devices.SDK.Windows.Communication
 
         private void Cleanup()
         {
-            WriteDebugEx(OktaAuthenticator.Logger, "Cleaning up resources.");
+            OktaAuthenticator.Logger.WriteDebugEx("Cleaning up resources.");
 
             // dispose of the channel used to exchange encrypted data
             if (this.channel is IDisposable disposableChannel)
