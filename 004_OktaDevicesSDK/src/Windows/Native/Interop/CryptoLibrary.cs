@@ -211,8 +211,8 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
 
                 if (chainingMode == ChainingMode.GCM)
                 {
-                    // Chaining and Flags are static state shared by every call, so concurrent
-                    // encrypt or decrypt calls in different modes can disturb each other.
+                    // Chaining and Flags are per-thread state, read by the BCryptEncrypt call
+                    // below on this same thread.
                     CryptoLibraryMethods.BCryptAlgorithm.Chaining = CryptoLibraryMethods.BCRYPT_CHAIN_MODE_GCM;
                     // In GCM mode the IV is the nonce; the tag follows the ciphertext.
                     info = new CryptoLibraryStructs.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO()

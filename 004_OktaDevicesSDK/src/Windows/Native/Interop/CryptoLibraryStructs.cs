@@ -58,7 +58,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             /// </summary>
             public byte[] pbNonce
             {
-                set => this.pbNonceBuffer = value == null ? IntPtr.Zero : new SafeProcessHeapByteArrayHandle(value).DangerousGetHandle();
+                set => this.pbNonceBuffer = value == null ? IntPtr.Zero : value.To();
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Okta.Devices.SDK.Windows.Native.Interop
@@ -32,17 +33,40 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         }
 
         /// <summary>
+        /// Copies bytes to a buffer on the process heap, owned by the enclosing SafeUse.
+        /// </summary>
+        /// <param name="data">The bytes.</param>
+        /// <returns>The address of the copy.</returns>
+        internal static IntPtr To(this byte[] data)
+        {
+            EnsureInSafeUse();
+            return new SafeProcessHeapByteArrayHandle(data).DangerousGetHandle();
+        }
+
+        /// <summary>
         /// Copies a structure to a buffer on the process heap, owned by the enclosing SafeUse.
         /// </summary>
         /// <typeparam name="T">The structure.</typeparam>
         /// <param name="value">The structure.</param>
         /// <returns>The address of the copy.</returns>
-        internal static System.IntPtr To<T>(this T value)
+        internal static IntPtr To<T>(this T value)
             where T : struct
         {
+            EnsureInSafeUse();
             var buffer = new SafeProcessHeapByteArrayHandle(Marshal.SizeOf<T>());
             Marshal.StructureToPtr(value, buffer.DangerousGetHandle(), false);
             return buffer.DangerousGetHandle();
+        }
+
+        /// <summary>
+        /// Outside SafeUse nothing would keep a copy alive while native code reads it.
+        /// </summary>
+        private static void EnsureInSafeUse()
+        {
+            if (!NativeMethods.InSafeUse)
+            {
+                throw new InvalidOperationException("Data is copied to native memory only inside NativeMethods.SafeUse.");
+            }
         }
     }
 }
