@@ -63,16 +63,6 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         }
 
         /// <summary>
-        /// BCRYPT_ECCKEY_BLOB, the header of an ECC key blob.
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
-        internal struct BCRYPT_ECCKEY_BLOB
-        {
-            public uint Magic;
-            public uint KeyLength;
-        }
-
-        /// <summary>
         /// An RSA public key blob: the BCRYPT_RSAKEY_BLOB header, then the exponent and the
         /// modulus, big-endian.
         /// </summary>
