@@ -58,8 +58,7 @@ namespace Okta.Devices.SDK
         internal ITelemetryContext TelemetryContext { get; private set; }
 
         /// <summary>
-        /// Disposes the instance, but lazyInstance remains created. Instance keeps returning the
-        /// disposed object, and Initialize will throw from then on.
+        /// Disposes the instance and starts a new lazyInstance, so Initialize can be called again.
         /// </summary>
         public static void Close()
         {
@@ -67,6 +66,7 @@ namespace Okta.Devices.SDK
             {
                 Instance.Dispose();
                 instanceDependencyContainer = null;
+                lazyInstance = new Lazy<OktaAuthenticator>(CreateInstance);
             }
         }
 
