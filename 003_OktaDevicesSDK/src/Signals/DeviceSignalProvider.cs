@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Okta.Devices.SDK.Extensions;
 
 namespace Okta.Devices.SDK.Signals
 {
