@@ -19,5 +19,10 @@ namespace Okta.Devices.SDK
         KeyTemporarilyNotAvailable,
         IntermittentInternalError,
         SandboxUpdateRequiredError,
+        IncorrectPassword,
+        TpmError,
+        AccessDenied,
+        RemoteSessionNotAllowed,
+        WindowsPasswordPolicyFailed,
     }
 }

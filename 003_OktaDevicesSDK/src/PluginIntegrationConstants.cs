@@ -17,6 +17,8 @@ namespace Okta.Devices.SDK
 
         public const string LoopbackApiType = "LOOPBACKAPI";
 
+        public const string NativePluginType = "NATIVE";
+
         /// <summary>
         /// Has no enum counterpart; it marks a configuration whose type could not be recognised.
         /// </summary>

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 namespace Okta.Devices.SDK
 {
     /// <summary>
-    /// Numeric values 1 to 4 follow the order of the type constants; Unknown, which is 0, has no
+    /// Numeric values 1 to 5 follow the order of the type constants; Unknown, which is 0, has no
     /// serialized name.
     /// </summary>
     [DataContract]
@@ -22,5 +22,8 @@ namespace Okta.Devices.SDK
 
         [EnumMember(Value = "LOOPBACKAPI")]
         LoopbackApi = 4,
+
+        [EnumMember(Value = "NATIVE")]
+        Native = 5,
     }
 }

@@ -89,40 +89,41 @@ namespace Okta.Devices.SDK
 
         internal static PlatformErrorCode GetPlatformErrorCode(int hResult)
         {
-            // An unlisted value still casts without error and falls through to PlatformSpecific.
+            // An unlisted value still casts without error and falls through to UnknownError.
             var errorCode = (CryptoErrorCode)hResult;
             switch (errorCode)
             {
                 case CryptoErrorCode.Success:
                     return PlatformErrorCode.None;
 
-                // A cancel must map to UserCancel, not a generic failure, so callers can treat it
+                // A cancel must map to UserCancelled, not a generic failure, so callers can treat it
                 // as the user's choice.
                 case CryptoErrorCode.NteUserCancelled:
-                    return PlatformErrorCode.UserCancel;
+                    return PlatformErrorCode.UserCancelled;
 
                 case CryptoErrorCode.NteIncorrectPassword:
                     return PlatformErrorCode.IncorrectPassword;
 
-                // These map to Internal because they describe local failures, not a missing key or
+                // These map to InternalError because they describe local failures, not a missing key or
                 // policy.
                 case CryptoErrorCode.NteFail:
                 case CryptoErrorCode.EFileNotFound:
                 case CryptoErrorCode.ErrorInvalidWindowHandle:
-                    return PlatformErrorCode.Internal;
+                    return PlatformErrorCode.InternalError;
 
                 case CryptoErrorCode.ENotImpl:
                     return PlatformErrorCode.NotImplemented;
 
                 case CryptoErrorCode.NteNoKey:
                 case CryptoErrorCode.NteBadKeyset:
-                    return PlatformErrorCode.TryToAccessInvalidKey;
+                    return PlatformErrorCode.KeyNotFound;
 
-                // A silent-context failure is grouped with device-not-ready. In both cases the
-                // operation could not run without user interaction or hardware at that moment.
+                // A silent-context failure is grouped with device-not-ready as a key that is
+                // temporarily not available. In both cases the operation could not run without
+                // user interaction or hardware at that moment.
                 case CryptoErrorCode.NteSilentContext:
                 case CryptoErrorCode.NteDeviceNotReady:
-                    return PlatformErrorCode.DeviceNotReady;
+                    return PlatformErrorCode.KeyTemporarilyNotAvailable;
 
                 case CryptoErrorCode.Timeout:
                     return PlatformErrorCode.Timeout;
@@ -144,9 +145,9 @@ namespace Okta.Devices.SDK
                     return PlatformErrorCode.WindowsPasswordPolicyFailed;
 
                 // Any code not listed here keeps its raw value in HResult while reporting
-                // PlatformSpecific.
+                // UnknownError.
                 default:
-                    return PlatformErrorCode.PlatformSpecific;
+                    return PlatformErrorCode.UnknownError;
             }
         }
     }

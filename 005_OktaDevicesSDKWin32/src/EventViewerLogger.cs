@@ -150,7 +150,7 @@ namespace Okta.Devices.SDK.Win32
 
         /// <summary>
         /// Maps internal SDK log level to Win32 event log entry types.
-        /// Both Fatal and Error map to Error.
+        /// Both Critical and Error map to Error.
         /// </summary>
         /// <param name="level">Log level for a message</param>
         /// <returns>Log entry type corresponding to the log level.</returns>
@@ -161,7 +161,7 @@ namespace Okta.Devices.SDK.Win32
                 case LogLevel.Warning:
                     return EventLogEntryType.Warning;
                 case LogLevel.Error:
-                case LogLevel.Fatal:
+                case LogLevel.Critical:
                     return EventLogEntryType.Error;
                 case LogLevel.Info:
                 case LogLevel.Debug:
@@ -182,7 +182,7 @@ namespace Okta.Devices.SDK.Win32
                 var messageCopy = $"{component}: {message}".AutoTruncate(this.maxMessageLength);
                 try
                 {
-                    // The entry type is coarse (Fatal and Error both map to Error), but the event
+                    // The entry type is coarse (Critical and Error both map to Error), but the event
                     // ID still distinguishes each level.
                     WriteEntry(messageCopy, GetLogEntryType(level), BaseEventNumber + (int)level);
                 }

@@ -48,16 +48,16 @@ namespace Okta.Devices.SDK.Win32
         /// <inheritdoc />
         public virtual IDeviceInformation GetDeviceInformation()
         {
-            // A null application is treated as single-user mode, giving standard device
+            // A null application is treated as the normal (single-user) mode, giving standard device
             // information.
-            switch (GetAuthenticatorApplication()?.OperationMode ?? OperationMode.SingleUserMode)
+            switch (GetAuthenticatorApplication()?.OperationMode ?? AuthenticatorOperationMode.Normal)
             {
                 // Only roaming virtual desktop profiles get special device information; every
                 // other mode, including future values, falls to the default.
-                case OperationMode.RoamingVirtualDesktopProfiles:
+                case AuthenticatorOperationMode.RoamingVirtualDesktopProfiles:
                     return new RoamingVirtualDesktopProfileDeviceInformation();
-                case OperationMode.SingleUserMode:
-                case OperationMode.MultiUserMode:
+                case AuthenticatorOperationMode.Normal:
+                case AuthenticatorOperationMode.MultiUserMode:
                 default:
                     return new Win32DeviceInformation();
             }

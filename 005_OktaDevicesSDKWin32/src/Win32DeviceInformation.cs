@@ -72,7 +72,7 @@ namespace Okta.Devices.SDK.Win32
 
         public string DeviceName => lazyDeviceName.Value;
 
-        public OktaDevicePlatform Platform => OktaDevicePlatform.DesktopWindows;
+        public OktaDevicePlatform Platform => OktaDevicePlatform.Windows;
 
         public string OsVersion => LazyOsVersion.Value;
 
@@ -211,7 +211,7 @@ namespace Okta.Devices.SDK.Win32
         }
 
         /// <summary>
-        /// Reports BiometricPassword only when Windows Hello is confirmed configured; null or false
+        /// Reports Biometric only when Windows Hello is confirmed configured; null or false
         /// give None.
         /// </summary>
         private static ScreenLockType GetScreenLockType()
@@ -219,7 +219,7 @@ namespace Okta.Devices.SDK.Win32
             var isWindowsHelloConfigured = WindowsHelloCredentialManager.CheckIsWindowsHelloConfigured();
 
             return isWindowsHelloConfigured.HasValue && isWindowsHelloConfigured.Value
-                ? ScreenLockType.BiometricPassword
+                ? ScreenLockType.Biometric
                 : ScreenLockType.None;
         }
 
@@ -242,7 +242,7 @@ namespace Okta.Devices.SDK.Win32
             }
 
             // One unencrypted non-system fixed drive downgrades the result to
-            // SystemDriveEncryption; all encrypted, or no other drives, gives FullEncryption.
+            // SystemVolume; all encrypted, or no other drives, gives AllInternalVolumes.
             foreach (var drive in allFixedDrives)
             {
                 // Drive names are compared case-insensitively with the path root of the system
@@ -251,11 +251,11 @@ namespace Okta.Devices.SDK.Win32
                     !IsDiskEncrypted(drive))
                 {
                     OktaAuthenticator.Logger.WriteInfoEx("Only system drive was encrypted");
-                    return DiskEncryptionType.SystemDriveEncryption;
+                    return DiskEncryptionType.SystemVolume;
                 }
             }
 
-            return DiskEncryptionType.FullEncryption;
+            return DiskEncryptionType.AllInternalVolumes;
         }
 
         /// <summary>

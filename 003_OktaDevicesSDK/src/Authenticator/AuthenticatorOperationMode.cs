@@ -12,5 +12,11 @@ namespace Okta.Devices.SDK.Authenticator
         VirtualDesktopStaticPopOnly,
         VirtualDesktopLayered,
         VirtualDesktopLayeredPopOnly,
+        KdiVdiMode,
+        CloudVdiMode,
+        CrossPlatform,
+        Desktop,
+        MultiUserMode,
+        RoamingVirtualDesktopProfiles,
     }
 }

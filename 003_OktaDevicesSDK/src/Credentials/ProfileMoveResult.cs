@@ -33,6 +33,16 @@ namespace Okta.Devices.SDK.Credentials
         /// <summary>
         /// To indicate the profile is broken as it could not be moved nor reverted back.
         /// </summary>
-        BrokenProfile
+        BrokenProfile,
+
+        /// <summary>
+        /// To indicate the account or its profile was not found.
+        /// </summary>
+        ProfileNotFound,
+
+        /// <summary>
+        /// To indicate the move failed and the profile works again from its original location.
+        /// </summary>
+        InconsistentOriginal
     }
 }

@@ -56,9 +56,9 @@ namespace Okta.Devices.SDK.Telemetry
         /// <summary>
         /// Report an error.
         /// </summary>
-        /// <param name="message">Error message</param>
-        /// <param name="eventData">Event data</param>
-        void ReportError(string message, params (string, object)[] eventData);
+        /// <param name="errorMessage">Error message</param>
+        /// <param name="tuples">Event data</param>
+        void ReportError(string errorMessage, params (string, object)[] tuples);
 
         /// <summary>
         /// Report an error with its exception.

@@ -63,10 +63,10 @@ namespace Okta.Devices.SDK.Windows
 
             if (result.IsSuccess)
             {
-                return SandboxCreationResult.Created;
+                return SandboxCreationResult.Success;
             }
 
-            return SandboxCreationResult.Error;
+            return SandboxCreationResult.UnknownError;
         }
 
         /// <summary>
@@ -136,11 +136,11 @@ namespace Okta.Devices.SDK.Windows
         {
             if (!IsConfigured)
             {
-                return ProfileMoveResult.NotFound;
+                return ProfileMoveResult.ProfileNotFound;
             }
 
             // This is a best-effort to extract some useful info for telemetry in case of a failure.
-            bool wasWorking = CheckFunctionality(false) == SandboxIntegrityState.Good;
+            bool wasWorking = CheckFunctionality(false) == SandboxIntegrityState.Ready;
             // Item1 is the move outcome, and Item2 is the destination used below to move the
             // profile back.
             var moveRet = AccountLibrary.MoveAccountProfileLocation(name, secret, newProfileDirectory);
@@ -149,7 +149,7 @@ namespace Okta.Devices.SDK.Windows
             {
                 // From here on, wasWorking means the sandbox worked before the move but not after
                 // it. This is skipped when the profile was not found.
-                wasWorking = wasWorking && CheckFunctionality(false) != SandboxIntegrityState.Good;
+                wasWorking = wasWorking && CheckFunctionality(false) != SandboxIntegrityState.Ready;
             }
 
             // Try our best to make sure everything is fine after the move.
@@ -158,7 +158,7 @@ namespace Okta.Devices.SDK.Windows
                 // Moves the profile back to Item2. If the sandbox works after that, the result
                 // becomes InconsistentOriginal instead of the move outcome.
                 var checkRet = AccountLibrary.MoveAccountProfileLocation(name, secret, moveRet.Result.Item2);
-                if (CheckFunctionality(false) == SandboxIntegrityState.Good)
+                if (CheckFunctionality(false) == SandboxIntegrityState.Ready)
                 {
                     ret = ProfileMoveResult.InconsistentOriginal;
                 }

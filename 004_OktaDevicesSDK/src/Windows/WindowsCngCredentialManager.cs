@@ -260,7 +260,7 @@ namespace Okta.Devices.SDK.Windows
 
         /// <summary>
         /// Looks in the container that matches the identifier's sandbox flag first. Only on
-        /// NteNotFound does it retry once in the other container, and a failure there is not
+        /// KeyNotFound does it retry once in the other container, and a failure there is not
         /// caught.
         /// </summary>
         public override IDeviceCredential LoadKey(CredentialAccessOptions options)
@@ -274,7 +274,7 @@ namespace Okta.Devices.SDK.Windows
                 // load the key
                 key = LoadKeyInternal(keyId, providerType, keyPrefix, options);
             }
-            catch (WindowsCryptographicException ck) when (ck.ErrorCode == PlatformErrorCode.NteNotFound)
+            catch (WindowsCryptographicException ck) when (ck.ErrorCode == PlatformErrorCode.KeyNotFound)
             {
                 // localappdata was changed in Windows 11, hence we need to handle this. Custom sandboxes are impacted.
                 OktaAuthenticator.Logger.WriteWarningEx(GetKeyLogLine("Key not found while loading", keyId, providerType, options.Identifer.IsSandboxed, keyPrefix));

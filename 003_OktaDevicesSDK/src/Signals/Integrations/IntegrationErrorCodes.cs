@@ -78,6 +78,16 @@ namespace Okta.Devices.SDK.Signals.Integrations
         /// <summary>
         /// Server failure.
         /// </summary>
-        ServerFailure = -2147467256
+        ServerFailure = -2147467256,
+
+        /// <summary>
+        /// Collection was aborted.
+        /// </summary>
+        Aborted = -2147467260,
+
+        /// <summary>
+        /// Nothing was found.
+        /// </summary>
+        Error_NotFound = -2147023728
     }
 }

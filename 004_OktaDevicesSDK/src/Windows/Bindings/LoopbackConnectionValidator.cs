@@ -42,12 +42,12 @@ namespace Okta.Devices.SDK.Windows.Bindings
         public LoopbackValidationResultAndCallerContext ValidateOnIncomingRequest(HttpListenerRequest incomingRequest)
         {
             var activeConnections = WebServerLibrary.CheckConnectionStatus(this.connectedPort);
-            // If the connection table cannot be read, the result is Unspecified, whatever
+            // If the connection table cannot be read, the result is Unknown, whatever
             // failOnUntrustedBinaries is set to.
             if (activeConnections.IsSuccess == false)
             {
                 WriteErrorEx(OktaAuthenticator.Logger, "Unable to evaluate inbound connections.");
-                return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Unspecified);
+                return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Unknown);
             }
 
             this.LogConnection(incomingRequest?.RequestTraceIdentifier ?? Guid.Empty, activeConnections.Result);
@@ -61,28 +61,28 @@ namespace Okta.Devices.SDK.Windows.Bindings
                 WriteErrorEx(OktaAuthenticator.Logger, $"Could not determine caller binary, {activeConnections.Result.Count} current connections.");
                 if (this.failOnUntrustedBinaries)
                 {
-                    return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.CallerBinaryRejected);
+                    return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.ErrorUntrustedCallerBinary);
                 }
 
-                return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Trusted);
+                return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Success);
             }
             
             var validationResult = this.ValidateBinary(callerImagePath);
             WriteInfoEx(OktaAuthenticator.Logger, $"{validationResult}");
             // Without failOnUntrustedBinaries, a failed signature check is only logged. The
-            // request is still Trusted, and the failing status is passed on in the returned
+            // request is still Success, and the failing status is passed on in the returned
             // context.
             if (!validationResult.IsValid)
             {
                 WriteWarningEx(OktaAuthenticator.Logger, $"Caller binary validation failed with 0x{validationResult.SignatureCheckStatus:x8}.");
                 if (this.failOnUntrustedBinaries)
                 {
-                    return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.CallerBinaryRejected);
+                    return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.ErrorUntrustedCallerBinary);
                 }
             }
 
             // The context carries the display path, not the full image path.
-            return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Trusted, validationResult.ImagePath, validationResult.FileDescription, validationResult.SignatureCheckStatus.GetSignatureValidationResult(), validationResult.SignatureCheckStatus, validationResult.AppVersion, validationResult.IssuerCertSubject, validationResult.PublicKeyHashSha256);
+            return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Success, validationResult.ImagePath, validationResult.FileDescription, validationResult.SignatureCheckStatus.GetSignatureValidationResult(), validationResult.SignatureCheckStatus, validationResult.AppVersion, validationResult.IssuerCertSubject, validationResult.PublicKeyHashSha256);
         }
 
         public void Dispose()

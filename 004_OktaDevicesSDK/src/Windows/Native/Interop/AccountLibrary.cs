@@ -1,4 +1,10 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+using Okta.Devices.SDK.Credentials;
 
 namespace Okta.Devices.SDK.Windows.Native.Interop
 {
@@ -86,6 +92,230 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             return NativeMethods.SafeUse(() =>
                 LSAAccountLibraryMethods.GetUserSidString(null)
             , "GetMachineSidString");
+        }
+
+        /// <summary>
+        /// The registry key under HKEY_LOCAL_MACHINE that lists the profiles by SID.
+        /// </summary>
+        private const string ProfileListKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\";
+
+        /// <summary>
+        /// Checks whether a local account exists.
+        /// </summary>
+        public static NativeOperationResult<bool> CheckAccountExists(string accountName)
+        {
+            var status = NativeMethodDefinition.NetUserGetInfo(null, accountName, 0, out var info);
+            NativeMethodDefinition.NetApiBufferFree(info);
+            if (status == NativeMethodDefinition.NERR_UserNotFound)
+            {
+                return new NativeOperationResult<bool>(0, "CheckAccountExists", false);
+            }
+
+            return new NativeOperationResult<bool>(NativeMethodDefinition.ToHResult(status), "CheckAccountExists", status == NativeMethodDefinition.NERR_Success);
+        }
+
+        /// <summary>
+        /// Creates a local user account for the sandbox, with a password that does not expire and,
+        /// when given, its profile in profileDirectory.
+        /// </summary>
+        public static NativeOperationResult AddAuthenticatorSandboxAccount(string accountName, SecureString secret, string profileDirectory)
+        {
+            var password = Marshal.SecureStringToGlobalAllocUnicode(secret);
+            try
+            {
+                var info = new NativeMethodDefinition.USER_INFO_1
+                {
+                    usri1_name = accountName,
+                    usri1_password = password,
+                    usri1_priv = NativeMethodDefinition.USER_PRIV_USER,
+                    usri1_flags = NativeMethodDefinition.UF_SCRIPT | NativeMethodDefinition.UF_DONT_EXPIRE_PASSWD,
+                };
+                var status = NativeMethodDefinition.NetUserAdd(null, 1, ref info, out _);
+                if (status == NativeMethodDefinition.NERR_Success && !string.IsNullOrEmpty(profileDirectory))
+                {
+                    var profile = new NativeMethodDefinition.USER_INFO_1052 { usri1052_profile = profileDirectory };
+                    status = NativeMethodDefinition.NetUserSetInfo(null, accountName, 1052, ref profile, out _);
+                }
+
+                return new NativeOperationResult(NativeMethodDefinition.ToHResult(status), "AddAuthenticatorSandboxAccount");
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocUnicode(password);
+            }
+        }
+
+        /// <summary>
+        /// Deletes a local account together with its profile.
+        /// </summary>
+        public static NativeOperationResult RemoveAccount(string accountName)
+        {
+            // The profile is found by the account's SID, so it goes first; an account that never
+            // logged on has none.
+            var sid = GetAccountSidString(accountName);
+            if (sid.IsSuccess)
+            {
+                NativeMethodDefinition.DeleteProfile(sid.Value, null, null);
+            }
+
+            return new NativeOperationResult(NativeMethodDefinition.ToHResult(NativeMethodDefinition.NetUserDel(null, accountName)), "RemoveAccount");
+        }
+
+        /// <summary>
+        /// Checks that the sandbox account exists, can log on and be impersonated, and can open
+        /// the key storage provider as itself.
+        /// </summary>
+        public static SandboxIntegrityState CheckSandboxIntegrity(string accountName, SecureString secret, bool loadUserProfile)
+        {
+            var exists = CheckAccountExists(accountName);
+            if (exists.IsSuccess && !exists.Value)
+            {
+                return SandboxIntegrityState.NotExist;
+            }
+
+            var impersonation = StartImpersonatingAccount(accountName, secret, loadUserProfile);
+            if (!impersonation.IsSuccess)
+            {
+                return impersonation.Code == NativeMethodDefinition.ToHResult(NativeMethodDefinition.ERROR_PASSWORD_EXPIRED) ||
+                       impersonation.Code == NativeMethodDefinition.ToHResult(NativeMethodDefinition.ERROR_PASSWORD_MUST_CHANGE)
+                    ? SandboxIntegrityState.PasswordExpired
+                    : SandboxIntegrityState.CannotImpersonate;
+            }
+
+            using (impersonation.Value)
+            {
+                return CryptoLibrary.CheckIsKeyProviderSupported(KeyProviderType.Software.GetNativeName()) == 0
+                    ? SandboxIntegrityState.Ready
+                    : SandboxIntegrityState.CannotCreateKeys;
+            }
+        }
+
+        /// <summary>
+        /// Changes the password of an account, authorised by its current one.
+        /// </summary>
+        public static NativeOperationResult UpdateAccountPassword(string accountName, SecureString secret, SecureString newSecret)
+        {
+            var oldPassword = Marshal.SecureStringToGlobalAllocUnicode(secret);
+            var newPassword = Marshal.SecureStringToGlobalAllocUnicode(newSecret);
+            try
+            {
+                var status = NativeMethodDefinition.NetUserChangePassword(null, accountName, oldPassword, newPassword);
+                return new NativeOperationResult(NativeMethodDefinition.ToHResult(status), "UpdateAccountPassword");
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocUnicode(oldPassword);
+                Marshal.ZeroFreeGlobalAllocUnicode(newPassword);
+            }
+        }
+
+        /// <summary>
+        /// Moves the profile folder of an account and points its profile entry at the new place.
+        /// </summary>
+        /// <returns>The outcome, and the location the profile was at before.</returns>
+        public static NativeOperationResult<(ProfileMoveResult, string)> MoveAccountProfileLocation(string accountName, SecureString secret, string newProfileDirectory)
+        {
+            return NativeMethods.SafeUse(
+                () =>
+                {
+                    var sid = GetAccountSidString(accountName);
+                    using (var profileKey = sid.IsSuccess ? Registry.LocalMachine.OpenSubKey(ProfileListKey + sid.Value, writable: true) : null)
+                    {
+                        var currentDirectory = profileKey?.GetValue("ProfileImagePath") as string;
+                        if (string.IsNullOrEmpty(currentDirectory))
+                        {
+                            return (ProfileMoveResult.ProfileNotFound, currentDirectory);
+                        }
+
+                        if (string.Equals(Path.GetFullPath(currentDirectory), Path.GetFullPath(newProfileDirectory), StringComparison.OrdinalIgnoreCase))
+                        {
+                            return (ProfileMoveResult.AlreadyMoved, currentDirectory);
+                        }
+
+                        try
+                        {
+                            Directory.Move(currentDirectory, newProfileDirectory);
+                        }
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                        {
+                            return (ProfileMoveResult.MoveFailed, currentDirectory);
+                        }
+
+                        try
+                        {
+                            profileKey.SetValue("ProfileImagePath", newProfileDirectory, RegistryValueKind.ExpandString);
+                            return (ProfileMoveResult.Moved, currentDirectory);
+                        }
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException)
+                        {
+                            try
+                            {
+                                Directory.Move(newProfileDirectory, currentDirectory);
+                                return (ProfileMoveResult.MoveFailedAndReverted, currentDirectory);
+                            }
+                            catch (Exception revertEx) when (revertEx is IOException || revertEx is UnauthorizedAccessException)
+                            {
+                                return (ProfileMoveResult.BrokenProfile, currentDirectory);
+                            }
+                        }
+                    }
+                },
+                "MoveAccountProfileLocation");
+        }
+
+        /// <summary>
+        /// Logs the account on and makes the current thread impersonate it, with its profile
+        /// loaded when asked.
+        /// </summary>
+        public static NativeOperationResult<SafeImpersonationContext> StartImpersonatingAccount(string accountName, SecureString secret, bool loadUserProfile)
+        {
+            return NativeMethods.SafeUse(
+                () =>
+                {
+                    SafeAccessTokenHandle token;
+                    var password = Marshal.SecureStringToGlobalAllocUnicode(secret);
+                    try
+                    {
+                        if (!NativeMethodDefinition.LogonUser(accountName, ".", password, NativeMethodDefinition.LOGON32_LOGON_INTERACTIVE, NativeMethodDefinition.LOGON32_PROVIDER_DEFAULT, out token))
+                        {
+                            Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                        }
+                    }
+                    finally
+                    {
+                        Marshal.ZeroFreeGlobalAllocUnicode(password);
+                    }
+
+                    var profile = IntPtr.Zero;
+                    if (loadUserProfile)
+                    {
+                        var profileInfo = new NativeMethodDefinition.PROFILEINFO
+                        {
+                            dwSize = Marshal.SizeOf(typeof(NativeMethodDefinition.PROFILEINFO)),
+                            dwFlags = NativeMethodDefinition.PI_NOUI,
+                            lpUserName = accountName,
+                        };
+                        if (!NativeMethodDefinition.LoadUserProfile(token, ref profileInfo))
+                        {
+                            var status = Marshal.GetHRForLastWin32Error();
+                            token.Dispose();
+                            Marshal.ThrowExceptionForHR(status);
+                        }
+
+                        profile = profileInfo.hProfile;
+                    }
+
+                    var context = new SafeImpersonationContext(token, profile);
+                    if (!NativeMethodDefinition.ImpersonateLoggedOnUser(token))
+                    {
+                        var status = Marshal.GetHRForLastWin32Error();
+                        context.Dispose();
+                        Marshal.ThrowExceptionForHR(status);
+                    }
+
+                    return context;
+                },
+                "StartImpersonatingAccount");
         }
     }
 }

@@ -11,6 +11,20 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct TcpConnectionMapping : IEquatable<TcpConnectionMapping>
     {
+        internal TcpConnectionMapping(uint remotePort, uint remoteAddress, uint localAddress, TcpConnectionState outboundConnectionState, TcpConnectionState inboundConnectionState, TcpConnectionOffloadingState outboundConnectionOffloadState, TcpConnectionOffloadingState inboundConnectionOffloadState, uint connectingProcessId, uint status, string imagePath)
+        {
+            this.RemotePort = remotePort;
+            this.RemoteAddress = remoteAddress;
+            this.LocalAddress = localAddress;
+            this.OutboundConnectionState = outboundConnectionState;
+            this.InboundConnectionState = inboundConnectionState;
+            this.OutboundConnectionOffloadState = outboundConnectionOffloadState;
+            this.InboundConnectionOffloadState = inboundConnectionOffloadState;
+            this.ConnectingProcessId = connectingProcessId;
+            this.Status = status;
+            this.ImagePath = imagePath;
+        }
+
         public uint RemotePort { get; private set; }
 
         public uint RemoteAddress { get; private set; }
