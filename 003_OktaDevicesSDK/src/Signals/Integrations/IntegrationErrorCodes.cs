@@ -81,6 +81,16 @@ namespace Okta.Devices.SDK.Signals.Integrations
         ServerFailure = -2147467256,
 
         /// <summary>
+        /// The integration answered with an unsuccessful HTTP status.
+        /// </summary>
+        HttpError = -2147467255,
+
+        /// <summary>
+        /// The plugin reported an exception it expects, such as an unsupported configuration.
+        /// </summary>
+        ExpectedPluginSignalExceptionCode = -2147467254,
+
+        /// <summary>
         /// Collection was aborted.
         /// </summary>
         Aborted = -2147467260,
