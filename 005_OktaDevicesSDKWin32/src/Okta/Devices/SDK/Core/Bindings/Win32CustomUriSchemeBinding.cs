@@ -12,6 +12,11 @@ namespace Okta.Devices.SDK.Core.Bindings
     public class Win32CustomUriSchemeBinding : UniversalCustomUriSchemeBinding
     {
         /// <summary>
+        /// The name of this binding.
+        /// </summary>
+        internal const string NativeCustomUriSchemeBinding = "NativeCustomUriSchemeBinding";
+
+        /// <summary>
         /// Creates a new instance of the <see cref="Win32CustomUriSchemeBinding"/> class.
         /// </summary>
         /// <param name="scheme">Scheme to bind</param>
