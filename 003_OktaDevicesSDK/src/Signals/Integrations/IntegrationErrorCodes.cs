@@ -88,6 +88,16 @@ namespace Okta.Devices.SDK.Signals.Integrations
         /// <summary>
         /// The plugin reported an exception it expects, such as an unsupported configuration.
         /// </summary>
-        ExpectedPluginSignalExceptionCode = -2147467254
+        ExpectedPluginSignalExceptionCode = -2147467254,
+
+        /// <summary>
+        /// Collection was aborted.
+        /// </summary>
+        Aborted = -2147467260,
+
+        /// <summary>
+        /// Nothing was found.
+        /// </summary>
+        Error_NotFound = -2147023728
     }
 }
