@@ -8,7 +8,7 @@ namespace Okta.Devices.SDK.Extensions
     /// <summary>
     /// Extensions to <see cref="ITelemetryContext"/> taking the SDK's telemetry keys.
     /// </summary>
-    public static class TelemetryExtensions
+    public static partial class TelemetryExtensions
     {
         /// <summary>
         /// Separator between the components of an operation path.

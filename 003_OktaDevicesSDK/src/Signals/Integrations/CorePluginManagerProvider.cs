@@ -1,4 +1,5 @@
 using Okta.Devices.SDK.Authenticator.Integrations;
+using Okta.Devices.SDK.Extensions;
 using Okta.Devices.SDK.Serialization;
 using Okta.Devices.SDK.WebClient;
 

@@ -30,7 +30,7 @@ namespace Okta.Devices.SDK.Windows.Bindings
 
         public CachedBinaryValidation(string imagePath, TimeSpan validationCacheDuration)
         {
-            EnsureNotNullOrBlank(imagePath, nameof(imagePath));
+            imagePath.EnsureNotNullOrBlank(nameof(imagePath));
 
             this.validationSyncRoot = new object();
 

@@ -46,7 +46,7 @@ namespace Okta.Devices.SDK.Windows.Bindings
             // failOnUntrustedBinaries is set to.
             if (activeConnections.IsSuccess == false)
             {
-                WriteErrorEx(OktaAuthenticator.Logger, "Unable to evaluate inbound connections.");
+                OktaAuthenticator.Logger.WriteErrorEx("Unable to evaluate inbound connections.");
                 return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.Unknown);
             }
 
@@ -58,7 +58,7 @@ namespace Okta.Devices.SDK.Windows.Bindings
             // details are returned.
             if (string.IsNullOrEmpty(callerImagePath))
             {
-                WriteErrorEx(OktaAuthenticator.Logger, $"Could not determine caller binary, {activeConnections.Result.Count} current connections.");
+                OktaAuthenticator.Logger.WriteErrorEx($"Could not determine caller binary, {activeConnections.Result.Count} current connections.");
                 if (this.failOnUntrustedBinaries)
                 {
                     return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.ErrorUntrustedCallerBinary);
@@ -68,13 +68,13 @@ namespace Okta.Devices.SDK.Windows.Bindings
             }
             
             var validationResult = this.ValidateBinary(callerImagePath);
-            WriteInfoEx(OktaAuthenticator.Logger, $"{validationResult}");
+            OktaAuthenticator.Logger.WriteInfoEx($"{validationResult}");
             // Without failOnUntrustedBinaries, a failed signature check is only logged. The
             // request is still Success, and the failing status is passed on in the returned
             // context.
             if (!validationResult.IsValid)
             {
-                WriteWarningEx(OktaAuthenticator.Logger, $"Caller binary validation failed with 0x{validationResult.SignatureCheckStatus:x8}.");
+                OktaAuthenticator.Logger.WriteWarningEx($"Caller binary validation failed with 0x{validationResult.SignatureCheckStatus:x8}.");
                 if (this.failOnUntrustedBinaries)
                 {
                     return new LoopbackValidationResultAndCallerContext(LoopbackRequestValidationResult.ErrorUntrustedCallerBinary);
@@ -137,7 +137,7 @@ namespace Okta.Devices.SDK.Windows.Bindings
                 builder.AppendLine($"\t\t Image: {connection.ImagePath}");
             }
 
-            WriteInfoEx(OktaAuthenticator.Logger, builder.ToString());
+            OktaAuthenticator.Logger.WriteInfoEx(builder.ToString());
         }
 
         private string TryFilterCallerImage(IEnumerable<TcpConnectionMapping> tcpConnections)

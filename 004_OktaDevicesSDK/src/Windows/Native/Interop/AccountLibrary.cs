@@ -5,6 +5,7 @@ using System.Security;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Okta.Devices.SDK.Credentials;
+using Okta.Devices.SDK.Windows.Extensions;
 
 namespace Okta.Devices.SDK.Windows.Native.Interop
 {
