@@ -105,14 +105,22 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         /// </summary>
         public static NativeOperationResult<bool> CheckAccountExists(string accountName)
         {
-            var status = NativeMethodDefinition.NetUserGetInfo(null, accountName, 0, out var info);
-            NativeMethodDefinition.NetApiBufferFree(info);
-            if (status == NativeMethodDefinition.NERR_UserNotFound)
+            return NativeMethods.SafeUse(() =>
             {
-                return new NativeOperationResult<bool>(0, "CheckAccountExists", false);
-            }
+                var status = NativeMethodDefinition.NetUserGetInfo(null, accountName, 0, out var info);
+                if (info != IntPtr.Zero)
+                {
+                    NativeMethodDefinition.NetApiBufferFree(info);
+                }
 
-            return new NativeOperationResult<bool>(NativeMethodDefinition.ToHResult(status), "CheckAccountExists", status == NativeMethodDefinition.NERR_Success);
+                if (status == NativeMethodDefinition.NERR_UserNotFound)
+                {
+                    return false;
+                }
+
+                Marshal.ThrowExceptionForHR(NativeMethodDefinition.ToHResult(status));
+                return true;
+            }, "CheckAccountExists");
         }
 
         /// <summary>
@@ -121,29 +129,33 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         /// </summary>
         public static NativeOperationResult AddAuthenticatorSandboxAccount(string accountName, SecureString secret, string profileDirectory)
         {
-            var password = Marshal.SecureStringToGlobalAllocUnicode(secret);
-            try
+            return NativeMethods.SafeUse(() =>
             {
-                var info = new NativeMethodDefinition.USER_INFO_1
+                var password = Marshal.SecureStringToGlobalAllocUnicode(secret);
+                try
                 {
-                    usri1_name = accountName,
-                    usri1_password = password,
-                    usri1_priv = NativeMethodDefinition.USER_PRIV_USER,
-                    usri1_flags = NativeMethodDefinition.UF_SCRIPT | NativeMethodDefinition.UF_DONT_EXPIRE_PASSWD,
-                };
-                var status = NativeMethodDefinition.NetUserAdd(null, 1, ref info, out _);
-                if (status == NativeMethodDefinition.NERR_Success && !string.IsNullOrEmpty(profileDirectory))
+                    var info = new NativeMethodDefinition.USER_INFO_1
                 {
-                    var profile = new NativeMethodDefinition.USER_INFO_1052 { usri1052_profile = profileDirectory };
-                    status = NativeMethodDefinition.NetUserSetInfo(null, accountName, 1052, ref profile, out _);
-                }
+                        usri1_name = accountName,
+                        usri1_password = password,
+                        usri1_priv = NativeMethodDefinition.USER_PRIV_USER,
+                        usri1_flags = NativeMethodDefinition.UF_SCRIPT | NativeMethodDefinition.UF_DONT_EXPIRE_PASSWD,
+                    };
+                    var status = NativeMethodDefinition.NetUserAdd(null, 1, ref info, out _);
+                    if (status == NativeMethodDefinition.NERR_Success && !string.IsNullOrEmpty(profileDirectory))
+                    {
+                        var profile = new NativeMethodDefinition.USER_INFO_1052 { usri1052_profile = profileDirectory };
+                        status = NativeMethodDefinition.NetUserSetInfo(null, accountName, 1052, ref profile, out _);
+                    }
 
-                return new NativeOperationResult(NativeMethodDefinition.ToHResult(status), "AddAuthenticatorSandboxAccount");
-            }
-            finally
-            {
-                Marshal.ZeroFreeGlobalAllocUnicode(password);
-            }
+                    Marshal.ThrowExceptionForHR(NativeMethodDefinition.ToHResult(status));
+                    return true;
+                }
+                finally
+                {
+                    Marshal.ZeroFreeGlobalAllocUnicode(password);
+                }
+            }, "AddAuthenticatorSandboxAccount");
         }
 
         /// <summary>
@@ -153,18 +165,22 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         {
             // The profile is found by the account's SID, so it goes first; an account that never
             // logged on has none.
-            var sid = GetAccountSidString(accountName);
-            if (sid.IsSuccess)
+            return NativeMethods.SafeUse(() =>
             {
-                NativeMethodDefinition.DeleteProfile(sid.Value, null, null);
-            }
+                var sid = GetAccountSidString(accountName);
+                if (sid.IsSuccess)
+                {
+                    NativeMethodDefinition.DeleteProfile(sid.Value, null, null);
+                }
 
-            return new NativeOperationResult(NativeMethodDefinition.ToHResult(NativeMethodDefinition.NetUserDel(null, accountName)), "RemoveAccount");
+                Marshal.ThrowExceptionForHR(NativeMethodDefinition.ToHResult(NativeMethodDefinition.NetUserDel(null, accountName)));
+                return true;
+            }, "RemoveAccount");
         }
 
         /// <summary>
-        /// Checks that the sandbox account exists, can log on and be impersonated, and can open
-        /// the key storage provider as itself.
+        /// Checks that the sandbox account exists, can log on and be impersonated, and can create
+        /// keys as itself.
         /// </summary>
         public static SandboxIntegrityState CheckSandboxIntegrity(string accountName, SecureString secret, bool loadUserProfile)
         {
@@ -185,9 +201,18 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
 
             using (impersonation.Value)
             {
-                return CryptoLibrary.CheckIsKeyProviderSupported(KeyProviderType.Software.GetNativeName()) == 0
-                    ? SandboxIntegrityState.Ready
-                    : SandboxIntegrityState.CannotCreateKeys;
+                // A throw-away key is created and deleted in the account's own key store.
+                var provider = KeyProviderType.Software.GetNativeName();
+                var keyName = "SandboxIntegrityCheck_" + Guid.NewGuid().ToString("N");
+                var key = CryptoLibrary.CreateSilentKeyPair(provider, keyName, "RSA", 2048, 0, 0);
+                key.Value?.Dispose();
+                if (!key.IsSuccess)
+                {
+                    return SandboxIntegrityState.CannotCreateKeys;
+                }
+
+                CryptoLibrary.DeletePrivateKey(provider, keyName, 0);
+                return SandboxIntegrityState.Ready;
             }
         }
 
@@ -196,18 +221,23 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         /// </summary>
         public static NativeOperationResult UpdateAccountPassword(string accountName, SecureString secret, SecureString newSecret)
         {
-            var oldPassword = Marshal.SecureStringToGlobalAllocUnicode(secret);
-            var newPassword = Marshal.SecureStringToGlobalAllocUnicode(newSecret);
-            try
+            return NativeMethods.SafeUse(() =>
             {
-                var status = NativeMethodDefinition.NetUserChangePassword(null, accountName, oldPassword, newPassword);
-                return new NativeOperationResult(NativeMethodDefinition.ToHResult(status), "UpdateAccountPassword");
-            }
-            finally
-            {
-                Marshal.ZeroFreeGlobalAllocUnicode(oldPassword);
-                Marshal.ZeroFreeGlobalAllocUnicode(newPassword);
-            }
+                var oldPassword = Marshal.SecureStringToGlobalAllocUnicode(secret);
+                var newPassword = Marshal.SecureStringToGlobalAllocUnicode(newSecret);
+                try
+                {
+                    // The computer's name selects its own account database, as for a local account.
+                    var status = NativeMethodDefinition.NetUserChangePassword(Environment.MachineName, accountName, oldPassword, newPassword);
+                    Marshal.ThrowExceptionForHR(NativeMethodDefinition.ToHResult(status));
+                    return true;
+                }
+                finally
+                {
+                    Marshal.ZeroFreeGlobalAllocUnicode(oldPassword);
+                    Marshal.ZeroFreeGlobalAllocUnicode(newPassword);
+                }
+            }, "UpdateAccountPassword");
         }
 
         /// <summary>
