@@ -58,18 +58,8 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             /// </summary>
             public byte[] pbNonce
             {
-                set => this.pbNonceBuffer = value == null ? IntPtr.Zero : new SafeProcessHeapByteArrayHandle(value).DangerousGetHandle();
+                set => this.pbNonceBuffer = value == null ? IntPtr.Zero : value.To();
             }
-        }
-
-        /// <summary>
-        /// BCRYPT_ECCKEY_BLOB, the header of an ECC key blob.
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
-        internal struct BCRYPT_ECCKEY_BLOB
-        {
-            public uint Magic;
-            public uint KeyLength;
         }
 
         /// <summary>
