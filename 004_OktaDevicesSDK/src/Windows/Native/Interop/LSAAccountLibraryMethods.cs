@@ -31,9 +31,17 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
         /// <returns>The status as an HRESULT.</returns>
         public static int AccountNameToSid(string accountName, IntPtr sid, ref uint size)
         {
+            if (accountName == null)
+            {
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    accountName = identity.Name;
+                }
+            }
+
             var domain = new StringBuilder(DomainNameLength);
             var domainLength = (uint)domain.Capacity;
-            return LookupAccountName(null, accountName ?? WindowsIdentity.GetCurrent().Name, sid, ref size, domain, ref domainLength, out _)
+            return LookupAccountName(null, accountName, sid, ref size, domain, ref domainLength, out _)
                 ? 0
                 : Marshal.GetHRForLastWin32Error();
         }
