@@ -41,6 +41,22 @@ namespace System.Management
             : base(className, properties)
         {
         }
+
+        /// <summary>
+        /// The classes this machine answers have no methods, so every call is refused as WMI
+        /// refuses a method its class does not have.
+        /// </summary>
+        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
+        {
+            throw new ManagementException("Method not found: " + methodName);
+        }
+    }
+
+    /// <summary>
+    /// Options of a method call; none are used here.
+    /// </summary>
+    public class InvokeMethodOptions
+    {
     }
 
     /// <summary>
