@@ -49,7 +49,7 @@ namespace Okta.IdentityService
         /// It starts the challenge.
         /// </summary>
         /// <returns>A tuple, containing the validation result of the challenge initiation and a string containing the challenge view.</returns>
-        Task<(ChallengeResponseValidationResult, string)> InitChallengeAsync();
+        Task<(ChallengeResponseValidationResult responseValidationResult, string challengeName)> InitChallengeAsync();
 
         /// <summary>
         /// It validates the user response, e.g. TOTP code.

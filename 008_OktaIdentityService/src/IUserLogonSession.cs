@@ -37,7 +37,7 @@ namespace Okta.IdentityService
         /// <param name="userName">Corporate Identity: user name, domain.</param>
         /// <param name="gotPassword">Password indicator.</param>
         /// <returns>True - success, MFA challenge is required, False - failure.</returns>
-        Task<(bool, string)> StartLogonAsync(string userName, bool gotPassword);
+        Task<(bool Successful, string StatusMessage)> StartLogonAsync(string userName, bool gotPassword);
 
         /// <summary>
         /// Complete a session, clean up session data in Logon Provider.
@@ -59,6 +59,6 @@ namespace Okta.IdentityService
         /// </summary>
         /// <param name="challengeId">MFA Challenge Id.</param>
         /// <returns>A tuple, containing the validation result of the challenge initiation and a string containing the challenge view.</returns>
-        Task<(ChallengeResponseValidationResult, string)> InitChallengeAsync(string challengeId);
+        Task<(ChallengeResponseValidationResult responseValidationResult, string challengeName)> InitChallengeAsync(string challengeId);
     }
 }

@@ -240,7 +240,7 @@ namespace Okta.IdentityService
                 this.traceId,
                 ($"{challenge.ChallengeType}|{challenge.UserResponseType}", result));
 
-            if (result != ChallengeResponseValidationResult.Valid)
+            if (result != ChallengeResponseValidationResult.Success)
             {
                 this.logger.WriteWarning($"Challenge failed: {result}");
                 return result;
@@ -254,15 +254,15 @@ namespace Okta.IdentityService
             // ready for next step?
             this.currentStep += 1;
             // Example: with a password step and an MFA step there are two steps; the first valid
-            // answer moves to step 1 and returns MoreDataRequired; the second moves past the end
-            // and returns Valid.
+            // answer moves to step 1 and returns SuccessNewChallenge; the second moves past the end
+            // and returns Success.
             if (this.currentStep < this.authenticationSteps.Count())
             {
                 // This logs the challenge count of the step just completed, since
                 // mfaUserChallenges is replaced on the next line.
                 this.logger.WriteInfo($"Moving on to step {this.currentStep} with {this.mfaUserChallenges.Count} challenges...");
                 this.mfaUserChallenges = this.authenticationSteps[this.currentStep];
-                result = ChallengeResponseValidationResult.MoreDataRequired;
+                result = ChallengeResponseValidationResult.SuccessNewChallenge;
             }
             else
             {

@@ -35,7 +35,7 @@ namespace Okta.IdentityService.FactorManagementHandler
         protected override OfflineFactorStatus InitialFactorStatus => OfflineFactorStatus.Registered;
 
         /// <summary>
-        /// Only a Valid result activates the factor; any other result leaves storage untouched and
+        /// Only a Success result activates the factor; any other result leaves storage untouched and
         /// reports enrolment failure.
         /// </summary>
         public override async Task<(ResultCode, string)> ActivateFactorAsync(string userResponse)
@@ -44,7 +44,7 @@ namespace Okta.IdentityService.FactorManagementHandler
             // because it checks against that factor's data.
             totpMfaUserChallenge.Initialize(UserName, EnrolledFactor);
             var validationResult = await totpMfaUserChallenge.ValidateResponseAsync(userResponse);
-            if (validationResult == Bridge.ChallengeResponseValidationResult.Valid)
+            if (validationResult == Bridge.ChallengeResponseValidationResult.Success)
             {
                 // The status is changed in memory before saving, so after a failed save the
                 // in-memory factor reads Active while the stored one does not.

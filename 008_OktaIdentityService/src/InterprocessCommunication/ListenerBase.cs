@@ -10,6 +10,7 @@ using Okta.DeviceAccess.Core.DPAPIHelper;
 using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.Devices.SDK;
+using Okta.Devices.SDK.Extensions;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.Interop;
 

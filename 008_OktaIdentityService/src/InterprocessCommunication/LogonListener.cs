@@ -190,20 +190,20 @@ namespace Okta.IdentityService.InterprocessCommunication
 
         internal async Task<ValidateUserResponseResultDataContract> ValidateUserResponseMessageHandlerAsync(ValidateUserResponseDataContract validateResponse)
         {
-            // Starts as AuthenticationError so an exception before the provider returns never
+            // Starts as Failure so an exception before the provider returns never
             // reports success.
             var result = new ValidateUserResponseResultDataContract
             {
-                Result = ChallengeResponseValidationResult.AuthenticationError,
+                Result = ChallengeResponseValidationResult.Failure,
                 MfaUserChallenges = new System.Collections.Generic.List<MfaUserChallengeDataContract>()
             };
             try
             {
                 var challengeResponseValidationResult = await this.desktopLogonProvider.ValidateUserResponseAsync(validateResponse.SessionId, validateResponse.ChallengeId, validateResponse.UserResponse);
 
-                // The challenge list is refreshed only on ChallengeError, so the user can pick
+                // The challenge list is refreshed only on SuccessNewChallenge, so the user can pick
                 // another challenge in the same session.
-                if (challengeResponseValidationResult == ChallengeResponseValidationResult.ChallengeError)
+                if (challengeResponseValidationResult == ChallengeResponseValidationResult.SuccessNewChallenge)
                 {
                     foreach (var mfaChallenge in
                              this.desktopLogonProvider.GetUserMfaChallengesForSession(validateResponse.SessionId))
@@ -226,11 +226,11 @@ namespace Okta.IdentityService.InterprocessCommunication
 
         internal async Task<InitChallengeResponseDataContract> InitChallengeMessageHandlerAsync(InitChallengeDataContract initChallenge)
         {
-            // Starts as AuthenticationError with an empty message, so a failed call still returns
+            // Starts as Failure with an empty message, so a failed call still returns
             // a complete reply.
             var result = new InitChallengeResponseDataContract
             {
-                Result = ChallengeResponseValidationResult.AuthenticationError,
+                Result = ChallengeResponseValidationResult.Failure,
                 Message = string.Empty
             };
             try

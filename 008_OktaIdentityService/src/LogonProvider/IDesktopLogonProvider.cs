@@ -13,7 +13,7 @@ namespace Okta.IdentityService.LogonProvider
         /// <summary>
         /// Logon initialization.
         /// </summary>
-        Task<(string, string)> StartUserLogonAsync(string username, bool gotPassword);
+        Task<(string sessionId, string errorMessage)> StartUserLogonAsync(string username, bool gotPassword);
 
         /// <summary>
         /// Complete a session, clean up session data in Logon Provider.

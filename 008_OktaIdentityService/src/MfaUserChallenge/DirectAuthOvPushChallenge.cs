@@ -25,9 +25,9 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override string ChallengeName => "DirectAuth OV Push";
 
-        public override UserResponseType UserResponseType => UserResponseType.Poll;
+        public override UserResponseType UserResponseType => UserResponseType.External;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.DirectAuth;
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Online;
 
         /// <summary>
         /// The challenge Id is the fixed challenge name, so only one push challenge of this kind
@@ -40,7 +40,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             UserName = userName;
         }
 
-        public override async Task<(ChallengeResponseValidationResult result, string message)> InitChallengeAsync()
+        public override async Task<(ChallengeResponseValidationResult responseValidationResult, string challengeName)> InitChallengeAsync()
         {
             var response = await directAuthClient.CallOobEndpointAsync(UserName, "push");
             // A response without an OOB code counts as a failure, and its error and description go
@@ -52,19 +52,19 @@ namespace Okta.IdentityService.MfaUserChallenge
             }
 
             logger.WriteWarning("Token response:" + response.ToString());
-            return (ChallengeResponseValidationResult.Failed, response.Error + " - " + response.ErrorDescription);
+            return (ChallengeResponseValidationResult.Failure, response.Error + " - " + response.ErrorDescription);
         }
 
         /// <summary>
         /// Each call polls once. "authorization_pending" maps to Retry so the caller can poll
-        /// again; any other error without an ID token is Failed.
+        /// again; any other error without an ID token is Failure.
         /// </summary>
         public override async Task<ChallengeResponseValidationResult> ValidateResponseAsync(string response)
         {
             if (string.IsNullOrWhiteSpace(oobCode))
             {
                 logger.WriteWarning("oobCode is null. InitChallenge not called.");
-                return ChallengeResponseValidationResult.Failed;
+                return ChallengeResponseValidationResult.Failure;
             }
 
             var tokenResponse = await directAuthClient.PollForTokenAsync(oobCode);
@@ -78,7 +78,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             }
 
             logger.WriteWarning("Token response:" + tokenResponse.ToString());
-            return ChallengeResponseValidationResult.Failed;
+            return ChallengeResponseValidationResult.Failure;
         }
     }
 }

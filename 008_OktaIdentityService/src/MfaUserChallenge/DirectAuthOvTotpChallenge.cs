@@ -21,9 +21,9 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override string ChallengeName => "DirectAuth one-time password";
 
-        public override UserResponseType UserResponseType => UserResponseType.TOTP;
+        public override UserResponseType UserResponseType => UserResponseType.OTP;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.DirectAuth;
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Online;
 
         /// <summary>
         /// The Id is the fixed challenge name, not an enrolled factor name.
@@ -48,7 +48,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             }
 
             logger.WriteWarning("Token response:" + tokenResponse.ToString());
-            return ChallengeResponseValidationResult.Failed;
+            return ChallengeResponseValidationResult.Failure;
         }
     }
 }

@@ -60,7 +60,7 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         // Purpose: Should be called after authenticator (TOTP, Websocket) is populated with challenge from user
         //   Example: user scans QR Code with TOTP application; Websocket shows prompt on smart device
-        public virtual Task<(ChallengeResponseValidationResult result, string message)> InitChallengeAsync()
+        public virtual Task<(ChallengeResponseValidationResult responseValidationResult, string challengeName)> InitChallengeAsync()
         {
             return Task.FromResult<(ChallengeResponseValidationResult, string)>((ChallengeResponseValidationResult.Success, string.Empty));
         }

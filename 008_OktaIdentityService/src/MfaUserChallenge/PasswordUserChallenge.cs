@@ -14,9 +14,9 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override string ChallengeName => "Password";
 
-        public override UserResponseType UserResponseType => UserResponseType.PASSWORD;
+        public override UserResponseType UserResponseType => UserResponseType.Password;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.PRIMARY; 
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Offline; 
 
         public override void Initialize(string userName, UserEnrolledFactor userEnrolledFactor)
         {
@@ -27,7 +27,7 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override Task<ChallengeResponseValidationResult> ValidateResponseAsync(string response)
         {
-            return Task.FromResult(ChallengeResponseValidationResult.SUCCESS);
+            return Task.FromResult(ChallengeResponseValidationResult.Success);
         }
     }   
 }

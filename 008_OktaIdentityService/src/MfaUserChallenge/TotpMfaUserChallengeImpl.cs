@@ -26,7 +26,7 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override UserResponseType UserResponseType => UserResponseType.OTP;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.PRIMARY;
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Offline;
 
         public override Task<ChallengeResponseValidationResult> ValidateResponseAsync(string response)
         {
@@ -34,7 +34,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             if (memoryCache.Contains(response))
             {
                 logger.WriteInfo("Totp already seen.");
-                return Task.FromResult(ChallengeResponseValidationResult.INVALID_RESPONSE);
+                return Task.FromResult(ChallengeResponseValidationResult.Failure);
             }
 
             CacheItemPolicy policy = new CacheItemPolicy()
@@ -43,7 +43,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             };
             memoryCache.Add(response, response, policy);
 
-            return Task.FromResult(this.ValidateResponse(response, offlineFactor.Key) ? ChallengeResponseValidationResult.SUCCESS : ChallengeResponseValidationResult.INVALID_RESPONSE);
+            return Task.FromResult(this.ValidateResponse(response, offlineFactor.Key) ? ChallengeResponseValidationResult.Success : ChallengeResponseValidationResult.Failure);
         }
     }   
 }

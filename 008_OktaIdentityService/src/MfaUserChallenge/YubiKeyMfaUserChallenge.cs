@@ -23,9 +23,9 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override string ChallengeName => this.offlineFactor.DisplayName ?? "";
 
-        public override UserResponseType UserResponseType => UserResponseType.POLL;
+        public override UserResponseType UserResponseType => UserResponseType.External;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.PRIMARY;
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Offline;
 
         public override async Task<(ChallengeResponseValidationResult, string)> InitChallengeAsync()
         {
@@ -36,14 +36,14 @@ namespace Okta.IdentityService.MfaUserChallenge
             if (pendingValidationTask == null)
             {
                 logger.WriteWarning("Select yubikey factor not called.");
-                return ChallengeResponseValidationResult.INVALID_RESPONSE;
+                return ChallengeResponseValidationResult.Failure;
             }
             try 
             {
                 if (!pendingValidationTask.IsCompleted)
                 {
                     logger.WriteInfo($"Still waiting for yubikey Task={pendingValidationTask.Status} to finish.");
-                    return ChallengeResponseValidationResult.CONTINUE_POLL;
+                    return ChallengeResponseValidationResult.Pending;
                 }
 
                 logger.WriteInfo($"Getting TOTP from yubikey Task={pendingValidationTask.Status}.");
@@ -53,17 +53,17 @@ namespace Okta.IdentityService.MfaUserChallenge
                 if (String.IsNullOrEmpty(Totp))
                 {
                     logger.WriteWarning($"Received Null Totp from the yubikey for factor={offlineFactor.ToString()}.");
-                    return ChallengeResponseValidationResult.INVALID_RESPONSE;
+                    return ChallengeResponseValidationResult.Failure;
                 }
                 logger.WriteInfo($"Validating Totp for userFactor={offlineFactor.ToString()}.");
-                return this.ValidateResponse(Totp, offlineFactor.Key) ? ChallengeResponseValidationResult.SUCCESS : ChallengeResponseValidationResult.INVALID_RESPONSE;
+                return this.ValidateResponse(Totp, offlineFactor.Key) ? ChallengeResponseValidationResult.Success : ChallengeResponseValidationResult.Failure;
 
             }
             catch (Exception e)
             {
                 logger.WriteError($"Exception {e.ToString()}");
                 logger.WriteError($"InnerException: {e.InnerException?.ToString()}");
-                return ChallengeResponseValidationResult.INVALID_RESPONSE;
+                return ChallengeResponseValidationResult.Failure;
             }
 
         }
@@ -78,10 +78,10 @@ namespace Okta.IdentityService.MfaUserChallenge
                 ChallengeResponseValidationResult result = await ValidateResponseAsync(null);
                 // This can happen if the previous validation task was still running when this new authn request came in.
                 // Don't start a new one.
-                if (result == ChallengeResponseValidationResult.CONTINUE_POLL)
+                if (result == ChallengeResponseValidationResult.Pending)
                 {
                     logger.WriteInfo($"Yubikey Task already running.");
-                    return (ChallengeResponseValidationResult.SUCCESS, String.Empty);
+                    return (ChallengeResponseValidationResult.Success, String.Empty);
                 }
                 pendingValidationTask = null;
                 // Default behaviour is to start a new task to read the Yubikey
@@ -93,19 +93,19 @@ namespace Okta.IdentityService.MfaUserChallenge
             IYubiKeyDevice yubiKeyDevice = this.yubiKeyHelper.GetYubiKeyBySerialNumber(this.offlineFactor.SerialNumber);
             if (yubiKeyDevice == null)
             {
-                return (ChallengeResponseValidationResult.WAITING_FOR_RESPONSE, "Insert enrolled YubiKey before starting.");
+                return (ChallengeResponseValidationResult.YubiKeyNotFound, "Insert enrolled YubiKey before starting.");
             }
 
             try
             {
                 pendingValidationTask = yubiKeyHelper.GetTotpAsync(yubiKeyDevice, offlineFactor.GetIssuerNameForYubiKey(), offlineFactor.UserName);
                 logger.WriteInfo($"New Task to query yubikey TOTP created={pendingValidationTask}");
-                return (ChallengeResponseValidationResult.SUCCESS, String.Empty);
+                return (ChallengeResponseValidationResult.Success, String.Empty);
 
             }
             catch (YubiKeyPasswordProtectedException e)
             {
-                return (ChallengeResponseValidationResult.ENTER_OTP, e.Message);
+                return (ChallengeResponseValidationResult.YubiKeyPasswordProtected, e.Message);
             }
         }
     }   

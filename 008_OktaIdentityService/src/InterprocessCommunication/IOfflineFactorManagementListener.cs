@@ -1,0 +1,9 @@
+namespace Okta.IdentityService.InterprocessCommunication
+{
+    /// <summary>
+    /// Listens for a user's requests to create, activate, list and delete offline factors.
+    /// </summary>
+    public interface IOfflineFactorManagementListener : IListenerBase
+    {
+    }
+}
