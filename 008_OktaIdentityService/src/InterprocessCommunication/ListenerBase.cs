@@ -13,6 +13,7 @@ using Okta.Devices.SDK;
 using Okta.Devices.SDK.Extensions;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.Interop;
+using NativeMethods = Okta.IdentityService.Interop.NativeMethods;
 
 namespace Okta.IdentityService.InterprocessCommunication
 {
