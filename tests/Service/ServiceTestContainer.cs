@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Okta.IdentityService;
+using Okta.IdentityService.Helpers;
+using Okta.IdentityService.Injector;
+using Okta.IdentityService.YubiKey;
+using SimpleInjector;
+using Xunit;
+using Yubico.YubiKey;
+
+namespace Security.Tests.Service
+{
+    /// <summary>
+    /// The tests share the service's static container and the registry, so they run one at a time.
+    /// </summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class ServiceCollection : ICollectionFixture<ServiceTestContainer>
+    {
+        public const string Name = "Service container";
+    }
+
+    /// <summary>
+    /// The service's container as OnStart builds it, with only the machine-bound seams doubled,
+    /// and the policy values and user keys the tests write, removed again.
+    /// </summary>
+    public class ServiceTestContainer : IDisposable
+    {
+        public const string PoliciesPath = @"SOFTWARE\Policies\Okta\Okta Device Access";
+        public const string UserPoliciesPath = @"SOFTWARE\Okta\Okta Device Access\User Policies";
+
+        private readonly List<string> userKeys = new List<string>();
+
+        public ServiceTestContainer()
+        {
+            OktaDeviceAccessContainer.InitializeInjector(container =>
+            {
+                container.RegisterSingleton<IMachineState, TestMachineState>();
+                container.RegisterSingleton<IActiveDirectoryUtils, TestActiveDirectoryUtils>();
+                container.RegisterSingleton<IYubiKeyHelper, NoYubiKeyHelper>();
+            });
+            ResetPolicies();
+        }
+
+        public static T Get<T>() where T : class => OktaDeviceAccessContainer.GetInstance<T>();
+
+        /// <summary>
+        /// A domain account of its own for each test, so no stored policy value carries over.
+        /// </summary>
+        public UserAccountName NewDomainUser(string prefix)
+        {
+            return this.NewUser($@"CORP\{prefix}{Guid.NewGuid():N}");
+        }
+
+        public UserAccountName NewUser(string name)
+        {
+            var account = new UserAccountName(Get<IMachineState>(), name);
+            this.userKeys.Add($@"{UserPoliciesPath}\{account.Upn}");
+            return account;
+        }
+
+        /// <summary>
+        /// Back to the policies' defaults: no values under the policies key.
+        /// </summary>
+        public static void ResetPolicies()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(PoliciesPath, false);
+        }
+
+        public static void SetPolicy(string name, object value)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(PoliciesPath))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        public void Dispose()
+        {
+            ResetPolicies();
+            foreach (var userKey in this.userKeys)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(userKey, false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A machine named TESTPC in the corp.test domain, with no network (offline factors only).
+    /// </summary>
+    internal sealed class TestMachineState : IMachineState
+    {
+        public bool IsNetworkAvailable() => false;
+
+        public string GetLocalMachineName() => "TESTPC";
+
+        public string GetLocalMachineFqdn() => "testpc.corp.test";
+
+        public string GetDomainName() => "corp.test";
+
+        public bool IsJoinedToDomain() => true;
+    }
+
+    /// <summary>
+    /// Users whose name starts with "grp" are in the group "MFA Users".
+    /// </summary>
+    internal sealed class TestActiveDirectoryUtils : IActiveDirectoryUtils
+    {
+        public string[] GetRecursiveGroupsForUser(string username)
+        {
+            return username.StartsWith("grp") ? new[] { "Domain Users", "MFA Users" } : new[] { "Domain Users" };
+        }
+    }
+
+    /// <summary>
+    /// No YubiKey is attached.
+    /// </summary>
+    internal sealed class NoYubiKeyHelper : IYubiKeyHelper
+    {
+        public IEnumerable<IYubiKeyDevice> GetAllYubiKeys() => Enumerable.Empty<IYubiKeyDevice>();
+
+        public IYubiKeyDevice GetAttachedEnrolledYubiKey(IEnumerable<int?> listOfEnrolledSerialNumbers) => null;
+
+        public IYubiKeyDevice GetYubiKeyBySerialNumber(int? serialNumber) => null;
+
+        public Task<string> GetTotpAsync(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName) => throw new InvalidOperationException("No YubiKey attached");
+
+        public void SaveYubiKeyCredential(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName, string secret) => throw new InvalidOperationException("No YubiKey attached");
+
+        public void DeleteYubiKeyCredential(int? serialNumber, string issuer, string accountName)
+        {
+        }
+    }
+}
