@@ -1,5 +1,5 @@
+using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
-using System.Linq;
 
 namespace Okta.IdentityService.Helpers
 {
@@ -22,10 +22,19 @@ namespace Okta.IdentityService.Helpers
                     return new string[0];
                 }
 
+                // A loop rather than a lambda: no compiler-made type of this assembly names a
+                // directory type, so the assembly's types load where the directory assembly is
+                // absent (Mono), as the data contracts' known-type scan needs.
+                var groupNames = new List<string>();
                 using (var groups = user.GetAuthorizationGroups())
                 {
-                    return groups.Select(group => group.Name).ToArray();
+                    foreach (var group in groups)
+                    {
+                        groupNames.Add(group.Name);
+                    }
                 }
+
+                return groupNames.ToArray();
             }
         }
     }
