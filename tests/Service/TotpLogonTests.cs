@@ -75,7 +75,10 @@ namespace Security.Tests.Service
             return factor;
         }
 
-        private static string WrongCode(Totp totp)
+        /// <summary>
+        /// A code that matches no time step the challenge accepts now.
+        /// </summary>
+        internal static string WrongCode(Totp totp)
         {
             return Enumerable.Range(0, 1000000).Select(x => x.ToString("D6"))
                 .First(code => !totp.VerifyTotp(code, out _, new VerificationWindow(5, 5)));

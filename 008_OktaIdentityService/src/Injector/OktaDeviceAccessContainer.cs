@@ -106,8 +106,7 @@ namespace Okta.IdentityService.Injector
             // instances that were started.
             container.RegisterSingleton<IDesktopLogonProvider, DesktopLogonProviderImpl>();
             container.RegisterSingleton<IOktaDeviceAccessLogonListener, LogonListener>();
-            // IOfflineFactorManagementListener: registered here as a singleton once its listener
-            // class exists (the offline factor management listener's own issue).
+            container.RegisterSingleton<IOfflineFactorManagementListener, OfflineFactorManagementListener>();
 
             // A new instance per logon and per user.
             container.Register<IUserLogonSession, UserLogonSession>();
