@@ -55,8 +55,6 @@ namespace Okta.IdentityService.Injector
             // so it is set before Verify builds the storage.
             OktaAuthenticator.Logger = newContainer.GetInstance<IOktaDeviceAccessFileLogger>();
             newContainer.Verify();
-
-            container?.Dispose();
             container = newContainer;
         }
 
