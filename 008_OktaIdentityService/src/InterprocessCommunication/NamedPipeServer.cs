@@ -1,3 +1,4 @@
+using System;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -5,8 +6,8 @@ using System.Security.Principal;
 namespace Okta.IdentityService.InterprocessCommunication
 {
     /// <summary>
-    /// Creates the pipe server instances for the listener, each carrying an ACL that decides which
-    /// accounts may connect.
+    /// Creates the pipe server instances for the listener, each carrying (on Windows) an ACL that
+    /// decides which accounts may connect.
     /// </summary>
     public class NamedPipeServer
     {
@@ -23,6 +24,13 @@ namespace Okta.IdentityService.InterprocessCommunication
         /// </summary>
         public NamedPipeServerStream StartNamedPipeServer(string pipeName, bool onlyAllowAdmins)
         {
+            // Only Windows has message mode and pipe ACLs; elsewhere (Mono on Linux) the pipe is
+            // created in byte mode without the ACL.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 2048, 2048);
+            }
+
             var pipeSecurity = new PipeSecurity();
 
             // The Network Service deny rule is added whether or not onlyAllowAdmins is set, so
