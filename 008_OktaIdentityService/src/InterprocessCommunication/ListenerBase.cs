@@ -10,8 +10,10 @@ using Okta.DeviceAccess.Core.DPAPIHelper;
 using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.Devices.SDK;
+using Okta.Devices.SDK.Extensions;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.Interop;
+using NativeMethods = Okta.IdentityService.Interop.NativeMethods;
 
 namespace Okta.IdentityService.InterprocessCommunication
 {
