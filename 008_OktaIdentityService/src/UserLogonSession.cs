@@ -9,7 +9,6 @@ using Okta.DeviceAccess.Core.Helpers;
 using Okta.DeviceAccess.Core.Logging;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.DeviceAccess.Core.Types;
-using Okta.DeviceAccess.Core.TypesExtensions;
 using Okta.Devices.SDK;
 using Okta.Devices.SDK.Extensions;
 using Okta.IdentityService.Bridge;
@@ -150,7 +149,7 @@ namespace Okta.IdentityService
             // The activity starts while sessionId is still the previous value (empty on a new
             // instance); the new GUID is assigned only after the policy checks pass.
             this.traceId = this.activityManager.StartActivity(
-                ActivityType.Login,
+                ActivityType.Authentication,
                 true,
                 ("SessionId", this.sessionId));
 
@@ -177,7 +176,7 @@ namespace Okta.IdentityService
                 this.logger.WriteInfo($"user message: {loginMessage}");
                 // A denied logon ends the telemetry activity here; CompleteLogon is not needed to
                 // close it.
-                this.activityManager.EndActivity(this.traceId, ActivityStatus.Failure, ("ErrorMessage", loginMessage));
+                this.activityManager.EndActivity(this.traceId, ActivityStatus.Failed, ("ErrorMessage", loginMessage));
                 return (shouldAllowLogon, loginMessage);
             }
 
@@ -214,7 +213,7 @@ namespace Okta.IdentityService
             }
 
             // Any non-zero result counts as a failure in telemetry.
-            this.activityManager.EndActivity(this.traceId, result == 0 ? ActivityStatus.Success : ActivityStatus.Failure);
+            this.activityManager.EndActivity(this.traceId, result == 0 ? ActivityStatus.Succeeded : ActivityStatus.Failed);
 
             // Update factor counter if applicable
             if (result == 0)
@@ -240,7 +239,7 @@ namespace Okta.IdentityService
                 this.traceId,
                 ($"{challenge.ChallengeType}|{challenge.UserResponseType}", result));
 
-            if (result != ChallengeResponseValidationResult.Valid)
+            if (result != ChallengeResponseValidationResult.Success)
             {
                 this.logger.WriteWarning($"Challenge failed: {result}");
                 return result;
@@ -254,15 +253,15 @@ namespace Okta.IdentityService
             // ready for next step?
             this.currentStep += 1;
             // Example: with a password step and an MFA step there are two steps; the first valid
-            // answer moves to step 1 and returns MoreDataRequired; the second moves past the end
-            // and returns Valid.
+            // answer moves to step 1 and returns SuccessNewChallenge; the second moves past the end
+            // and returns Success.
             if (this.currentStep < this.authenticationSteps.Count())
             {
                 // This logs the challenge count of the step just completed, since
                 // mfaUserChallenges is replaced on the next line.
                 this.logger.WriteInfo($"Moving on to step {this.currentStep} with {this.mfaUserChallenges.Count} challenges...");
                 this.mfaUserChallenges = this.authenticationSteps[this.currentStep];
-                result = ChallengeResponseValidationResult.MoreDataRequired;
+                result = ChallengeResponseValidationResult.SuccessNewChallenge;
             }
             else
             {
