@@ -584,7 +584,7 @@ namespace Okta.Devices.SDK
         /// <summary>
         /// The handler awaits both lazy loads before applying the change, so a delta is never
         /// applied to a list that has not been loaded yet. If an event arrives before the first
-        /// load, the load already reflects storage, and the delta is then applied on top of it.
+        /// load, the load already reflects storage, and the delta then finds its item in place.
         /// </summary>
         private async void OnStoreUpdated(StoreChangeType changeType, System.Collections.IList items)
         {
@@ -607,30 +607,27 @@ namespace Okta.Devices.SDK
         }
 
         /// <summary>
-        /// Created appends every item. Deleted removes items using the list's equality, so it
-        /// removes only an instance equal to the cached one. Updated replaces the entry at the
-        /// index found, or appends the item when no matching entry exists.
+        /// Deleted removes the entry the index finder finds for each item (the event carries a
+        /// fresh copy read from storage, not the cached instance). Created and Updated replace the
+        /// entry at the index found, or append the item when no matching entry exists.
         /// </summary>
         private void UpdateStoreList<T>(List<T> list, StoreChangeType changeType, IEnumerable<T> updatedItems, Func<T, int> indexFinder)
         {
             switch (changeType)
             {
-                case StoreChangeType.Created:
-                    if (updatedItems.Any())
-                    {
-                        list.AddRange(updatedItems);
-                    }
-
-                    break;
-
                 case StoreChangeType.Deleted:
                     foreach (var item in updatedItems)
                     {
-                        list.Remove(item);
+                        var index = indexFinder(item);
+                        if (index > -1)
+                        {
+                            list.RemoveAt(index);
+                        }
                     }
 
                     break;
 
+                case StoreChangeType.Created:
                 case StoreChangeType.Updated:
                     foreach (var item in updatedItems)
                     {

@@ -8,14 +8,14 @@ using Okta.Devices.SDK.Bindings;
 using Okta.Devices.SDK.Credentials;
 using Okta.Devices.SDK.DependencyInjection;
 using Okta.Devices.SDK.Win32;
-using SessionProfile;
+using DevicePlatform;
 
 namespace SdkCaller
 {
     /// <summary>
     /// The application's dependencies for the SDK: its OAuth client, key options, logger and storage in
-    /// a folder of its own. The OS key store and the active-session check are Windows-only, so the
-    /// stand-ins from stubs/ take their place.
+    /// a folder of its own. The OS key store, the active-session check and the native parts of the
+    /// device information are Windows-only, so the stand-ins from stubs/ take their place.
     /// </summary>
     internal class SdkCallerProvider : Win32DeviceDependencyProvider
     {
@@ -39,6 +39,8 @@ namespace SdkCaller
         public override ILogger GetLogger() => new ConsoleLogger(LogLevel.Warning);
 
         public override IStorageManager GetStorageManager() => new SQLiteStorageManager(this.folder, "sdk.db");
+
+        public override IDeviceInformation GetDeviceInformation() => new MachineDeviceInformation();
 
         public override ICredentialManager GetCredentialManager() => new FileKeyStoreCredentialManager(Path.Combine(this.folder, "keys"));
 

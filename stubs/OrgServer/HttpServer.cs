@@ -13,7 +13,8 @@ using System.Text;
 namespace OrgServer
 {
     /// <summary>
-    /// What an endpoint answers: an HTTP status and a body (a DataContract object sent as JSON).
+    /// What an endpoint answers: an HTTP status and a body (a DataContract object sent as JSON, or
+    /// bytes sent as they are, of ContentType).
     /// </summary>
     internal class Answer
     {
@@ -26,6 +27,8 @@ namespace OrgServer
         public int Status { get; }
 
         public object Body { get; }
+
+        public string ContentType { get; set; }
     }
 
     /// <summary>
@@ -79,9 +82,9 @@ namespace OrgServer
                 Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} -> {answer.Status}");
                 try
                 {
-                    var bytes = Encoding.UTF8.GetBytes(Json.Write(answer.Body));
+                    var bytes = answer.Body as byte[] ?? Encoding.UTF8.GetBytes(Json.Write(answer.Body));
                     context.Response.StatusCode = answer.Status;
-                    context.Response.ContentType = "application/json; charset=utf-8";
+                    context.Response.ContentType = answer.ContentType ?? "application/json; charset=utf-8";
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();

@@ -151,7 +151,7 @@ namespace Okta.Devices.SDK.Extensions
 
         /// <summary>
         /// Maps a declared type to the concrete types the serializer must be told about. The lookup
-        /// also tries a type's first interface.
+        /// also tries the interfaces the type implements (GetInterfaces returns them in no set order).
         /// </summary>
         public static Dictionary<Type, List<Type>> KnownTypesSerialization = new Dictionary<Type, List<Type>>
         {
@@ -184,7 +184,7 @@ namespace Okta.Devices.SDK.Extensions
         {
             if (!KnownTypesSerialization.TryGetValue(type, out var knownTypes))
             {
-                var currentType = type.GetInterfaces().FirstOrDefault();
+                var currentType = type.GetInterfaces().FirstOrDefault(KnownTypesSerialization.ContainsKey);
                 if (currentType != null)
                 {
                     KnownTypesSerialization.TryGetValue(currentType, out knownTypes);

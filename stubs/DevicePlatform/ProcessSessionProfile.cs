@@ -5,7 +5,7 @@
 using System;
 using Okta.Devices.SDK.Bindings;
 
-namespace SessionProfile
+namespace DevicePlatform
 {
     /// <summary>
     /// Answers from the process's environment whether it runs in a user's session.
