@@ -120,7 +120,7 @@ namespace OrgServer
         /// </summary>
         private Answer Logo(HttpListenerRequest request)
         {
-            var name = SecurityElementEscape(this.sdk.OrgName ?? this.sdk.OrgId);
+            var name = System.Security.SecurityElement.Escape(this.sdk.OrgName ?? this.sdk.OrgId ?? string.Empty);
             var svg = $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"64\" height=\"64\"><rect width=\"64\" height=\"64\" fill=\"#1662dd\"/><text x=\"32\" y=\"38\" font-size=\"10\" text-anchor=\"middle\" fill=\"#fff\">{name}</text></svg>";
             return new Answer(200, Encoding.UTF8.GetBytes(svg)) { ContentType = "image/svg+xml" };
         }
@@ -316,11 +316,6 @@ namespace OrgServer
         private static string UserId(OrgUser user)
         {
             return "00u" + user.Login;
-        }
-
-        private static string SecurityElementEscape(string text)
-        {
-            return System.Security.SecurityElement.Escape(text ?? string.Empty);
         }
 
         private string NewOtdt(OrgUser user)
