@@ -77,7 +77,7 @@ namespace Okta.IdentityService.Configuration
                 if (this.registryHelper.TryGetRegistryValue(Registry.LocalMachine, RegistryPath, "OrgUrl", x => Convert.ToString(x), out string orgUrl))
                 {
                     // Fallback scheme when not specified :  DI-46025
-                    return (orgUrl.StartsWith("https://") ? orgUrl : "https://" + orgUrl);
+                    return (orgUrl.StartsWith("https://") || orgUrl.StartsWith("http://") ? orgUrl : "https://" + orgUrl);
                 }
                 return null;
             }

@@ -13,6 +13,7 @@ using Okta.IdentityService.Helpers;
 using Okta.IdentityService.InterprocessCommunication;
 using Okta.IdentityService.LogonProvider;
 using Okta.IdentityService.MfaUserChallenge;
+using Okta.IdentityService.OnlineFactorManager;
 using Okta.IdentityService.Policies;
 using Okta.IdentityService.Storage;
 using Okta.IdentityService.YubiKey;
@@ -115,8 +116,8 @@ namespace Okta.IdentityService.Injector
             container.Register<IYubiKeyMfaUserChallenge, YubiKeyMfaUserChallenge>();
             container.Register<IDirectAuthOvPushChallenge, DirectAuthOvPushChallenge>();
             container.Register<IDirectAuthOvTotpChallenge, DirectAuthOvTotpChallenge>();
-            // IOnlineFactorManager (OnlineFactorManager) and IOnlineMfaUserChallenge
-            // (OnlineMfaUserChallenge), transient, once the Idx stand-in lets those files build.
+            container.Register<IOnlineFactorManager, OnlineFactorManager.OnlineFactorManager>();
+            container.Register<IOnlineMfaUserChallenge, OnlineMfaUserChallenge>();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Okta.IdentityService.MfaUserChallenge
 
         public override UserResponseType UserResponseType => responseType;
 
-        public override MfaChallengeType ChallengeType => MfaChallengeType.SECONDARY;
+        public override MfaChallengeType ChallengeType => MfaChallengeType.Online;
 
         public override async Task<(ChallengeResponseValidationResult, string)> InitChallengeAsync()
         {
@@ -52,7 +52,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             catch (Exception e) when (!e.IsCritical(this.logger))
             {
                 this.logger.WriteWarning($"Error while selecting factor {e.ToString()}");
-                return (ChallengeResponseValidationResult.INVALID_RESPONSE, e.Message);
+                return (ChallengeResponseValidationResult.Failure, e.Message);
             }
         }
         public override async Task<ChallengeResponseValidationResult> ValidateResponseAsync(string response)
@@ -65,7 +65,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             catch (Exception e) when (!e.IsCritical(this.logger))
             {
                 this.logger.WriteWarning($"Error while selecting factor {e.ToString()}");
-                return ChallengeResponseValidationResult.INVALID_RESPONSE;
+                return ChallengeResponseValidationResult.Failure;
             }
         }
 
@@ -75,7 +75,7 @@ namespace Okta.IdentityService.MfaUserChallenge
             this.userPrompt = $"{this.onlineFactor.Authenticator} - {this.onlineFactor.Profile}";
             this.userPromptExplained = $"{this.onlineFactor.Authenticator} - {this.onlineFactor.Profile}";
 
-            this.responseType = this.onlineFactor.FactorType == FactorType.Poll ? UserResponseType.POLL : UserResponseType.OTP;
+            this.responseType = this.onlineFactor.FactorType == FactorType.Poll ? UserResponseType.External : UserResponseType.OTP;
             if (this.onlineFactor.Method.EndsWith(@"otp"))
             {
                 this.userPrompt = "ONE-TIME PASSWORD";
@@ -93,7 +93,7 @@ namespace Okta.IdentityService.MfaUserChallenge
                 this.userPrompt = "EMAIL MAGIC LINK";
                 this.userPromptExplained = $"Email with magic link was sent to {this.onlineFactor.Profile}. Click the link in the email or enter the code below to sign in with Okta Device Access";
                 this.challengeName = $"{this.onlineFactor.Authenticator} to {this.onlineFactor.Profile}";
-                this.responseType = UserResponseType.EMAIL_MAGIC_LINK;
+                this.responseType = UserResponseType.ExternalWithOtp;
             }
         }
     }   

@@ -128,11 +128,11 @@ namespace Okta.IdentityService.OnlineFactorManager
                     AuthenticationResponse selectResponse = await idxClient.SelectChallengeAuthenticatorAsync(googleAuthenticatorOptions, authenticationResponse.IdxContext);
                     if (selectResponse.AuthenticationStatus != AuthenticationStatus.AwaitingChallengeAuthenticatorVerification)
                     {
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, selectResponse.TokenInfo?.IdToken);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, selectResponse.TokenInfo?.IdToken);
                     }
 
-                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, selectResponse.TokenInfo?.IdToken);
-                // A result of Authenticated here only means the push was sent or the code prompt
+                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, selectResponse.TokenInfo?.IdToken);
+                // A result of Success here only means the push was sent or the code prompt
                 // is ready. The user has not been verified yet.
                 case OKTA_VERIFY_AUTHENTICATOR:
                     SelectOktaVerifyAuthenticatorOptions selectOktaVerifyAuthenticatorOptions = new SelectOktaVerifyAuthenticatorOptions
@@ -143,7 +143,7 @@ namespace Okta.IdentityService.OnlineFactorManager
                     AuthenticationResponse selectResponseOktaVerify = await idxClient.SelectChallengeAuthenticatorAsync(selectOktaVerifyAuthenticatorOptions, authenticationResponse.IdxContext);
                     // A push waits on the device, so the external-verification status counts as a
                     // successful start as well as the usual awaiting status.
-                    return new OnlineAuthenticationResult((selectResponseOktaVerify.AuthenticationStatus == AuthenticationStatus.AwaitingChallengeAuthenticatorVerification || selectResponseOktaVerify.AuthenticationStatus == AuthenticationStatus.AwaitingExternalChallengeAuthenticatorVerification) ? ChallengeResponseValidationResult.Authenticated : ChallengeResponseValidationResult.InvalidChallenge, selectResponseOktaVerify.TokenInfo?.IdToken);
+                    return new OnlineAuthenticationResult((selectResponseOktaVerify.AuthenticationStatus == AuthenticationStatus.AwaitingChallengeAuthenticatorVerification || selectResponseOktaVerify.AuthenticationStatus == AuthenticationStatus.AwaitingExternalChallengeAuthenticatorVerification) ? ChallengeResponseValidationResult.Success : ChallengeResponseValidationResult.Failure, selectResponseOktaVerify.TokenInfo?.IdToken);
                 case PHONE_AUTHENTICATOR:
                     SelectPhoneAuthenticatorOptions selectPhoneAuthenticatorOptions = new SelectPhoneAuthenticatorOptions
                     {
@@ -164,10 +164,10 @@ namespace Okta.IdentityService.OnlineFactorManager
                     // If challenge is on awaiting user input, then we can verify the passcode.
                     if (challengeResponseSms.AuthenticationStatus == AuthenticationStatus.AwaitingChallengeAuthenticatorVerification)
                     {
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, challengeResponseSms.TokenInfo?.IdToken);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, challengeResponseSms.TokenInfo?.IdToken);
                     }
 
-                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, challengeResponseSms.TokenInfo?.IdToken);
+                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, challengeResponseSms.TokenInfo?.IdToken);
 
                 case EMAIL_AUTHENTICATOR:
                     SelectAuthenticatorOptions selectAuthenticatorOptionsForEmail = new SelectAuthenticatorOptions
@@ -177,10 +177,10 @@ namespace Okta.IdentityService.OnlineFactorManager
                     AuthenticationResponse emailSelectResponse = await idxClient.SelectChallengeAuthenticatorAsync(selectAuthenticatorOptionsForEmail, authenticationResponse.IdxContext);
                     if (emailSelectResponse.AuthenticationStatus != AuthenticationStatus.AwaitingChallengeAuthenticatorVerification)
                     {
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, emailSelectResponse.TokenInfo?.IdToken);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, emailSelectResponse.TokenInfo?.IdToken);
                     }
 
-                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, emailSelectResponse.TokenInfo?.IdToken);
+                    return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, emailSelectResponse.TokenInfo?.IdToken);
 
                 default:
                     throw new ArgumentException("InvalidChallengeNotSupported");
@@ -221,21 +221,21 @@ namespace Okta.IdentityService.OnlineFactorManager
                     try
                     {
                         googleChallengeResponse = await idxClient.VerifyAuthenticatorAsync(optionsGoogleAuth, authenticationResponse.IdxContext);
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, googleChallengeResponse.TokenInfo?.IdToken);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, googleChallengeResponse.TokenInfo?.IdToken);
                     }
                     catch (OktaIonApiException ex)
                     {
                         // Wrong codes are told apart from other failures only by the message text.
                         // Each authenticator matches its own phrase, so a change in the service
-                        // wording moves a wrong code into the InvalidChallenge path.
+                        // wording moves a wrong code into the Failure path.
                         if (ex.Message.Contains(@"Please try again."))
                         {
                             // googleChallengeResponse is still null whenever this catch runs, so
                             // the token here is null.
-                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidUserResponse, googleChallengeResponse?.TokenInfo?.IdToken);
+                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, googleChallengeResponse?.TokenInfo?.IdToken);
                         }
                         logger.WriteWarningEx($"GoogleAuthenticatorCode Verification Failed. ex={ex.ToString()}");
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, null);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                     }
                     break;
 
@@ -257,24 +257,24 @@ namespace Okta.IdentityService.OnlineFactorManager
 
                         logger.WriteWarningEx($"Unknown Push AuthenticationStatus {pollResult.AuthenticationStatus}.");
                         // Any status that TryParseAuthenticationStatus does not map ends as
-                        // InvalidChallenge, and the raw value is logged.
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, pollResult.TokenInfo?.IdToken);
+                        // Failure, and the raw value is logged.
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, pollResult.TokenInfo?.IdToken);
                     }
 
                     optionsOvAuth.TotpCode = userResponse;
                     try
                     {
                         AuthenticationResponse challengeResponseOktaVerify = await idxClient.VerifyAuthenticatorAsync(optionsOvAuth, authenticationResponse.IdxContext);
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, challengeResponseOktaVerify.TokenInfo?.IdToken);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, challengeResponseOktaVerify.TokenInfo?.IdToken);
                     }
                     catch (OktaIonApiException ex)
                     {
                         if (ex.Message.Contains(@"Try again."))
                         {
-                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidUserResponse, null);
+                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                         }
                         logger.WriteWarningEx($"OV Totp failed: {ex.ToString()}");
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, null);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                     }
                     break;
 
@@ -286,16 +286,16 @@ namespace Okta.IdentityService.OnlineFactorManager
                     try
                     {
                         AuthenticationResponse challengeResponsePhone = await idxClient.VerifyAuthenticatorAsync(optionsCredentialAuth, authenticationResponse.IdxContext);
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, challengeResponsePhone.TokenInfo?.IdToken);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, challengeResponsePhone.TokenInfo?.IdToken);
                     }
                     catch (OktaIonApiException ex)
                     {
                         if (ex.Message.Contains(@"Invalid code"))
                         {
-                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidUserResponse, null);
+                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                         }
                         logger.WriteWarningEx($"SMS failed: {ex.ToString()}");
-                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, null);
+                        onlineAuthenticationResult = new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                     }
                     break;
 
@@ -304,7 +304,7 @@ namespace Okta.IdentityService.OnlineFactorManager
                     if (string.IsNullOrEmpty(userResponse))
                     {
                         logger.WriteWarningEx($"Magic link poll is not supported by IDX SDK for email factor");
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallengeNotSupported, null);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Pending, null);
                     }
 
                     // if there is a passcode in email, use it
@@ -315,16 +315,16 @@ namespace Okta.IdentityService.OnlineFactorManager
                     try
                     {
                         AuthenticationResponse challengeResponseEmail = await idxClient.VerifyAuthenticatorAsync(optionsCredentialAuthEmail, authenticationResponse.IdxContext);
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Authenticated, challengeResponseEmail.TokenInfo?.IdToken);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Success, challengeResponseEmail.TokenInfo?.IdToken);
                     }
                     catch (OktaIonApiException ex)
                     {
                         if (ex.Message.Contains(@"Invalid code"))
                         {
-                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidUserResponse, null);
+                            return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                         }
                         logger.WriteWarningEx($"Email passcode failed: {ex.ToString()}");
-                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.InvalidChallenge, null);
+                        return new OnlineAuthenticationResult(ChallengeResponseValidationResult.Failure, null);
                     }
                 default:
                     throw new ArgumentException("InvalidCodePathUserResponseVerificationNotSupported");
@@ -337,25 +337,25 @@ namespace Okta.IdentityService.OnlineFactorManager
 
         /// <summary>
         /// Maps a push poll status to a result. A push still awaiting verification maps to
-        /// InvalidChallengeNotSupported, Cancelled maps to InvalidChallenge and Success maps to
-        /// Authenticated. Any other status returns false with None.
+        /// Pending, Cancelled maps to Failure and Success maps to Success. Any other status
+        /// returns false with Unknown.
         /// </summary>
         private bool TryParseAuthenticationStatus(AuthenticationStatus authenticationStatus, out ChallengeResponseValidationResult challengeResponseValidationResult)
         {
             switch (authenticationStatus)
             {
                 case AuthenticationStatus.AwaitingChallengeAuthenticatorVerification:
-                    challengeResponseValidationResult = ChallengeResponseValidationResult.InvalidChallengeNotSupported;
+                    challengeResponseValidationResult = ChallengeResponseValidationResult.Pending;
                     return true;
                 case AuthenticationStatus.Cancelled:
-                    challengeResponseValidationResult = ChallengeResponseValidationResult.InvalidChallenge;
+                    challengeResponseValidationResult = ChallengeResponseValidationResult.Failure;
                     return true;
                 case AuthenticationStatus.Success:
-                    challengeResponseValidationResult = ChallengeResponseValidationResult.Authenticated;
+                    challengeResponseValidationResult = ChallengeResponseValidationResult.Success;
                     return true;
                 default:
                     logger.WriteWarningEx($"Unknown status {authenticationStatus}");
-                    challengeResponseValidationResult = ChallengeResponseValidationResult.None;
+                    challengeResponseValidationResult = ChallengeResponseValidationResult.Unknown;
                     return false;
             }
         }
