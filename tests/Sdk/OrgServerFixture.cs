@@ -88,6 +88,36 @@ namespace Security.Tests.Sdk
             return OktaJsonObject.Deserialize<DeviceChallengePostBody>(System.Text.Encoding.UTF8.GetBytes(await this.Post($"{this.Url}/device-challenge/mint?login={login}")));
         }
 
+        /// <summary>
+        /// The user's phone approving the pushes sent to the user.
+        /// </summary>
+        public Task ApprovePush(string login)
+        {
+            return this.Post($"{this.Url}/push/approve?login={login}");
+        }
+
+        /// <summary>
+        /// The last output line holding the text, waiting for it as the user waits for an SMS.
+        /// </summary>
+        public string WaitForLine(string text)
+        {
+            for (var tries = 0; tries < 200; tries++)
+            {
+                lock (this.output)
+                {
+                    var line = this.output.LastOrDefault(x => x.Contains(text));
+                    if (line != null)
+                    {
+                        return line;
+                    }
+                }
+
+                Thread.Sleep(50);
+            }
+
+            throw new TimeoutException($"OrgServer wrote no line with '{text}': " + this.Output);
+        }
+
         public int CountLines(string text)
         {
             lock (this.output)

@@ -15,7 +15,7 @@ namespace Security.Tests.Service
         public void OrgUrlClientIdAndUseDirectAuthAreReadFromTheRegistry()
         {
             var configuration = ServiceTestContainer.Get<IOktaDeviceAccessConfiguration>();
-            var saved = Save(configuration.RegistryPath, "OrgUrl", "ClientId", "UseDirectAuth");
+            var saved = ServiceTestContainer.Save(configuration.RegistryPath, "OrgUrl", "ClientId", "UseDirectAuth");
             try
             {
                 using (var key = Registry.LocalMachine.CreateSubKey(configuration.RegistryPath))
@@ -40,33 +40,7 @@ namespace Security.Tests.Service
             }
             finally
             {
-                Restore(configuration.RegistryPath, saved);
-            }
-        }
-
-        private static (string, object)[] Save(string path, params string[] names)
-        {
-            using (var key = Registry.LocalMachine.CreateSubKey(path))
-            {
-                return System.Array.ConvertAll(names, name => (name, key.GetValue(name)));
-            }
-        }
-
-        private static void Restore(string path, (string name, object value)[] values)
-        {
-            using (var key = Registry.LocalMachine.CreateSubKey(path))
-            {
-                foreach (var (name, value) in values)
-                {
-                    if (value == null)
-                    {
-                        key.DeleteValue(name, false);
-                    }
-                    else
-                    {
-                        key.SetValue(name, value);
-                    }
-                }
+                ServiceTestContainer.Restore(configuration.RegistryPath, saved);
             }
         }
     }

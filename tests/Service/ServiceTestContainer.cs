@@ -77,6 +77,38 @@ namespace Security.Tests.Service
             }
         }
 
+        /// <summary>
+        /// The values under a key of HKLM, to be put back by Restore.
+        /// </summary>
+        public static (string, object)[] Save(string path, params string[] names)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(path))
+            {
+                return Array.ConvertAll(names, name => (name, key.GetValue(name)));
+            }
+        }
+
+        /// <summary>
+        /// Puts back values saved by Save; a value that was absent is deleted.
+        /// </summary>
+        public static void Restore(string path, (string name, object value)[] values)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(path))
+            {
+                foreach (var (name, value) in values)
+                {
+                    if (value == null)
+                    {
+                        key.DeleteValue(name, false);
+                    }
+                    else
+                    {
+                        key.SetValue(name, value);
+                    }
+                }
+            }
+        }
+
         public void Dispose()
         {
             ResetPolicies();
@@ -88,11 +120,14 @@ namespace Security.Tests.Service
     }
 
     /// <summary>
-    /// A machine named TESTPC in the corp.test domain, with no network (offline factors only).
+    /// A machine named TESTPC in the corp.test domain, with no network (offline factors only)
+    /// unless a test sets Online.
     /// </summary>
     internal sealed class TestMachineState : IMachineState
     {
-        public bool IsNetworkAvailable() => false;
+        public bool Online { get; set; }
+
+        public bool IsNetworkAvailable() => this.Online;
 
         public string GetLocalMachineName() => "TESTPC";
 
