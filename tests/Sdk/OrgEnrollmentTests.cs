@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -104,6 +105,42 @@ namespace Security.Tests.Sdk
             Assert.Contains($"removed {enrollment.AuthenticatorEnrollmentId}", this.org.Output);
         }
 
+        [Fact]
+        public async Task UserVerificationKeyIsAddedAndRemovedOnTheDeviceAndAtTheServer()
+        {
+            var enrollment = await this.Enroll();
+            var id = enrollment.AuthenticatorEnrollmentId;
+            Assert.False(await this.accounts.HasValidUserVerificationKey(id));
+
+            Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.EnrollAuthenticatorUserVerification(id, await this.OrgToken(enrollment)));
+            Assert.True(await this.accounts.HasValidUserVerificationKey(id));
+            var method = (await this.accounts.GetVerificationMethodsAsync()).Single(m => enrollment.MethodEnrollmentIds.Contains(m.Id));
+            Assert.Contains($"updated {id}: user verification key {method.Credentials[VerificationCredentialType.UserPresence].Id}", this.org.Output);
+
+            Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.RemoveAuthenticatorUserVerification(id));
+            Assert.False(await this.accounts.HasValidUserVerificationKey(id));
+            Assert.Contains($"updated {id}: user verification key none", this.org.Output);
+        }
+
+        [Fact]
+        public async Task OrgPolicyIsReadFromTheOrgsAuthenticatorSettings()
+        {
+            // orgserver.json: user_verification PREFERRED, the signed_nonce method ACTIVE.
+            Assert.Equal(UvRequirementType.UvPreferred, await this.accounts.GetUvRequirement(new OktaOTDT(await this.org.IssueOtdt("alice")), this.org.Url));
+            Assert.True(await this.accounts.IsFastPassEnabledForOrg((await this.Enroll()).AuthenticatorEnrollmentId));
+        }
+
+        [Fact]
+        public async Task BootstrappingPayloadCarriesATokenTheOrgAcceptsForTheUser()
+        {
+            var enrollment = await this.Enroll();
+
+            var payload = await this.accounts.GetEnrollmentBootstrappingPayload(enrollment.AuthenticatorEnrollmentId);
+
+            Assert.Equal("aut1oktaverify", payload.AuthenticatorID);
+            Assert.Equal(UvRequirementType.UvPreferred, await this.accounts.GetUvRequirement(new OktaOTDT(payload.TransactionHandle), this.org.Url));
+        }
+
         private static string ResignWithAnotherKey(string token)
         {
             var parts = token.Split('.');
@@ -118,6 +155,17 @@ namespace Security.Tests.Sdk
         {
             var otdt = await this.org.IssueOtdt("alice");
             return await this.accounts.EnrollAuthenticator(new OktaOTDT(otdt), this.org.Url, new DeviceSignals(), enableUserVerification: false);
+        }
+
+        /// <summary>
+        /// The token the caller hands in stands for the user's org sign-in; OrgServer accepts one
+        /// signed with the enrollment's key, which the SDK's internal token maker produces.
+        /// </summary>
+        private async Task<IDeviceToken> OrgToken(IDeviceEnrollment enrollment)
+        {
+            var contextManager = typeof(AuthenticatorManagerBase).GetProperty("DeviceContextManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this.accounts);
+            var generate = contextManager.GetType().GetInterface("IDeviceContextManager").GetMethod("GenerateKeyAuthenticationToken");
+            return await (Task<IDeviceToken>)generate.Invoke(contextManager, new object[] { enrollment, this.org.Url, null, true });
         }
 
         private async Task<HttpStatusCode> PostChallenge(LoopbackAuthenticatorBinding loopback, DeviceChallengePostBody body)
@@ -143,6 +191,19 @@ namespace Security.Tests.Sdk
         }
 
         /// <summary>
+        /// The application approving the user's verification, as examples/SdkCaller does.
+        /// </summary>
+        private sealed class UserApproval : ICredentialEventHandler
+        {
+            public Func<CredentialEventType, CredentialEventPayload, Task<CredentialUsageContext>> OnUserInteractionRequested =>
+                (eventType, payload) => Task.FromResult(new CredentialUsageContext(IntPtr.Zero, "Verify it's you"));
+
+            public Action<CredentialEventType, CredentialEventPayload> OnCredentialEventUpdate => null;
+
+            public Func<CredentialEventType, AuthenticationRequiredEventPayload, Task<(IDeviceToken token, bool success)>> OnAuthenticationRequired => null;
+        }
+
+        /// <summary>
         /// The caller's part, as examples/SdkCaller does it, with the file key store.
         /// </summary>
         private sealed class TestProvider : Win32DeviceDependencyProvider
@@ -158,7 +219,7 @@ namespace Security.Tests.Sdk
             public override IAuthenticatorApplication GetAuthenticatorApplication() => new AuthenticatorApplication(ClientId);
 
             public override ICredentialOptions GetCredentialOptions() =>
-                new AuthenticatorCredentialOptions(AuthenticatorKeyCreationFlags.None, null, 2048, DeviceCredentialType.Rsa);
+                new AuthenticatorCredentialOptions(AuthenticatorKeyCreationFlags.None, new UserApproval(), 2048, DeviceCredentialType.Rsa);
 
             public override ILogger GetLogger() => new InMemoryLogger(1000);
 
