@@ -114,12 +114,13 @@ namespace Security.Tests.Sdk
 
             Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.EnrollAuthenticatorUserVerification(id, await this.OrgToken(enrollment)));
             Assert.True(await this.accounts.HasValidUserVerificationKey(id));
-            var method = (await this.accounts.GetVerificationMethodsAsync()).Single(m => enrollment.MethodEnrollmentIds.Contains(m.Id));
-            Assert.Contains($"updated {id}: user verification key {method.Credentials[VerificationCredentialType.UserPresence].Id}", this.org.Output);
+            var key = (await this.accounts.GetVerificationMethodsAsync()).Single(m => enrollment.MethodEnrollmentIds.Contains(m.Id)).Credentials[VerificationCredentialType.UserPresence];
+            Assert.Contains($"updated {id}: user verification key {key.Id}", this.org.Output);
 
             Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.RemoveAuthenticatorUserVerification(id));
             Assert.False(await this.accounts.HasValidUserVerificationKey(id));
             Assert.Contains($"updated {id}: user verification key none", this.org.Output);
+            Assert.False(OktaAuthenticator.GetService<ICredentialManager>().KeyExists(key));
         }
 
         [Fact]
