@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
+using Okta.Devices.SDK;
 using Okta.Devices.SDK.Communication;
 using Okta.Devices.SDK.Communication.Cbor;
 using Okta.Devices.SDK.Communication.Cbor.InvalidModels;
@@ -9,8 +10,21 @@ using Xunit;
 
 namespace Security.Tests.Sdk
 {
+    /// <summary>
+    /// ChunkingChannel logs through the static OktaAuthenticator.Logger, which other test classes
+    /// replace, so these tests run alone.
+    /// </summary>
+    [CollectionDefinition(nameof(CborChannelTests), DisableParallelization = true)]
+    [Collection(nameof(CborChannelTests))]
     public class CborChannelTests
     {
+        private readonly InMemoryLogger logger = new InMemoryLogger(1000);
+
+        public CborChannelTests()
+        {
+            OktaAuthenticator.Logger = this.logger;
+        }
+
         [Fact]
         public async Task CborUserCrossesAnInsecureChannelUnchanged()
         {
@@ -27,6 +41,37 @@ namespace Security.Tests.Sdk
         }
 
         [Fact]
+        public async Task CborUserLargerThanAChunkCrossesChunkingChannelsIntact()
+        {
+            var (near, far) = QueueChannel.Pair();
+            using var sender = new InsecureChannel(this.Chunking(near, ChunkingChannel.DefaultWriteTimeout));
+            using var receiver = new InsecureChannel(this.Chunking(far, ChunkingChannel.DefaultWriteTimeout));
+            var user = new CborUser("00u1", "ann.lee@example.com", "Ann", "Lee");
+            Assert.True(user.Serialize().Length > 2 * ChunkingChannel.DefaultChunkSize);
+
+            var read = receiver.Read<CborUser>(CancellationToken.None);
+            await sender.Write(user);
+            var received = await read;
+
+            Assert.Equal("00u1", received.Id);
+            Assert.Equal("ann.lee@example.com", received.PreferredUsername);
+            Assert.Equal("Lee", received.FamilyName);
+        }
+
+        [Fact]
+        public async Task ChunkThatIsNeverAcknowledgedIsRetriedOnceThenTheWriteTimesOut()
+        {
+            var (near, far) = QueueChannel.Pair();
+            using var sender = this.Chunking(near, TimeSpan.FromMilliseconds(200));
+
+            var write = sender.Write(new byte[40]);
+            Assert.Same(write, await Task.WhenAny(write, Task.Delay(TimeSpan.FromSeconds(10))));
+
+            await Assert.ThrowsAsync<TimeoutException>(() => write);
+            Assert.Equal(2, far.Waiting);
+        }
+
+        [Fact]
         public void ModelWithUnknownKeysIsRejected()
         {
             var bytes = new CborUserWithInvalidKeys("00u1", "ann@example.com", "Ann", "Lee").Serialize();
@@ -34,15 +79,43 @@ namespace Security.Tests.Sdk
             Assert.ThrowsAny<Exception>(() => bytes.Deserialize<CborUser>());
         }
 
+        private ChunkingChannel Chunking(IChannel wire, TimeSpan writeTimeout) =>
+            new ChunkingChannel(this.logger, wire, ChunkingChannel.DefaultChunkSize, writeTimeout, ChunkingChannel.DefaultReadTimeout, ChunkingChannel.DefaultNumberOfRetries);
+
+        /// <summary>
+        /// A wire that gives back what is written to it, or, made as a pair, gives one end what the
+        /// other end writes.
+        /// </summary>
         private sealed class QueueChannel : IChannel
         {
-            private readonly BlockingCollection<byte[]> messages = new BlockingCollection<byte[]>();
+            private readonly BlockingCollection<byte[]> inbox;
+            private readonly BlockingCollection<byte[]> outbox;
 
-            public Task<byte[]> Read(CancellationToken cancellationToken) => Task.FromResult(this.messages.Take(cancellationToken));
+            public QueueChannel()
+            {
+                this.inbox = this.outbox = new BlockingCollection<byte[]>();
+            }
+
+            private QueueChannel(BlockingCollection<byte[]> inbox, BlockingCollection<byte[]> outbox)
+            {
+                this.inbox = inbox;
+                this.outbox = outbox;
+            }
+
+            public int Waiting => this.inbox.Count;
+
+            public static (QueueChannel, QueueChannel) Pair()
+            {
+                var one = new BlockingCollection<byte[]>();
+                var other = new BlockingCollection<byte[]>();
+                return (new QueueChannel(one, other), new QueueChannel(other, one));
+            }
+
+            public Task<byte[]> Read(CancellationToken cancellationToken) => Task.FromResult(this.inbox.Take(cancellationToken));
 
             public Task Write(byte[] data)
             {
-                this.messages.Add(data);
+                this.outbox.Add(data);
                 return Task.CompletedTask;
             }
         }
