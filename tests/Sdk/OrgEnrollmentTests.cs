@@ -115,11 +115,11 @@ namespace Security.Tests.Sdk
             Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.EnrollAuthenticatorUserVerification(id, await this.OrgToken(enrollment)));
             Assert.True(await this.accounts.HasValidUserVerificationKey(id));
             var key = (await this.accounts.GetVerificationMethodsAsync()).Single(m => enrollment.MethodEnrollmentIds.Contains(m.Id)).Credentials[VerificationCredentialType.UserPresence];
-            Assert.Contains($"updated {id}: user verification key {key.Id}", this.org.Output);
+            this.org.WaitForLine($"updated {id}: user verification key {key.Id}");
 
             Assert.Equal(AuthenticatorOperationResult.Success, await this.accounts.RemoveAuthenticatorUserVerification(id));
             Assert.False(await this.accounts.HasValidUserVerificationKey(id));
-            Assert.Contains($"updated {id}: user verification key none", this.org.Output);
+            this.org.WaitForLine($"updated {id}: user verification key none");
             Assert.False(OktaAuthenticator.GetService<ICredentialManager>().KeyExists(key));
         }
 
