@@ -64,8 +64,8 @@ namespace Security.Tests.Sdk
             Assert.Same(enrollment, (await this.accounts.GetEnrollments()).Single());
             Assert.True(await this.accounts.IsEnrolled(enrollment.OrganizationId));
             var method = (await this.accounts.GetVerificationMethodsAsync()).Single(m => enrollment.MethodEnrollmentIds.Contains(m.Id));
-            Assert.Contains($"enrolled {enrollment.AuthenticatorEnrollmentId} for alice", this.org.Output);
-            Assert.Contains(method.Credentials[VerificationCredentialType.ProofOfPossession].Id, this.org.Output);
+            this.org.WaitForLine($"enrolled {enrollment.AuthenticatorEnrollmentId} for alice");
+            this.org.WaitForLine(method.Credentials[VerificationCredentialType.ProofOfPossession].Id);
 
             // The org answers a token signed with the enrolled key.
             Assert.Equal(UvRequirementType.UvPreferred, await this.accounts.GetUvRequirement(enrollment.AuthenticatorEnrollmentId));
@@ -82,6 +82,7 @@ namespace Security.Tests.Sdk
             Assert.True(bindings.AddBinding(loopback));
 
             var accepted = await this.PostChallenge(loopback, await this.org.MintChallenge("alice"));
+            this.org.WaitForLine("POST /device-challenge/verify");
             var verifyCalls = this.org.CountLines("POST /device-challenge/verify");
             var forged = await this.org.MintChallenge("alice");
             forged.ChallengeRequest = ResignWithAnotherKey(forged.ChallengeRequest);
@@ -102,7 +103,7 @@ namespace Security.Tests.Sdk
 
             Assert.Empty(await this.accounts.GetEnrollments());
             Assert.Empty(await OktaAuthenticator.GetService<IStorageManager>().GetAllAsync<DeviceEnrollment>());
-            Assert.Contains($"removed {enrollment.AuthenticatorEnrollmentId}", this.org.Output);
+            this.org.WaitForLine($"removed {enrollment.AuthenticatorEnrollmentId}");
         }
 
         [Fact]
