@@ -115,25 +115,35 @@ namespace Security.Tests.Service
             Assert.Equal(ChallengeResponseValidationResult.Success, await this.provider.ValidateUserResponseAsync(sessionId, password.Id, "password"));
         }
 
-        /// <summary>
-        /// DirectAuth's User-Agent asks ntdll for the Windows version, which is absent here, so its
-        /// calls throw before any request is sent; on Windows the wrong client secret fails them.
-        /// Either way the logon screen is told Failure and the session goes on.
-        /// </summary>
         [Fact]
-        public async Task DirectAuthChallengeFailureIsReportedAndTheSessionGoesOn()
+        public async Task DirectAuthPushWaitsForTheApprovalAndTheCodeIsChecked()
+        {
+            this.PointServiceAtOrg(true, ClientSecret);
+            var listener = (LogonListener)ServiceTestContainer.Get<IOktaDeviceAccessLogonListener>();
+            var started = await listener.StartLogonMessageHandler(new StartLogonDataContract { UserName = @"CORP\alice", GotPassword = true });
+            Assert.Equal(new[] { UserResponseType.External, UserResponseType.OTP }, started.MfaUserChallenges.Select(x => x.UserResponseType).ToArray());
+            var push = new ValidateUserResponseDataContract { SessionId = started.SessionId, ChallengeId = started.MfaUserChallenges[0].Id, UserResponse = string.Empty };
+            var code = new ValidateUserResponseDataContract { SessionId = started.SessionId, ChallengeId = started.MfaUserChallenges[1].Id, UserResponse = TotpLogonTests.WrongCode(this.aliceTotp) };
+
+            Assert.Equal(ChallengeResponseValidationResult.Success, (await listener.InitChallengeMessageHandlerAsync(new InitChallengeDataContract { SessionId = started.SessionId, ChallengeId = push.ChallengeId })).Result);
+            Assert.Equal(ChallengeResponseValidationResult.Retry, (await listener.ValidateUserResponseMessageHandlerAsync(push)).Result);
+            await this.org.ApprovePush("alice");
+            Assert.Equal(ChallengeResponseValidationResult.Success, (await listener.ValidateUserResponseMessageHandlerAsync(push)).Result);
+            Assert.Equal(ChallengeResponseValidationResult.Failure, (await listener.ValidateUserResponseMessageHandlerAsync(code)).Result);
+            code.UserResponse = this.aliceTotp.ComputeTotp();
+            Assert.Equal(ChallengeResponseValidationResult.Success, (await listener.ValidateUserResponseMessageHandlerAsync(code)).Result);
+        }
+
+        [Fact]
+        public async Task DirectAuthWithAWrongClientSecretFailsThePushAndTheSessionGoesOn()
         {
             this.PointServiceAtOrg(true, "wrong-secret");
             var listener = (LogonListener)ServiceTestContainer.Get<IOktaDeviceAccessLogonListener>();
             var started = await listener.StartLogonMessageHandler(new StartLogonDataContract { UserName = @"CORP\alice", GotPassword = true });
-            Assert.Equal(new[] { UserResponseType.External, UserResponseType.OTP }, started.MfaUserChallenges.Select(x => x.UserResponseType).ToArray());
 
             var push = await listener.InitChallengeMessageHandlerAsync(new InitChallengeDataContract { SessionId = started.SessionId, ChallengeId = started.MfaUserChallenges[0].Id });
-            var code = await listener.ValidateUserResponseMessageHandlerAsync(new ValidateUserResponseDataContract { SessionId = started.SessionId, ChallengeId = started.MfaUserChallenges[1].Id, UserResponse = this.aliceTotp.ComputeTotp() });
-
             Assert.Equal(ChallengeResponseValidationResult.Failure, push.Result);
-            Assert.Equal(ChallengeResponseValidationResult.Failure, code.Result);
-            Assert.Equal(2, this.provider.GetUserMfaChallengesForSession(started.SessionId).Count());
+            this.org.WaitForLine("POST /oauth2/v1/oob-authenticate -> 401");
             Assert.Null(listener.CompleteLogonMessageHandler(new CompleteLogonDataContract { SessionId = started.SessionId, IsCancelled = true }).ErrorMessage);
         }
 

@@ -69,8 +69,8 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The instances of a class, each with the properties this machine can tell: DMI for the
-        /// computer, BIOS serial and product UUID (else /etc/machine-id), /sys/block for the disk
+        /// The instances of a class, each with the properties this machine can tell: DMI (else the
+        /// device tree) for the computer, BIOS serial and product UUID (else /etc/machine-id), /sys/block for the disk
         /// drives, the mounted drives for the logical disks.
         /// </summary>
         private static IEnumerable<ManagementObject> Instances(string className)
@@ -79,12 +79,15 @@ namespace System.Management
             {
                 case "WIN32_COMPUTERSYSTEM":
                     var domain = Read("/proc/sys/kernel/domainname");
+
+                    // Without DMI, the device tree's first compatible entry names the board as "vendor,model".
+                    var board = Read("/sys/firmware/devicetree/base/compatible")?.Split('\0')[0].Split(new[] { ',' }, 2);
                     return new[]
                     {
                         new ManagementObject("Win32_ComputerSystem", new Dictionary<string, object>
                         {
-                            ["Manufacturer"] = Read("/sys/class/dmi/id/sys_vendor"),
-                            ["Model"] = Read("/sys/class/dmi/id/product_name"),
+                            ["Manufacturer"] = Read("/sys/class/dmi/id/sys_vendor") ?? board?[0],
+                            ["Model"] = Read("/sys/class/dmi/id/product_name") ?? board?[board.Length - 1],
                             ["Domain"] = domain == "(none)" ? null : domain,
                         }),
                     };
