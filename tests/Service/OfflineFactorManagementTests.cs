@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Moq;
 using Okta.DeviceAccess.Core.DataContracts;
 using Okta.DeviceAccess.Core.DataContracts.OfflineFactorManagementContracts;
 using Okta.DeviceAccess.Core.Types;
+using Okta.IdentityService.Bridge;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.InterprocessCommunication;
+using Okta.IdentityService.LogonProvider;
+using Okta.IdentityService.YubiKey;
 using OtpNet;
 using Xunit;
+using Yubico.YubiKey;
 
 namespace Security.Tests.Service
 {
@@ -25,7 +30,10 @@ namespace Security.Tests.Service
             this.service = service;
             ServiceTestContainer.ResetPolicies();
             this.listener = (OfflineFactorManagementListener)ServiceTestContainer.Get<IOfflineFactorManagementListener>();
+            YubiKeys.Attached = null;
         }
+
+        private static TestYubiKeyHelper YubiKeys => (TestYubiKeyHelper)ServiceTestContainer.Get<IYubiKeyHelper>();
 
         [Fact]
         public async Task TotpFactorIsCreatedActivatedListedAndDeleted()
@@ -73,6 +81,28 @@ namespace Security.Tests.Service
             var created = await this.SendAsync(new CreateOfflineFactorRequest { DisplayName = "Key", FactorType = OfflineFactorType.YubiKey }, account);
 
             Assert.Equal(ResultCode.NoYubiKeyFoundForEnrollment, created.ResultCode);
+        }
+
+        [Fact]
+        public async Task YubiKeyFactorIsCreatedOnTheAttachedKeyAndSignsTheUserIn()
+        {
+            var account = this.service.NewDomainUser("ivy");
+            YubiKeys.Attached = Mock.Of<IYubiKeyDevice>(x => x.SerialNumber == 20481357);
+
+            var created = (CreateOfflineFactorResponse)await this.SendAsync(new CreateOfflineFactorRequest { DisplayName = "Key", FactorType = OfflineFactorType.YubiKey }, account);
+            Assert.Equal(ResultCode.Success, created.ResultCode);
+            Assert.Equal(OfflineFactorStatus.Active, created.OfflineFactor.Status);
+
+            var provider = ServiceTestContainer.Get<IDesktopLogonProvider>();
+            var (sessionId, _) = await provider.StartUserLogonAsync(@"CORP\" + account.Username, true);
+            var yubiKey = Assert.Single(provider.GetUserMfaChallengesForSession(sessionId));
+            Assert.Equal(created.OfflineFactor.Name, yubiKey.Id);
+            Assert.Equal(UserResponseType.External, yubiKey.UserResponseType);
+            Assert.Equal(ChallengeResponseValidationResult.Success, (await provider.InitChallengeAsync(sessionId, yubiKey.Id)).Item1);
+            Assert.Equal(ChallengeResponseValidationResult.Success, await provider.ValidateUserResponseAsync(sessionId, yubiKey.Id, null));
+
+            YubiKeys.Attached = null;
+            Assert.Equal(ChallengeResponseValidationResult.YubiKeyNotFound, (await provider.InitChallengeAsync(sessionId, yubiKey.Id)).Item1);
         }
 
         private Task<BaseResultDataContract> SendAsync(BaseOfflineFactorManagementDataContract request, UserAccountName account)

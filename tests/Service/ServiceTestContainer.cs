@@ -7,6 +7,7 @@ using Okta.IdentityService;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.Injector;
 using Okta.IdentityService.YubiKey;
+using OtpNet;
 using SimpleInjector;
 using Xunit;
 using Yubico.YubiKey;
@@ -39,7 +40,7 @@ namespace Security.Tests.Service
             {
                 container.RegisterSingleton<IMachineState, TestMachineState>();
                 container.RegisterSingleton<IActiveDirectoryUtils, TestActiveDirectoryUtils>();
-                container.RegisterSingleton<IYubiKeyHelper, NoYubiKeyHelper>();
+                container.RegisterSingleton<IYubiKeyHelper, TestYubiKeyHelper>();
             });
             ResetPolicies();
         }
@@ -150,22 +151,29 @@ namespace Security.Tests.Service
     }
 
     /// <summary>
-    /// No YubiKey is attached.
+    /// No YubiKey is attached unless a test attaches one. The attached key keeps the credentials
+    /// written to it and answers with their TOTP codes, as the key's OATH application does.
     /// </summary>
-    internal sealed class NoYubiKeyHelper : IYubiKeyHelper
+    internal sealed class TestYubiKeyHelper : IYubiKeyHelper
     {
-        public IEnumerable<IYubiKeyDevice> GetAllYubiKeys() => Enumerable.Empty<IYubiKeyDevice>();
+        private readonly Dictionary<(int?, string, string), string> credentials = new Dictionary<(int?, string, string), string>();
 
-        public IYubiKeyDevice GetAttachedEnrolledYubiKey(IEnumerable<int?> listOfEnrolledSerialNumbers) => null;
+        public IYubiKeyDevice Attached { get; set; }
 
-        public IYubiKeyDevice GetYubiKeyBySerialNumber(int? serialNumber) => null;
+        public IEnumerable<IYubiKeyDevice> GetAllYubiKeys() => this.Attached == null ? Enumerable.Empty<IYubiKeyDevice>() : new[] { this.Attached };
 
-        public Task<string> GetTotpAsync(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName) => throw new InvalidOperationException("No YubiKey attached");
+        public IYubiKeyDevice GetAttachedEnrolledYubiKey(IEnumerable<int?> listOfEnrolledSerialNumbers) => this.GetAllYubiKeys().FirstOrDefault(x => listOfEnrolledSerialNumbers.Contains(x.SerialNumber));
 
-        public void SaveYubiKeyCredential(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName, string secret) => throw new InvalidOperationException("No YubiKey attached");
+        public IYubiKeyDevice GetYubiKeyBySerialNumber(int? serialNumber) => this.GetAllYubiKeys().FirstOrDefault(x => x.SerialNumber == serialNumber);
 
-        public void DeleteYubiKeyCredential(int? serialNumber, string issuer, string accountName)
+        public Task<string> GetTotpAsync(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName)
         {
+            var found = this.credentials.TryGetValue((yubiKeyDevice.SerialNumber, issuer, accountName), out var secret);
+            return Task.FromResult(found ? new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp() : null);
         }
+
+        public void SaveYubiKeyCredential(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName, string secret) => this.credentials[(yubiKeyDevice.SerialNumber, issuer, accountName)] = secret;
+
+        public void DeleteYubiKeyCredential(int? serialNumber, string issuer, string accountName) => this.credentials.Remove((serialNumber, issuer, accountName));
     }
 }
