@@ -70,8 +70,8 @@ namespace System.Management
 
         /// <summary>
         /// The instances of a class, each with the properties this machine can tell: DMI (else the
-        /// device tree) for the computer, BIOS serial and product UUID (else /etc/machine-id), /sys/block for the disk
-        /// drives, the mounted drives for the logical disks.
+        /// device tree) for the computer, BIOS serial and product UUID (else /etc/machine-id),
+        /// /sys/block for the disk drives, the mounted drives for the logical disks.
         /// </summary>
         private static IEnumerable<ManagementObject> Instances(string className)
         {
