@@ -36,7 +36,7 @@ namespace Security.Tests.Core
         }
 
         [Fact]
-        public void FinishedActivitiesReachAnalyticsAsSucceededAndFailedEvents()
+        public void FinishedActivitiesReachAnalyticsAsSucceededAndFailedEventsAlsoWhenTheyOverlap()
         {
             using (var logger = new OktaDeviceAccessFileLogger(this.configuration))
             {
@@ -45,10 +45,16 @@ namespace Security.Tests.Core
                 activityManager.EndActivity(succeeded, ActivityStatus.Succeeded);
                 var failed = activityManager.StartActivity(ActivityType.Enrollment);
                 activityManager.EndActivity(failed, ActivityStatus.Failed, ("ErrorMessage", "denied"));
+                var outer = activityManager.StartActivity(ActivityType.Authentication);
+                var inner = activityManager.StartActivity(ActivityType.Enrollment, false, ("SessionId", "s2"));
+                activityManager.EndActivity(inner, ActivityStatus.Succeeded);
+                activityManager.EndActivity(outer, ActivityStatus.Failed);
 
-                var log = this.WaitForLog(logger, "AuthenticationSucceeded", "EnrollmentFailed");
+                var log = this.WaitForLog(logger, "AuthenticationSucceeded", "EnrollmentFailed", "EnrollmentSucceeded", "AuthenticationFailed");
                 Assert.Contains("Analytics event AuthenticationSucceeded LocalReport=True SessionId=s1", log);
                 Assert.Contains("Analytics event EnrollmentFailed LocalReport=False ErrorMessage=denied", log);
+                Assert.Contains("Analytics event EnrollmentSucceeded LocalReport=False SessionId=s2", log);
+                Assert.Contains("Analytics event AuthenticationFailed LocalReport=False", log);
                 activityManager.Dispose();
             }
         }

@@ -60,9 +60,15 @@ namespace Okta.DeviceAccess.Core.Telemetry
                 // Reading ActivitySource builds the provider first, so a listener for this source
                 // exists; with no listener StartActivity returns null and the next line throws
                 // into the catch.
+                var previousActivity = Activity.Current;
+                Activity.Current = null;
                 var newActivity = ActivitySource.StartActivity(type.ToString());
-                // The trace ID is the tracking key. If another activity is already current on this
-                // flow, the new one becomes its child, shares its trace ID and is not added.
+                if (previousActivity != null)
+                {
+                    Activity.Current = previousActivity;
+                }
+                // The trace ID is the tracking key. Each tracked activity starts as a root, so it
+                // gets its own trace ID even if another activity is current on this flow.
                 string traceId = newActivity.TraceId.ToString();
 
                 // Track the activity and report its beginning
