@@ -267,7 +267,7 @@ namespace Okta.Devices.SDK.Authentication
         {
             // Matching is case-insensitive and the first match wins. Without a user id the
             // callback decides.
-            if (this.bindingEvent.UserId != null)
+            if (this.bindingEvent.UserId != null && enrollments != null)
             {
                 foreach (var e in enrollments)
                 {
