@@ -145,7 +145,7 @@ namespace Okta.Devices.SDK.Bindings
 
             // A failed upgrade to the authentication scenario is only logged; initialization still
             // succeeds.
-            if (!this.trackedOperation.UpgradeToScenario(TelemetryScenarioKey.Authentication.ToString()))
+            if (!(this.trackedOperation?.UpgradeToScenario(TelemetryScenarioKey.Authentication.ToString()) ?? false))
             {
                 OktaAuthenticator.Logger.WriteWarningEx(
                     $"Failed to upgrade authentication from {this.Receiver}.");
