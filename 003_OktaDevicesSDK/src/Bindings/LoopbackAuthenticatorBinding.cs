@@ -283,6 +283,7 @@ namespace Okta.Devices.SDK.Bindings
             // cancellation.
             this.EnsureCancelled();
             this.cancellationTokenSource = new CancellationTokenSource();
+            this.closing = false;
 
             // Start waiting for callback for request at this prefix
             this.httpListener.BeginGetContext(
