@@ -51,6 +51,7 @@ namespace Okta.Devices.SDK.Communication
 
             bool awaitResponse = false;
             TaskCompletionSource<byte[]> tcs = null;
+            byte[] response = null;
             // This check and the enqueue of a waiter share a lock with Provide's check. So each
             // piece of data is either queued or handed to a waiter, never both.
             lock (this.dataLock)
@@ -67,6 +68,15 @@ namespace Okta.Devices.SDK.Communication
                 {
                     tcs = new TaskCompletionSource<byte[]>();
                     this.awaitingData.Enqueue(tcs);
+                }
+                else
+                {
+                    this.Logger.WriteDebugEx("Dequeueing provided data.");
+                    // If the dequeue fails, response is null and null is returned.
+                    if (!this.providedData.TryDequeue(out response))
+                    {
+                        OktaAuthenticator.Logger.WriteWarningEx("Failed to get value from concurrent queue.");
+                    }
                 }
             }
 
@@ -86,13 +96,6 @@ namespace Okta.Devices.SDK.Communication
                 return result;
             }
 
-            this.Logger.WriteDebugEx("Dequeueing provided data.");
-            // If the dequeue fails, response is null and null is returned.
-            if (!this.providedData.TryDequeue(out var response))
-            {
-                OktaAuthenticator.Logger.WriteWarningEx("Failed to get value from concurrent queue.");
-            }
-
             return response;
         }
 
@@ -105,12 +108,13 @@ namespace Okta.Devices.SDK.Communication
             }
 
             bool send = false;
+            TaskCompletionSource<byte[]> tcs = null;
             this.Logger.WriteDebugEx("Data provided.");
             lock (this.dataLock)
             {
                 // A waiting reader takes the data directly. Its task is completed after the lock
                 // is released.
-                if (this.awaitingData.Count > 0)
+                if (this.awaitingData.TryDequeue(out tcs))
                 {
                     send = true;
                 }
@@ -124,10 +128,6 @@ namespace Okta.Devices.SDK.Communication
             if (send)
             {
                 this.Logger.WriteDebugEx("Sending provided data directly to caller.");
-                if (!this.awaitingData.TryDequeue(out var tcs))
-                {
-                    OktaAuthenticator.Logger.WriteWarningEx("Failed to get value from concurrent queue.");
-                }
 
                 if (!tcs.TrySetResult(data))
                 {
