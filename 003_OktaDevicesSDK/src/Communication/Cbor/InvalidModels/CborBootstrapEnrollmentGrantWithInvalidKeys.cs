@@ -28,8 +28,10 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
         /// <param name="useInvalidKeys"> Specifies if invalid keys will be used. If set to false the value of <see cref="OTDTCborKey"/> will be "validOTDTCborKey" </param>
         public CborBootstrapEnrollmentGrantWithInvalidKeys(bool useInvalidKeys = true)
         {
-            // MapEntries is empty here, so this always runs; with UseInvalidKeys still false it
-            // adds the "valid" key names.
+            UseInvalidKeys = useInvalidKeys;
+
+            // MapEntries is empty here, so this always runs; it adds the key names matching
+            // useInvalidKeys.
             if (MapEntries.Count < 1)
             {
                 MapEntries.Add(OTDTCborKey, null);
@@ -42,6 +44,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
             // until then GetCborModel cannot match this type.
             if (Keys.Count < 1)
             {
+                UseInvalidKeys = false;
+
                 Keys.Add(OTDTCborKey);
                 Keys.Add(OrgUrlCborKey);
                 Keys.Add(UserCborKey);
@@ -57,8 +61,7 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
                 Keys.Add(IssuerCborKey);
             }
 
-            // The flag is set last, so entries added above always use the "valid" names even when
-            // useInvalidKeys is true.
+            // The flag is set again last, since filling Keys above may have changed it.
             UseInvalidKeys = useInvalidKeys;
         }
 

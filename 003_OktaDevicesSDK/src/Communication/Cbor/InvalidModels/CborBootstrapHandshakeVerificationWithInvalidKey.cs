@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
 {
     /// <summary>
-    /// MapEntries is filled in the constructor with the "valid" key name, since UseInvalidKeys is
-    /// still false at that point.
+    /// MapEntries is filled in the constructor with the key name matching useInvalidKeys.
     /// </summary>
     internal class CborBootstrapHandshakeVerificationWithInvalidKey : ICborModel
     {
@@ -21,6 +20,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
         /// </summary>
         public CborBootstrapHandshakeVerificationWithInvalidKey(bool useInvalidKeys = true)
         {
+            UseInvalidKeys = useInvalidKeys;
+
             if (MapEntries.Count < 1)
             {
                 MapEntries.Add(BootstrapHandshakeVerificationCborKey, null);
@@ -30,6 +31,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
             // "invalid" names via the flag toggle.
             if (Keys.Count < 1)
             {
+                UseInvalidKeys = false;
+
                 Keys.Add(BootstrapHandshakeVerificationCborKey);
 
                 UseInvalidKeys = true;
@@ -37,8 +40,7 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
                 Keys.Add(BootstrapHandshakeVerificationCborKey);
             }
 
-            // Set after filling MapEntries; when true, Message uses the "invalid" name, which the
-            // setter then adds as a second entry.
+            // The flag is set again last, since filling Keys above may have changed it.
             UseInvalidKeys = useInvalidKeys;
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
 {
     /// <summary>
-    /// The key name depends on UseInvalidKeys; MapEntries starts with only the "valid" name.
+    /// The key name depends on UseInvalidKeys; MapEntries starts with only the matching name.
     /// </summary>
     internal class CborPublicKeyWithInvalidKey : ICborModel
     {
@@ -20,6 +20,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
         /// </summary>
         public CborPublicKeyWithInvalidKey(bool useInvalidKeys = true)
         {
+            UseInvalidKeys = useInvalidKeys;
+
             if (MapEntries.Count < 1)
             {
                 MapEntries.Add(PublicKeyCborKey, null);
@@ -29,6 +31,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
             // type until then.
             if (Keys.Count < 1)
             {
+                UseInvalidKeys = false;
+
                 Keys.Add(PublicKeyCborKey);
 
                 UseInvalidKeys = true;
@@ -36,8 +40,7 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
                 Keys.Add(PublicKeyCborKey);
             }
 
-            // Assigned last so the initial MapEntries key is always the "valid" name regardless of
-            // the argument.
+            // The flag is set again last, since filling Keys above may have changed it.
             UseInvalidKeys = useInvalidKeys;
         }
 

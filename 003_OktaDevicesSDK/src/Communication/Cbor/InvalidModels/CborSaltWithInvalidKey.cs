@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
 {
     /// <summary>
-    /// The key name depends on UseInvalidKeys; MapEntries starts with only the "valid" name.
+    /// The key name depends on UseInvalidKeys; MapEntries starts with only the matching name.
     /// </summary>
     internal class CborSaltWithInvalidKey : ICborModel
     {
@@ -17,6 +17,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
 
         public CborSaltWithInvalidKey(bool useInvalidKeys = true)
         {
+            UseInvalidKeys = useInvalidKeys;
+
             if (MapEntries.Count < 1)
             {
                 MapEntries.Add(SaltCborKey, null);
@@ -26,6 +28,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
             // through the toggle.
             if (Keys.Count < 1)
             {
+                UseInvalidKeys = false;
+
                 Keys.Add(SaltCborKey);
 
                 UseInvalidKeys = true;
@@ -33,8 +37,7 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
                 Keys.Add(SaltCborKey);
             }
 
-            // When true, Value reads and writes the "invalid" name, which is not among the initial
-            // entries.
+            // The flag is set again last, since filling Keys above may have changed it.
             UseInvalidKeys = useInvalidKeys;
         }
 

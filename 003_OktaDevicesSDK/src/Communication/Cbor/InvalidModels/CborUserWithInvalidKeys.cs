@@ -21,8 +21,9 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
 
         public CborUserWithInvalidKeys(bool useInvalidKeys = true)
         {
-            // Always runs with UseInvalidKeys false, so MapEntries starts with the four "valid"
-            // names.
+            UseInvalidKeys = useInvalidKeys;
+
+            // MapEntries starts with the four names matching useInvalidKeys.
             if (MapEntries.Count < 1)
             {
                 MapEntries.Add(IdCborKey, null);
@@ -35,6 +36,8 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
             // batches registers eight names in all.
             if (Keys.Count < 1)
             {
+                UseInvalidKeys = false;
+
                 Keys.Add(IdCborKey);
                 Keys.Add(PreferredUsernameCborKey);
                 Keys.Add(GivenNameCborKey);
@@ -48,8 +51,7 @@ namespace Okta.Devices.SDK.Communication.Cbor.InvalidModels
                 Keys.Add(FamilyNameCborKey);
             }
 
-            // Set after MapEntries is filled; with true, the setters add four "invalid" entries
-            // next to the null "valid" ones.
+            // The flag is set again last, since filling Keys above may have changed it.
             UseInvalidKeys = useInvalidKeys;
         }
         
