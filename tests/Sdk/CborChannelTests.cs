@@ -59,7 +59,7 @@ namespace Security.Tests.Sdk
         }
 
         [Fact]
-        public async Task ChunkThatIsNeverAcknowledgedIsRetriedOnceThenTheWriteTimesOut()
+        public async Task ChunkThatIsNeverAcknowledgedIsRetriedOnceThenTheWriteTimesOutAndTheNextWriteIsSentAgain()
         {
             var (near, far) = QueueChannel.Pair();
             using var sender = this.Chunking(near, TimeSpan.FromMilliseconds(200));
@@ -69,6 +69,8 @@ namespace Security.Tests.Sdk
 
             await Assert.ThrowsAsync<TimeoutException>(() => write);
             Assert.Equal(2, far.Waiting);
+            await Assert.ThrowsAsync<TimeoutException>(() => sender.Write(new byte[40]));
+            Assert.Equal(4, far.Waiting);
         }
 
         [Fact]

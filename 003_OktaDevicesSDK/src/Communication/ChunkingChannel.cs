@@ -117,6 +117,11 @@ namespace Okta.Devices.SDK.Communication
                 cts?.Dispose();
                 readCancellationTokenSource?.Dispose();
                 this.readTimeoutTimer?.Stop();
+                if (returnValue == null)
+                {
+                    this.currentRead = null;
+                }
+                reading = false;
             }
 
             this.logger.WriteDebugEx("Exiting method.");
@@ -140,6 +145,7 @@ namespace Okta.Devices.SDK.Communication
             if (data == null)
             {
                 this.logger.WriteErrorEx("Paramater data is null.");
+                writing = false;
                 throw new ArgumentNullException(nameof(data));
             }
 
@@ -202,8 +208,14 @@ namespace Okta.Devices.SDK.Communication
                     if (numRetries >= this.maxNumWriteRetries)
                     {
                         this.logger.WriteErrorEx("Exceeded max number of allowed write retries.");
+                        writing = false;
                         throw;
                     }
+                }
+                catch (Exception)
+                {
+                    writing = false;
+                    throw;
                 }
                 finally
                 {
@@ -427,7 +439,15 @@ namespace Okta.Devices.SDK.Communication
                         }
                         else
                         {
-                            await this.SendAcknowledgement(index).ConfigureAwait(false);
+                            try
+                            {
+                                await this.SendAcknowledgement(index).ConfigureAwait(false);
+                            }
+                            catch (Exception)
+                            {
+                                readingDataPacket = false;
+                                throw;
+                            }
 
                             if (cancellationToken.IsCancellationRequested)
                             {
