@@ -12,8 +12,8 @@ namespace Okta.Devices.SDK.Extensions
     public static class StorageExtensions
     {
         /// <summary>
-        /// Set only by SerializeAndEncrypt. Until an encryption has run in this process it is 0,
-        /// and decryption then treats the whole blob as ciphertext with an empty IV.
+        /// Set by SerializeAndEncrypt. If no encryption has run in this process yet, decryption
+        /// learns it from the IV of a throwaway encryption of empty data.
         /// </summary>
         private static int ivLength;
         private const char TypeDelimiter = '|';
@@ -21,6 +21,11 @@ namespace Okta.Devices.SDK.Extensions
         internal static T DeserializeAndDecrypt<T>(this string value, IEncryptionManager encryptionManager) where T : new()
         {
             var valueBytes = Convert.FromBase64String(value);
+            if (ivLength == 0)
+            {
+                var (_, probeIv) = encryptionManager.EncryptData(new byte[0]);
+                ivLength = probeIv.Length;
+            }
             // Blob layout is IV followed by ciphertext, Base64-encoded. The IV length must match
             // the one used when encrypting.
             var iv = valueBytes.Take(ivLength).ToArray();
