@@ -176,7 +176,7 @@ namespace Okta.Devices.SDK.Identity
 
         private string Serialize<TValue>(TValue value)
         {
-            return OktaJsonObject.Serialize(value, typeof(TValue)).ToBase64NoPadding();
+            return OktaJsonObject.Serialize(value, typeof(TValue)).ToUrlSafeBase64NoPadding();
         }
     }
 }
