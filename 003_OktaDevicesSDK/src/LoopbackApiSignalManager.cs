@@ -77,11 +77,19 @@ namespace Okta.Devices.SDK
 
             try
             {
-                // The challenge travels as a header token only for Header authentication. For any
-                // other type the request is sent without a token.
+                // The challenge travels as a header token for Header authentication and as the
+                // request body for Body authentication. With None it is not sent.
                 IDeviceToken token = pluginAuthenticationType == PluginAuthenticationType.Header ? 
                     new OktaAccessToken(deviceChallengeRequest) : null;
-                httpRequest = new HttpRequestMessage(HttpMethod.Get, location);
+                if (pluginAuthenticationType == PluginAuthenticationType.Body)
+                {
+                    data = new StringContent(deviceChallengeRequest);
+                    httpRequest = new HttpRequestMessage(HttpMethod.Post, location) { Content = data };
+                }
+                else
+                {
+                    httpRequest = new HttpRequestMessage(HttpMethod.Get, location);
+                }
                 response = await webClient.SendMessageAsync(httpRequest, token).ConfigureAwait(false);
                 string serializedSignal = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
