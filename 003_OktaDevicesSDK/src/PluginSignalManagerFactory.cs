@@ -94,12 +94,15 @@ namespace Okta.Devices.SDK
             // No collectors means the background task never reached its loop in time, for example
             // while waiting on queued cache work. Every requested integration then gets a timeout
             // error. An empty request also ends here and yields an empty result.
-            if (collectors.Count == 0)
+            lock (collectors)
             {
-                return integrations.Select(i => PluginSignal.CreateError(i, unchecked((int) 0x80070102), "Cache refresh timeout."));
-            }
+                if (collectors.Count == 0)
+                {
+                    return integrations.Select(i => PluginSignal.CreateError(i, unchecked((int) 0x80070102), "Cache refresh timeout."));
+                }
 
-            return collectors.Select(c => c.Result);
+                return collectors.Select(c => c.Result).ToList();
+            }
         }
 
         public void Dispose()
@@ -196,11 +199,14 @@ namespace Okta.Devices.SDK
             var tasks = new List<Task>();
             try
             {
-                foreach (string integration in integrations)
+                lock (collectors)
                 {
-                    var plugin = new SignalCollectionOperation(integration, GetManagerImmediately(integration));
-                    collectors.Add(plugin);
-                    tasks.Add(plugin.RunCollection(deviceChallengeRequest, token));
+                    foreach (string integration in integrations)
+                    {
+                        var plugin = new SignalCollectionOperation(integration, GetManagerImmediately(integration));
+                        collectors.Add(plugin);
+                        tasks.Add(plugin.RunCollection(deviceChallengeRequest, token));
+                    }
                 }
 
                 await Task.WhenAll(tasks).ConfigureAwait(false);
@@ -209,9 +215,12 @@ namespace Okta.Devices.SDK
             finally
             {
                 // Collectors are disposed even when a collection task throws.
-                foreach (var collector in collectors)
+                lock (collectors)
                 {
-                    collector.Dispose();
+                    foreach (var collector in collectors)
+                    {
+                        collector.Dispose();
+                    }
                 }
             }
         }
@@ -314,6 +323,12 @@ namespace Okta.Devices.SDK
                 return;
             }
 
+            if (fileMap.TryGetValue(path, out var previousName) &&
+                !previousName.Equals(configuration.Name, StringComparison.OrdinalIgnoreCase))
+            {
+                DeleteConfiguration(path);
+            }
+
             if (pluginProvider.TryGetPluginManager(configuration, out var manager))
             {
                 OktaAuthenticator.Logger.WriteInfoEx($"Refreshing plugin {configuration.Name}.");
@@ -371,12 +386,20 @@ namespace Okta.Devices.SDK
         }
 
         /// <summary>
-        /// Renames are only logged and leave the cache unchanged.
+        /// Renames drop the plugin under the old path and load the manifest under the new path.
         /// </summary>
         private void OnFileRenamed(object source, RenamedEventArgs e)
         {
             OktaAuthenticator.Logger.WriteDebugEx(
                 $"Received file rename notification for {CleanFilePath(e.OldFullPath)} to {CleanFilePath(e.FullPath)}");
+            cacheTasks.Enqueue(Task.Run(() =>
+            {
+                DeleteConfiguration(e.OldFullPath);
+                if (string.Equals(Path.GetExtension(e.FullPath), Path.GetExtension(FileMatchPattern), StringComparison.OrdinalIgnoreCase))
+                {
+                    UpdateConfiguration(e.FullPath);
+                }
+            }));
         }
 
         private PluginConfiguration ReadConfiguration(string file)
