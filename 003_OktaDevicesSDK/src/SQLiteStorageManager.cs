@@ -222,15 +222,18 @@ namespace Okta.Devices.SDK
         /// </summary>
         private static string GetTableName<T>()
         {
-            if (tableNameMap.TryGetValue(typeof(T), out var value))
+            lock (tableNameMap)
             {
+                if (tableNameMap.TryGetValue(typeof(T), out var value))
+                {
+                    return value;
+                }
+
+                var schemaAttribute = Attribute.GetCustomAttribute(typeof(T), typeof(TableAttribute)) as TableAttribute;
+                value = schemaAttribute == null || string.IsNullOrEmpty(schemaAttribute.Name) ? typeof(T).Name : schemaAttribute.Name;
+                tableNameMap[typeof(T)] = value;
                 return value;
             }
-
-            var schemaAttribute = Attribute.GetCustomAttribute(typeof(T), typeof(TableAttribute)) as TableAttribute;
-            value = schemaAttribute == null || string.IsNullOrEmpty(schemaAttribute.Name) ? typeof(T).Name : schemaAttribute.Name;
-            tableNameMap[typeof(T)] = value;
-            return value;
         }
 
         private SQLiteAsyncConnection InitializeDBConnection(string storeDirectory, string storeName, byte[] secretBytes = null)
