@@ -310,15 +310,16 @@ namespace Okta.Devices.SDK
             {
                 return CachedSignal;
             }
-            // The callback reads the field when cancellation fires, not the source in use when
-            // registering.
-            cancellationToken.Register(() =>
+            // Cancellation only ends this caller's wait, the shared source is left untouched.
+            var cancelled = new TaskCompletionSource<bool>();
+            var registration = cancellationToken.Register(() =>
             {
-                completionSource.TrySetCanceled();
+                cancelled.TrySetCanceled();
             });
             try
             {
-                await completionSource.Task.ConfigureAwait(false);
+                var finished = await Task.WhenAny(completionSource.Task, cancelled.Task).ConfigureAwait(false);
+                await finished.ConfigureAwait(false);
                 return CachedSignal;
             }
             catch (TaskCanceledException ex)
@@ -326,6 +327,10 @@ namespace Okta.Devices.SDK
                 OktaAuthenticator.Logger.WriteInfoEx($"Cache signal cancelled: {ex.Message}");
                 return PluginSignal.CreateError(Configuration, unchecked((int)0x80070102),
                     "Collecting plugin signals cancelled");
+            }
+            finally
+            {
+                registration.Dispose();
             }
         }
 
