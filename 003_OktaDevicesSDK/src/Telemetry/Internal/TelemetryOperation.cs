@@ -23,7 +23,7 @@ namespace Okta.Devices.SDK.Telemetry.Internal
         /// </summary>
         private readonly List<(string, object)> scenarioDataBag;
         /// <summary>
-        /// Points at this instance for roots and scenarios, and at the parent otherwise, so a
+        /// Points at this instance for roots and scenarios, and at the parent's root otherwise, so a
         /// grandchild shares whatever bag its parent resolved to.
         /// </summary>
         private readonly TelemetryOperation rootScenario;
@@ -47,7 +47,7 @@ namespace Okta.Devices.SDK.Telemetry.Internal
             }
             else
             {
-                this.rootScenario = parent;
+                this.rootScenario = parent.rootScenario;
             }
 
             // Path is fixed at construction from the parent path. Renaming through an upgrade
