@@ -106,7 +106,7 @@ namespace Okta.Devices.SDK.Telemetry
         public void TrackEvent(string name, params (string key, object value)[] eventData)
         {
             // Path and scenario data come from the innermost operation of the calling flow.
-            this.tracker.TrackEvent(new TelemetryEventData(name, this.CurrentOperation?.Path, this.CurrentOperation?.ScenarioData.SafeUnion(eventData)));
+            this.tracker.TrackEvent(new TelemetryEventData(name, this.CurrentOperation?.Path, (this.CurrentOperation?.ScenarioData).SafeUnion(eventData)));
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Okta.Devices.SDK.Telemetry
         /// <param name="eventData">The event data.</param>
         public void ReportError(string message, Exception ex, params (string key, object value)[] eventData)
         {
-            this.tracker.TrackError(new TelemetryErrorData(message, this.CurrentOperation?.Path, ex, this.CurrentOperation?.ScenarioData.SafeUnion(eventData)));
+            this.tracker.TrackError(new TelemetryErrorData(message, this.CurrentOperation?.Path, ex, (this.CurrentOperation?.ScenarioData).SafeUnion(eventData)));
         }
 
         /// <summary>
@@ -256,6 +256,7 @@ namespace Okta.Devices.SDK.Telemetry
             if (operation.IsDiscarded)
             {
                 this.WriteDebugEx($"Discarding operation {operation.Name}, not reporting telemetry.");
+                return;
             }
 
             this.WriteInfo(null, $"Finished operation {operation.Name} with status {status}");
