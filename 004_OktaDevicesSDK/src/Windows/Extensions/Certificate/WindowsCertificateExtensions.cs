@@ -67,11 +67,15 @@ namespace Okta.Devices.SDK.Windows.Extensions.Certificate
                 throw new ArgumentNullException(nameof(store));
             }
 
-            // Substring(3) drops the first three characters, which assumes a prefix such as "CN="
-            // is always present. A name shorter than three characters throws, and a null name
-            // passes null to Find.
+            // An optional "CN=" prefix is dropped before the search; other names are used as
+            // given, and a null name passes null to Find.
             return store.Certificates
-                .Find(X509FindType.FindBySubjectName, commonName?.Substring(3), validOnly).Cast<X509Certificate2>();
+                .Find(
+                    X509FindType.FindBySubjectName,
+                    commonName != null && commonName.StartsWith("CN=", StringComparison.OrdinalIgnoreCase)
+                        ? commonName.Substring(3)
+                        : commonName,
+                    validOnly).Cast<X509Certificate2>();
         }
 
         /// <summary>
