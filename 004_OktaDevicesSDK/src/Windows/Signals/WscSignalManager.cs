@@ -86,9 +86,12 @@ namespace Okta.Devices.SDK.Windows.Signals
 
                 var result = this.securityCenterManager.CheckWindowSecurityCenterStatus(providerType);
                 var singalKey = providerType.JsonSerialize();
-                // The status is recorded even on failure, so every queried provider appears in
-                // signalMap alongside its error entry.
-                signalMap[singalKey] = result.Result.JsonSerialize();
+                // The status is recorded only on success; a failed provider appears in errorMap
+                // instead.
+                if (result.IsSuccess)
+                {
+                    signalMap[singalKey] = result.Result.JsonSerialize();
+                }
 
                 if (!result.IsSuccess)
                 {
@@ -114,8 +117,8 @@ namespace Okta.Devices.SDK.Windows.Signals
 
             PluginSignal resultSignal;
 
-            // signalMap is empty only when cancellation happened before the first provider was
-            // queried.
+            // signalMap is empty when cancellation happened before the first provider was
+            // queried or when every queried provider failed.
             if (signalMap.Any())
             {
                 var signalText = signalMap.Serialize();
@@ -128,7 +131,7 @@ namespace Okta.Devices.SDK.Windows.Signals
                 resultSignal = PluginSignal.CreateError(
                     this.Configuration,
                     isAborted ? IntegrationErrorCodes.Aborted : IntegrationErrorCodes.Error_NotFound,
-                    "Did not collect any signals");
+                    errorMap.Any() ? errorMap.Serialize() : "Did not collect any signals");
             }
 
             return resultSignal;
