@@ -27,7 +27,7 @@ namespace Okta.Devices.SDK.Win32
         public CertificateStoreWatcher(StoreLocation location, StoreName name)
             : base(
                 location == StoreLocation.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser,
-                $"SOFTWARE\\\\Microsoft\\\\SystemCertificates\\\\{name}",
+                $"SOFTWARE\\\\Microsoft\\\\SystemCertificates\\\\{GetStoreKeyName(name)}",
                 RegistryChangeEventType.RegistryTreeChangeEvent)
         {
             Location = location;
@@ -119,6 +119,14 @@ namespace Okta.Devices.SDK.Win32
         #region Private Helper Methods
 
         /// <summary>
+        /// Returns the registry key and folder name of a certificate store.
+        /// </summary>
+        private static string GetStoreKeyName(StoreName name)
+        {
+            return name == StoreName.CertificateAuthority ? "CA" : name.ToString();
+        }
+
+        /// <summary>
         /// Initializes the file system watcher when the certificate store location is current
         /// user.
         /// </summary>
@@ -133,7 +141,7 @@ namespace Okta.Devices.SDK.Win32
             var certificateFolderLocation = Path.Combine(
                 applicationData,
                 SystemCertificateFolderPathPrefix,
-                this.Name.ToString(),
+                GetStoreKeyName(this.Name),
                 SystemCertificateFolderPathSuffix);
 
             // A missing folder is not an error; the store is then watched through the registry
