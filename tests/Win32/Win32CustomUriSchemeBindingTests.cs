@@ -16,8 +16,8 @@ namespace Security.Tests.Win32
             {
                 binding.Configure();
 
-                using (var key = Registry.CurrentUser.OpenSubKey(scheme))
-                using (var command = Registry.CurrentUser.OpenSubKey(scheme + @"\shell\open\command"))
+                using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + scheme))
+                using (var command = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + scheme + @"\shell\open\command"))
                 {
                     Assert.Equal($"URL:{scheme} Protocol", key.GetValue(null));
                     Assert.Equal(string.Empty, key.GetValue("URL Protocol"));
@@ -26,7 +26,7 @@ namespace Security.Tests.Win32
             }
             finally
             {
-                Registry.CurrentUser.DeleteSubKeyTree(scheme, throwOnMissingSubKey: false);
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + scheme, throwOnMissingSubKey: false);
             }
         }
     }

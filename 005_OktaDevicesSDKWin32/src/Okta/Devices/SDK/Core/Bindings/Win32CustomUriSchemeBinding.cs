@@ -48,7 +48,10 @@ namespace Okta.Devices.SDK.Core.Bindings
         {
             // Machine context writes under HKEY_LOCAL_MACHINE, which needs write access to that
             // hive; user context writes only for the current user.
-            CreateCustomUri(MachineContext ? Registry.LocalMachine : Registry.CurrentUser);
+            using (RegistryKey classesKey = (MachineContext ? Registry.LocalMachine : Registry.CurrentUser).CreateSubKey(@"Software\Classes"))
+            {
+                CreateCustomUri(classesKey);
+            }
         }
 
         #endregion
