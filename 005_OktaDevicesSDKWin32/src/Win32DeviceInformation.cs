@@ -106,16 +106,16 @@ namespace Okta.Devices.SDK.Win32
 
         /// <summary>
         /// Any of the three values can be null when WMI lacks the property, and obj itself is null
-        /// when the query fails or finds nothing, which makes the indexer throw.
+        /// when the query fails or finds nothing, in which case all three are null.
         /// </summary>
         private static (string Manufacturer, string Model, string Domain) GetComputerSystemProperties()
         {
             using var obj = GetManagementObject("Win32_ComputerSystem", @"ROOT\CIMV2");
 
             return (
-                (string)obj["Manufacturer"],
-                (string)obj["Model"],
-                (string)obj["Domain"]);
+                (string)obj?["Manufacturer"],
+                (string)obj?["Model"],
+                (string)obj?["Domain"]);
         }
 
         /// <summary>
@@ -272,8 +272,13 @@ namespace Okta.Devices.SDK.Win32
 
             try
             {
-                // A failed query returns null here, which makes the foreach throw.
+                // A failed query returns null here, which yields no drives.
                 rootCollection = GetManagementObjectCollection(fullQuery);
+
+                if (rootCollection == null)
+                {
+                    return fixedDriveNames;
+                }
 
                 foreach (ManagementObject rootObject in rootCollection)
                 {
@@ -284,7 +289,7 @@ namespace Okta.Devices.SDK.Win32
 
                     using var associatedCollection = GetManagementObjectCollection(fullQuery);
 
-                    if (associatedCollection.Count > 0)
+                    if (associatedCollection?.Count > 0)
                     {
                         fixedDriveNames.Add(rootObject["DeviceID"].ToString());
                     }
@@ -335,7 +340,7 @@ namespace Okta.Devices.SDK.Win32
             {
                 managementObject = GetManagementObject(className);
 
-                return (string)managementObject[objectName];
+                return (string)managementObject?[objectName];
             }
             catch (ManagementException mex)
             {

@@ -25,8 +25,8 @@ namespace Okta.IdentityService.DirectAuth
             // Get Hardware Info
             using (ManagementObject mo = GetManagementObject("Win32_ComputerSystem"))
             {
-                deviceInfo.Manufacturer = (string)mo["Manufacturer"];
-                deviceInfo.Model = (string)mo["Model"];
+                deviceInfo.Manufacturer = (string)mo?["Manufacturer"];
+                deviceInfo.Model = (string)mo?["Model"];
             }
 
             deviceInfo.OsVersion = NativeMethods.GetNativeOsVersion();
