@@ -187,7 +187,7 @@ namespace Okta.IdentityService.InterprocessCommunication
 
                     memoryStream.Write(buffer, 0, numRead);
                 }
-                while (numRead == buffer.Length);
+                while (numRead == buffer.Length && !(serverStream.ReadMode == PipeTransmissionMode.Message && serverStream.IsMessageComplete));
 
                 memoryStream.Position = 0;
                 var byteArray = memoryStream.ToArray();
