@@ -20,7 +20,7 @@ namespace Security.Tests.Service
         }
 
         [Fact]
-        public void MfaRequiredListMatchesEveryoneAUserOrAGroup()
+        public void MfaRequiredListMatchesEveryoneAUserOrAGroupAndAFailedGroupLookupRequiresMfa()
         {
             Assert.True(PoliciesFor(this.service.NewDomainUser("ann")).IsMfaRequired);
 
@@ -32,6 +32,7 @@ namespace Security.Tests.Service
             ServiceTestContainer.SetPolicy("MfaRequiredList", new[] { "MFA Users" });
             Assert.True(PoliciesFor(this.service.NewDomainUser("grp")).IsMfaRequired);
             Assert.False(PoliciesFor(this.service.NewDomainUser("bob")).IsMfaRequired);
+            Assert.True(PoliciesFor(this.service.NewDomainUser("nodc")).IsMfaRequired);
         }
 
         [Fact]

@@ -140,12 +140,18 @@ namespace Security.Tests.Service
     }
 
     /// <summary>
-    /// Users whose name starts with "grp" are in the group "MFA Users".
+    /// Users whose name starts with "grp" are in the group "MFA Users". For users whose name starts
+    /// with "nodc" no domain controller answers.
     /// </summary>
     internal sealed class TestActiveDirectoryUtils : IActiveDirectoryUtils
     {
         public string[] GetRecursiveGroupsForUser(string username)
         {
+            if (username.StartsWith("nodc"))
+            {
+                throw new InvalidOperationException("The server is not operational.");
+            }
+
             return username.StartsWith("grp") ? new[] { "Domain Users", "MFA Users" } : new[] { "Domain Users" };
         }
     }

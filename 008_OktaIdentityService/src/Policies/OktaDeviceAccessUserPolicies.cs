@@ -179,9 +179,9 @@ namespace Okta.IdentityService.Policies
 
         private bool UpdateCachedIsMfaRequired()
         {
-            bool result = false;
+            bool result = true;
 
-            // ignore all errors; if we fail to update, we will retry in 10 minutes
+            // if the lookup fails, MFA is treated as required; if we fail to update, we will retry in 10 minutes
             try
             {
                 result = IsUserInMfaRequiredList();
