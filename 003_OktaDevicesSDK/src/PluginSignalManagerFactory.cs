@@ -98,7 +98,7 @@ namespace Okta.Devices.SDK
             {
                 if (collectors.Count == 0)
                 {
-                    return integrations.Select(i => PluginSignal.CreateError(i, unchecked((int) 0x80070102), "Cache refresh timeout."));
+                    return integrations.Select(i => PluginSignal.CreateError(i, IntegrationErrorCodes.Timeout, "Cache refresh timeout."));
                 }
 
                 return collectors.Select(c => c.Result).ToList();

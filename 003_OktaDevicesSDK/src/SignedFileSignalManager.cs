@@ -301,7 +301,7 @@ namespace Okta.Devices.SDK
         {
             if (cancellationToken.IsCancellationRequested)
             {
-                return PluginSignal.CreateError(Configuration, unchecked((int)0x80070102),
+                return PluginSignal.CreateError(Configuration, IntegrationErrorCodes.Timeout,
                         "Collecting plugin signals cancelled");
             }
             // Without requireFreshSignal the current cache is returned at once, even while it
@@ -325,7 +325,7 @@ namespace Okta.Devices.SDK
             catch (TaskCanceledException ex)
             {
                 OktaAuthenticator.Logger.WriteInfoEx($"Cache signal cancelled: {ex.Message}");
-                return PluginSignal.CreateError(Configuration, unchecked((int)0x80070102),
+                return PluginSignal.CreateError(Configuration, IntegrationErrorCodes.Timeout,
                     "Collecting plugin signals cancelled");
             }
             finally

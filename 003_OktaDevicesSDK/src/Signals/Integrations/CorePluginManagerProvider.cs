@@ -66,7 +66,7 @@ namespace Okta.Devices.SDK.Signals.Integrations
                 // Returns false but still hands back a non-null manager that carries an error
                 // code, so callers that ignore the return value get an error-reporting manager
                 // instead of null.
-                manager = new InvalidIntegrationSignalManager(pluginConfiguration, -2147467263, "Integration not handled by client");
+                manager = new InvalidIntegrationSignalManager(pluginConfiguration, (int)IntegrationErrorCodes.NotImplemented, "Integration not handled by client");
 
                 OktaAuthenticator.Logger.WriteInfoEx($"Integration config type {pluginConfiguration.Type}[{pluginConfiguration.Name}] not handled by client");
                 return false;

@@ -99,7 +99,7 @@ namespace Okta.Devices.SDK.Windows.Signals
                         $"Collection failed, errorCode:{result.Code}, operation: {result.Operation}";
 
                     // 0x8007007E test result when dll not found
-                    if (result.Code == -2147024770)
+                    if (result.Code == (int)IntegrationErrorCodes.ModuleNotFound)
                     {
                         // One such code from any provider is enough to trigger the telemetry
                         // report below.

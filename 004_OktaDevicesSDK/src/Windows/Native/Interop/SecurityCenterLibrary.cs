@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Okta.Devices.SDK.Signals.Integrations;
 
 namespace Okta.Devices.SDK.Windows.Native.Interop
 {
@@ -12,12 +13,6 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
     /// </remarks>
     internal static class SecurityCenterLibrary
     {
-        /// <summary>
-        /// HRESULT_FROM_WIN32(ERROR_MOD_NOT_FOUND): the status reported when wscapi.dll is absent,
-        /// as it is on server editions.
-        /// </summary>
-        private const int ModuleNotFound = unchecked((int)0x8007007E);
-
         /// <summary>
         /// Gets the aggregate health of the given provider category.
         /// </summary>
@@ -37,7 +32,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             }
             catch (DllNotFoundException ex)
             {
-                return new NativeOperationResult<SecurityProviderStatus>(ModuleNotFound, nameof(WscGetSecurityProviderHealth), SecurityProviderStatus.Unknown, ex.Message);
+                return new NativeOperationResult<SecurityProviderStatus>((int)IntegrationErrorCodes.ModuleNotFound, nameof(WscGetSecurityProviderHealth), SecurityProviderStatus.Unknown, ex.Message);
             }
         }
 
