@@ -69,7 +69,7 @@ namespace Okta.Devices.SDK.Windows.Signals
             var errorMap = new PluginSignalCollection<string>();
 
             var isAborted = false;
-            var isAlldllFound = false;
+            var isDllNotFound = false;
 
             // Providers are queried in this fixed order. Cancellation is checked only between
             // calls, so a native call already running is not interrupted.
@@ -103,12 +103,12 @@ namespace Okta.Devices.SDK.Windows.Signals
                     {
                         // One such code from any provider is enough to trigger the telemetry
                         // report below.
-                        isAlldllFound = true;
+                        isDllNotFound = true;
                     }
                 }
             }
 
-            if (isAlldllFound)
+            if (isDllNotFound)
             {
                 OktaAuthenticator.Telemetry?.ReportError(
                     errorMessage: "Signal collection failed because 'wscapi.dll' is not found.",
