@@ -8,7 +8,7 @@ namespace Okta.Devices.SDK.FeatureFlags
     public interface IFeatureProviderConfiguration
     {
         /// <summary>
-        /// Gets the time interval in seconds between each refresh call for Okta configuration
+        /// Gets the time interval in hours between each refresh call for Okta configuration
         /// </summary>
         int OktaConfigurationRefreshInterval { get; }
 
