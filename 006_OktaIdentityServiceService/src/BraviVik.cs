@@ -266,7 +266,7 @@ namespace Okta.IdentityService.Service
                     // would block the folder delete. From here on only the event log is written.
                     var storageManagementInstance = OktaDeviceAccessContainer.GetInstance<IStorageManager>() as SQLiteStorageManager;
                     storageManagementInstance.Dispose();
-                    ((IDisposable)logger).Dispose();
+                    logger.Dispose();
                     System.IO.Directory.Delete(oktaDeviceAccessConfiguration.StorageFolder, true);
                 }
                 catch (Exception)
