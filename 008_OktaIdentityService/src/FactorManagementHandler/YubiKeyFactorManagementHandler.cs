@@ -75,18 +75,18 @@ namespace Okta.IdentityService.FactorManagementHandler
             // Create Mfactor in yubikey.
             var yubiKeyBeingEnrolled = connectedYubiKeys.Single();
             logger.WriteInfoEx($"Getting unenrolled YubiKey to create new offline factor for request={displayName} YubiKeyBeingUsed=Hidden");
-            // Despite the variable name, this selects this user's active YubiKey factors for the
-            // same serial, so re-enrolling a key reuses its factor instead of adding a duplicate.
-            var inactiveFactors = (await storageManager.GetAllAsync<UserEnrolledFactor>())
+            // This selects this user's active YubiKey factors for the same serial, so re-enrolling a
+            // key reuses its factor instead of adding a duplicate.
+            var activeFactors = (await storageManager.GetAllAsync<UserEnrolledFactor>())
                 .Where(x => x.Status == OfflineFactorStatus.Active
                     && x.UserName.Equals(UserName, StringComparison.OrdinalIgnoreCase)
                     && x.Type == OfflineFactorType.YubiKey
                     && x.SerialNumber == yubiKeyBeingEnrolled.SerialNumber);
-            if (inactiveFactors.Count() > 0)
+            if (activeFactors.Count() > 0)
             {
-                logger.WriteInfoEx($"Found {inactiveFactors.Count()} factors. First Factor being used:{inactiveFactors.First().ToString()} to update yubikey Hidden.");
+                logger.WriteInfoEx($"Found {activeFactors.Count()} factors. First Factor being used:{activeFactors.First().ToString()} to update yubikey Hidden.");
                 // We will end up overriding the yubikeycredentials using public API.
-                EnrolledFactor = inactiveFactors.First();
+                EnrolledFactor = activeFactors.First();
                 EnrolledFactor.DisplayName = displayName;
             }
             else

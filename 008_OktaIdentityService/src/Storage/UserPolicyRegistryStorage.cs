@@ -124,8 +124,7 @@ namespace Okta.IdentityService.Storage
                     bootTimeUtc = DateTime.UtcNow.Subtract(bootTime);
                 }
 
-                // Despite its name this holds the per-user LastActiveSessionDateTime value.
-                var lastLogoffTime = this.registryHelper.GetRegistryValueOrDefault(
+                var lastActiveSessionTime = this.registryHelper.GetRegistryValueOrDefault(
                     Registry.LocalMachine,
                     this.registryPath,
                     LastActiveSessionDateTime,
@@ -135,7 +134,7 @@ namespace Okta.IdentityService.Storage
                 var sesionLogOffTime = SessionLogOffTime;
                 // Takes the earlier of the stored lock time and the machine-wide logoff time;
                 // logoff defaults to MaxValue, so with no logoff stored the lock time is used.
-                var lastTime = lastLogoffTime > sesionLogOffTime ? sesionLogOffTime : lastLogoffTime;
+                var lastTime = lastActiveSessionTime > sesionLogOffTime ? sesionLogOffTime : lastActiveSessionTime;
                 // A time from before the last boot belongs to an earlier session and reads as
                 // MinValue.
                 if (bootTimeUtc > lastTime)

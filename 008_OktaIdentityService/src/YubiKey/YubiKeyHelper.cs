@@ -48,7 +48,7 @@ namespace Okta.IdentityService.YubiKey
         {
             // No secret is passed here, so the credential only names the issuer and account to
             // calculate.
-            var cred = BuildOAuthTotpCredential(issuer, accountName);
+            var cred = BuildOathTotpCredential(issuer, accountName);
             try
             {
                 using (var oathSession = new OathSession(yubiKeyDevice))
@@ -120,7 +120,7 @@ namespace Okta.IdentityService.YubiKey
 
         public void SaveYubiKeyCredential(IYubiKeyDevice yubiKeyDevice, string issuer, string accountName, string secret)
         {
-            var cred = BuildOAuthTotpCredential(issuer, accountName, secret);
+            var cred = BuildOathTotpCredential(issuer, accountName, secret);
             using (var oathSession = new OathSession(yubiKeyDevice))
             {
                 this.CheckIfYubiKeyIsPasswordProtected(oathSession);
@@ -144,13 +144,13 @@ namespace Okta.IdentityService.YubiKey
                 // it.
                 if (!this.CheckIfYubiKeyIsPasswordProtected(oathSession, false))
                 {
-                    oathSession.RemoveCredential(BuildOAuthTotpCredential(issuer, accountName));
+                    oathSession.RemoveCredential(BuildOathTotpCredential(issuer, accountName));
                     this.logger.WriteInfoEx($"Successfully removed enrolled credential with issuer=Hidden account=Hidden from yubikey=Hidden.");
                 }
             }
         }
 
-        private static Credential BuildOAuthTotpCredential(string issuer, string accountName, string secret = null)
+        private static Credential BuildOathTotpCredential(string issuer, string accountName, string secret = null)
         {
             var cred = new Credential
             {
