@@ -10,7 +10,7 @@ namespace Okta.IdentityService.Configuration
     internal class OktaDeviceAccessConfiguration : BaseLogConfiguration, IOktaDeviceAccessConfiguration
     {
         private readonly IRegistryHelper registryHelper;
-        private Guid randomGuid = new Guid("00000000-0000-0000-0000-000000000000");
+        private Guid storageKeyGuid = new Guid("00000000-0000-0000-0000-000000000000");
 
         public OktaDeviceAccessConfiguration(IRegistryHelper registryHelper)
         {
@@ -40,8 +40,8 @@ namespace Okta.IdentityService.Configuration
             get
             {
                 List<byte> key = new List<byte>();
-                key.AddRange(this.randomGuid.ToByteArray());
-                key.AddRange(this.randomGuid.ToByteArray());
+                key.AddRange(this.storageKeyGuid.ToByteArray());
+                key.AddRange(this.storageKeyGuid.ToByteArray());
 
                 return key.ToArray();
             }
