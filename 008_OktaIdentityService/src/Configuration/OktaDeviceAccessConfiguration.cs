@@ -76,7 +76,7 @@ namespace Okta.IdentityService.Configuration
             {
                 if (this.registryHelper.TryGetRegistryValue(Registry.LocalMachine, RegistryPath, "OrgUrl", x => Convert.ToString(x), out string orgUrl))
                 {
-                    // Fallback scheme when not specified :  DI-46025
+                    // Fallback scheme when not specified
                     return (orgUrl.StartsWith("https://") || orgUrl.StartsWith("http://") ? orgUrl : "https://" + orgUrl);
                 }
                 return null;
