@@ -35,32 +35,29 @@ namespace Okta.IdentityService.DirectAuth
 
         public async Task<DirectAuthResponse> CallOobEndpointAsync(string loginHint, string channelHint)
         {
-            var response = await this.CallDirectAuthApi(
+            return await this.CallDirectAuthApi(
                 OobAuthenticateEndpoint,
                 loginHint: loginHint,
                 channelHint: channelHint);
-            return response;
         }
 
         public async Task<DirectAuthResponse> PollForTokenAsync(string oobCode)
         {
-            var response = await this.CallDirectAuthApi(
+            return await this.CallDirectAuthApi(
                 TokenEndPoint,
                 grantType: OobGrantType,
                 oobCode: oobCode,
                 scope: "openid profile");
-            return response;
         }
 
         public async Task<DirectAuthResponse> CallTokenEndpointAsync(string loginHint, string otp)
         {
-            var response = await this.CallDirectAuthApi(
+            return await this.CallDirectAuthApi(
                 TokenEndPoint,
                 loginHint: loginHint,
                 otp: otp,
                 grantType: OtpGrantType,
                 scope: "openid profile");
-            return response;
         }
 
         #region Private_Methods

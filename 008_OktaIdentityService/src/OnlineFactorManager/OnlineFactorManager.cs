@@ -250,9 +250,7 @@ namespace Okta.IdentityService.OnlineFactorManager
                         var isValidChallengeResponse = TryParseAuthenticationStatus(pollResult.AuthenticationStatus, out var parsedOutChallengeResponse);
                         if (isValidChallengeResponse)
                         {
-                            var tokenInfo = pollResult.TokenInfo;
-                            var idToken = tokenInfo?.IdToken;
-                            return new OnlineAuthenticationResult(parsedOutChallengeResponse, idToken);
+                            return new OnlineAuthenticationResult(parsedOutChallengeResponse, pollResult.TokenInfo?.IdToken);
                         }
 
                         logger.WriteWarningEx($"Unknown Push AuthenticationStatus {pollResult.AuthenticationStatus}.");
@@ -367,7 +365,7 @@ namespace Okta.IdentityService.OnlineFactorManager
         /// </summary>
         private IdxConfiguration GetIdxConfiguration()
         {
-            var idxConfiguration = new IdxConfiguration
+            return new IdxConfiguration
             {
                 Issuer = configuration.OrgUrl,
                 ClientId = configuration.ClientId,
@@ -376,7 +374,6 @@ namespace Okta.IdentityService.OnlineFactorManager
                 RedirectUri = "com.okta.desktop-logon://oauth/callback",
                 AcrValue = "urn:okta:app:mfa:attestation"
             };
-            return idxConfiguration;
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ namespace Okta.IdentityService.Storage
                 // InitUserPoliciesStorage.
                 var registryHelper = OktaDeviceAccessContainer.GetInstance<IRegistryHelper>();
 
-                var lastLogoffDateTime = registryHelper.GetRegistryValueOrDefault(
+                return registryHelper.GetRegistryValueOrDefault(
                     Registry.LocalMachine,
                     UserPoliciesPath,
                     LastLogoffDateTime,
@@ -178,8 +178,6 @@ namespace Okta.IdentityService.Storage
 
                     // Setting to MaxValue ensure that we never returns true for first time.
                     DateTime.MaxValue);
-
-                return lastLogoffDateTime;
             }
 
             set
