@@ -142,17 +142,17 @@ namespace Okta.Devices.SDK.Windows.WebClient
                 string requestDomain = StandardizeDomain(hostName);
                 // This flag is true when the standardized host is not a key in either pinned map.
                 // Both the chain validator and the bypass check below depend on that meaning.
-                bool isOktaDomain = !this.IsValidOktaDomain(requestDomain);
+                bool isNonOktaDomain = !this.IsValidOktaDomain(requestDomain);
 
                 // Check native chain validation result
-                if (!this.chainValidator.ValidateCertificateChain(certificate, chain, isOktaDomain))
+                if (!this.chainValidator.ValidateCertificateChain(certificate, chain, isNonOktaDomain))
                 {
                     OktaAuthenticator.Logger.WriteWarningEx("Cannot validate certificate chain, validation failed.");
                     return false;
                 }
 
                 // Do not do any other check if request domain is not an Okta domain
-                if (isOktaDomain && this.bypassList.ContainsKey(requestDomain))
+                if (isNonOktaDomain && this.bypassList.ContainsKey(requestDomain))
                 {
                     OktaAuthenticator.Logger.WriteInfoEx($"Hostname {requestDomain} is in the bypass list, bypassing validation...");
                     return true;

@@ -32,9 +32,9 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
 
             return NativeMethods.SafeUse(() =>
             {
-                // Both the message blob and the public blob type are passed to the export; the
-                // result is read as a BCRYPT_RSAPUBLIC_BLOB layout.
-                var keyParamBlob = ExportRsaPublicKeyBlob(hKey, CryptoLibraryMethods.BCRYPT_MESSAGE_RSAPUBLIC_BLOB, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_BLOB);
+                // Both the RSA public key magic and the public blob type are passed to the export;
+                // the result is read as a BCRYPT_RSAPUBLIC_BLOB layout.
+                var keyParamBlob = ExportRsaPublicKeyBlob(hKey, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_MAGIC, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_BLOB);
 
                 // Throw stops here on a failed export, so From never parses an empty or partial
                 // blob.
@@ -56,7 +56,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
 
             return NativeMethods.SafeUse(() =>
             {
-                var keyParamBlob = ExportRsaPublicKeyBlob(hKey, CryptoLibraryMethods.BCRYPT_MESSAGE_RSAPUBLIC_BLOB, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_BLOB);
+                var keyParamBlob = ExportRsaPublicKeyBlob(hKey, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_MAGIC, CryptoLibraryMethods.BCRYPT_RSAPUBLIC_BLOB);
 
                 keyParamBlob.Throw();
 
