@@ -49,9 +49,7 @@ namespace Okta.Devices.SDK.Windows.Signals
         public override async Task<bool> IsIntegrationAvailable()
         {
             // The method is async but awaits nothing, so it completes synchronously.
-            var securityCenterProviderAvailable = this.CheckIntegrationProviderAvailability();
-
-            return securityCenterProviderAvailable;
+            return this.CheckIntegrationProviderAvailability();
         }
 
         /// <inheritdoc />

@@ -63,8 +63,7 @@ namespace Okta.Devices.SDK.Win32.Native.Interop
                 // value leaves three parts.
                 if (ubrValue is int numericValue)
                 {
-                    var minorVersion = numericValue;
-                    version.AppendFormat(CultureInfo.InvariantCulture, ".{0}", minorVersion);
+                    version.AppendFormat(CultureInfo.InvariantCulture, ".{0}", numericValue);
                 }
             }
 

@@ -22,7 +22,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
 
             return NativeMethods.SafeUse(() => 
             {
-                return CryptoLibraryMethods.BinaryToString(pbBinary, (int)pbBinary.Length, encodingFlags);
+                return CryptoLibraryMethods.BinaryToString(pbBinary, pbBinary.Length, encodingFlags);
             }, "BinaryToString");
         }
 
@@ -43,9 +43,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                 var exp = keyParamBlob.Value.From<CryptoLibraryStructs.BCRYPT_RSAPUBLIC_BLOB>().PublicExponent;
 
                 // The exponent bytes come back as a Base64 string.
-                var exponent = CryptoLibraryMethods.BinaryToString(exp, (int)exp.Length, CryptoLibrary.CRYPT_STRING.BASE64);
-
-                return exponent;
+                return CryptoLibraryMethods.BinaryToString(exp, exp.Length, CryptoLibrary.CRYPT_STRING.BASE64);
 
             }, "GetRsaPublicKeyExponent");
         }
@@ -63,9 +61,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                 // Same export and parse as the exponent, but the Modulus field is taken.
                 var mod = keyParamBlob.Value.From<CryptoLibraryStructs.BCRYPT_RSAPUBLIC_BLOB>().Modulus;
 
-                var modulus = CryptoLibraryMethods.BinaryToString(mod, (int)mod.Length, CryptoLibrary.CRYPT_STRING.BASE64);
-
-                return modulus;
+                return CryptoLibraryMethods.BinaryToString(mod, mod.Length, CryptoLibrary.CRYPT_STRING.BASE64);
 
             }, "GetRsaPublicKeyModulus");
         }
@@ -246,7 +242,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     iv,
                     (uint)iv.Length,
                     null,
-                    (uint)size,
+                    size,
                     out size,
                     CryptoLibraryMethods.BCryptAlgorithm.Flags | CryptoLibraryMethods.BCRYPT_BLOCK_PADDING);
                 var output = new SafeProcessHeapByteArrayHandle((int)size + iv.Length);
@@ -396,7 +392,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                     iv,
                     (uint)iv.Length,
                     null,
-                    (uint)size,
+                    size,
                     out size,
                     CryptoLibraryMethods.BCryptAlgorithm.Flags | CryptoLibraryMethods.BCRYPT_BLOCK_PADDING);
                 var output = new SafeProcessHeapByteArrayHandle((int)size);
