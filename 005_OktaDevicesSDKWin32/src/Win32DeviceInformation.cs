@@ -311,7 +311,7 @@ namespace Okta.Devices.SDK.Win32
         {
             // A return of 0 from the support check is taken to mean the platform crypto provider,
             // that is a TPM, is available.
-            bool isTPMPresent = CryptoLibrary.CheckIsKeyProviderSupported("Microsoft Platform Crypto Provider") == 0;
+            bool isTPMPresent = CryptoLibrary.CheckIsKeyProviderSupported("Microsoft Platform Crypto Provider") == ErrorCode.SUCCESS;
             if (isTPMPresent)
             {                
                 return TpmLibrary.GetHardwareKeyHash().Unchecked();

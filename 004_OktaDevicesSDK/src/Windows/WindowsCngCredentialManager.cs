@@ -332,7 +332,7 @@ namespace Okta.Devices.SDK.Windows
 
             // Zero means the provider opened successfully. A provider-not-ready error means a
             // definite no, and any other error gives null, meaning unknown.
-            if (result == 0)
+            if (result == ErrorCode.SUCCESS)
             {
                 OktaAuthenticator.Logger.WriteInfoEx($"Key provider {type} is supported on device");
                 return true;

@@ -163,7 +163,7 @@ namespace Okta.Devices.SDK.Windows.Native
             var nativeProviderType = type.GetNativeName();
             // Starts as a generic failure code, so if OpenSilentKey throws, the code would not be
             // mistaken for success.
-            var hrLoadSilentKey = unchecked((int)0x80004005);
+            var hrLoadSilentKey = (int)CryptoErrorCode.EFail;
             SafeNativeOperationResult<SafeNCryptHandle> nKey = null;
 
             try

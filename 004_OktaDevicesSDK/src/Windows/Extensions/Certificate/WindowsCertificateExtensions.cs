@@ -105,7 +105,7 @@ namespace Okta.Devices.SDK.Windows.Extensions.Certificate
 
             // A zero result means the key was reached, under the silent rule when requireSilent is
             // set.
-            if (result.Result == 0)
+            if (result.Result == ErrorCode.SUCCESS)
             {
                 isAccessible = true;
                 return true;

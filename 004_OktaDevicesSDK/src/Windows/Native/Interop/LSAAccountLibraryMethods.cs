@@ -42,7 +42,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
             var domain = new StringBuilder(DomainNameLength);
             var domainLength = (uint)domain.Capacity;
             return LookupAccountName(null, accountName, sid, ref size, domain, ref domainLength, out _)
-                ? 0
+                ? ErrorCode.SUCCESS
                 : Marshal.GetHRForLastWin32Error();
         }
 

@@ -40,7 +40,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                         Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                     }
 
-                    return new SafeNativeOperationResult<SafeAccessTokenHandle>(new NativeOperationResult<SafeAccessTokenHandle>(0, nameof(OpenThreadToken), token));
+                    return new SafeNativeOperationResult<SafeAccessTokenHandle>(new NativeOperationResult<SafeAccessTokenHandle>(ErrorCode.SUCCESS, nameof(OpenThreadToken), token));
                 },
                 nameof(OpenCurrentThreadToken));
         }

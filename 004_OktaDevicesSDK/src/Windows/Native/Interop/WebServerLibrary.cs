@@ -88,7 +88,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                 try
                 {
                     status = GetTcpTable2(table, ref size, false);
-                    if (status == 0)
+                    if (status == ErrorCode.SUCCESS)
                     {
                         // MIB_TCPTABLE2: a DWORD count, then the rows.
                         var count = Marshal.ReadInt32(table);
@@ -132,7 +132,7 @@ namespace Okta.Devices.SDK.Windows.Native.Interop
                 }
 
                 imagePath = buffer.ToString();
-                return 0;
+                return ErrorCode.SUCCESS;
             }
             finally
             {
