@@ -155,26 +155,26 @@ namespace Okta.Devices.SDK
         {
             // Stays false for any check type that is not handled, so an unrecognized type always
             // fails availability.
-            var serviceIsRunning = false;
+            var isAvailable = false;
 
             switch (check.Type)
             {
                 case PluginAvailabilityCheckType.ServiceRunning:
-                    serviceIsRunning = CheckServiceIsRunning(check.Value);
+                    isAvailable = CheckServiceIsRunning(check.Value);
                     break;
 
                 case PluginAvailabilityCheckType.ProcessRunning:
-                    serviceIsRunning = CheckProcessIsRunning(check.Value);
+                    isAvailable = CheckProcessIsRunning(check.Value);
                     break;
 
                 default:
-                    serviceIsRunning = false;
+                    isAvailable = false;
                     break;
             }
 
             // Because All stops at the first false, CachedSignal describes the first failing check
             // in configuration order. A later successful pass does not clear it.
-            if (!serviceIsRunning)
+            if (!isAvailable)
             {
                 this.CachedSignal = PluginSignal.CreateError(
                     this.Configuration,
@@ -182,7 +182,7 @@ namespace Okta.Devices.SDK
                     $"Availability check {check.Type} for {check.Value} failed.");
             }
 
-            return serviceIsRunning;
+            return isAvailable;
         }
     }
 }

@@ -60,12 +60,12 @@ namespace Okta.Devices.SDK
                 return;
             }
 
-            X509Store sellStore = null;
+            X509Store store = null;
             try
             {
-                sellStore = new X509Store(storeName, storeLocation);
-                sellStore.Open(OpenFlags.ReadOnly);
-                storeAction.Invoke(sellStore);
+                store = new X509Store(storeName, storeLocation);
+                store.Open(OpenFlags.ReadOnly);
+                storeAction.Invoke(store);
             }
             catch (Exception ex) when (!ex.IsCritical())
             {
@@ -74,7 +74,7 @@ namespace Okta.Devices.SDK
             }
             finally
             {
-                sellStore?.Close();
+                store?.Close();
             }
         }
 
@@ -145,16 +145,16 @@ namespace Okta.Devices.SDK
                 return false;
             }
 
-            // Although named utcNow this is local time, which matches the local-time NotBefore and
-            // NotAfter properties being compared.
-            DateTime utcNow = DateTime.Now;
-            if (DateTime.Compare(certificate.NotBefore, utcNow) > 0)
+            // Local time, which matches the local-time NotBefore and NotAfter properties being
+            // compared.
+            DateTime now = DateTime.Now;
+            if (DateTime.Compare(certificate.NotBefore, now) > 0)
             {
                 OktaAuthenticator.Logger.WriteDebugEx($"Ignoring certificate {ShortString(certificate)} because it is not valid before {certificate.NotBefore}.");
                 return false;
             }
 
-            if (DateTime.Compare(certificate.NotAfter, utcNow) < 0)
+            if (DateTime.Compare(certificate.NotAfter, now) < 0)
             {
                 OktaAuthenticator.Logger.WriteDebugEx($"Ignoring certificate {ShortString(certificate)} because it is not valid after {certificate.NotAfter}.");
                 return false;

@@ -44,13 +44,13 @@ namespace Okta.Devices.SDK.Authentication
             // enrollment id.
             SpecificMethodRequested = !string.IsNullOrEmpty(payload.MethodEnrollmentId);
             
-            // This must run after VerificationMethodType is assigned on line 37, because the
-            // keyTypes fallback reads it.
+            // This must run after VerificationMethodType is assigned above, because the keyTypes
+            // fallback reads it.
             GetVerificationCredentialTypes(payload);
 
             (LoginHint, UserId) = GetLoginHintAndUserId(payload, challengeEvent);
-            // This must run after Origin is assigned on line 42, because an Optional mediation
-            // decides interaction from Origin.
+            // This must run after Origin is assigned above, because an Optional mediation decides
+            // interaction from Origin.
             UserInteractionRequired = GetUserInteractionRequired(payload);
             OriginalChallengeRequest = challengeEvent.ChallengeRequest;
             BindingType = challengeEvent.BindingType;

@@ -271,7 +271,7 @@ namespace Okta.Devices.SDK.Authentication
         /// </summary>
         private static string GetOrgUrl(IBindingEvent bindingEvent)
         {
-            return bindingEvent.RequestReferrer.TryGetUrlNoPath(out var scheme) ? scheme : bindingEvent.OrgUrl;
+            return bindingEvent.RequestReferrer.TryGetUrlNoPath(out var url) ? url : bindingEvent.OrgUrl;
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Okta.Devices.SDK.Extensions
                 // has yet.
                 var bestResult = items.Count;
 
-                for (var I = 0; I < items.Count; I++)
+                for (var i = 0; i < items.Count; i++)
                 {
                     // A token already cancelled stops any more tasks from being started.
                     if (cancellationTokenSource.IsCancellationRequested)
@@ -103,7 +103,7 @@ namespace Okta.Devices.SDK.Extensions
                         break;
                     }
 
-                    var index = I;
+                    var index = i;
                     taskCreator(items[index], cancellationTokenSource.Token).ContinueWith(t =>
                     {
                         // Completions after cancellation are ignored, so a late result cannot

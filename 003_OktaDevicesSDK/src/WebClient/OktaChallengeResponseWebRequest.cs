@@ -28,18 +28,18 @@ namespace Okta.Devices.SDK.WebClient
         protected override Exception HandleErrorResponse(string message)
         {
             var exception = base.HandleErrorResponse(message);
-            var response = exception as OktaWebException;
+            var webException = exception as OktaWebException;
             // Skew is only checked for invalid-token API errors, where a clock difference can be
             // the cause.
-            if (response?.ApiErrorCode == OktaApiErrorCode.InvalidToken)
+            if (webException?.ApiErrorCode == OktaApiErrorCode.InvalidToken)
             {
-                CheckTimeSkew(response);
+                CheckTimeSkew(webException);
             }
 
             return exception;
         }
 
-        private void CheckTimeSkew(OktaWebException response)
+        private void CheckTimeSkew(OktaWebException webException)
         {
             // Without a server Date header there is nothing to compare against.
             if (ResponseMessage.Headers.Date != null)
@@ -52,7 +52,7 @@ namespace Okta.Devices.SDK.WebClient
                 if (timeSkew > MaxAllowedTimeSkew)
                 {
                     // Data.Add throws if the key is already present on this exception.
-                    response.Data.Add("TimeSkew", timeSkew);
+                    webException.Data.Add("TimeSkew", timeSkew);
                     OktaAuthenticator.Logger.WriteWarningEx(
                         $"Detected time skew with server: Local time: {nowUtc}, Server Time: {ResponseMessage.Headers.Date.Value}, Total skew: {timeSkew.TotalSeconds}");
                 }
