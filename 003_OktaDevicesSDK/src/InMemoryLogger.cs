@@ -30,7 +30,7 @@ namespace Okta.Devices.SDK
         /// </summary>
         /// <param name="capacity">Capacity of the cache.</param>
         /// <param name="maxMessageLength">Maximum message length in bytes. Default: 8192 bytes.</param>
-        public InMemoryLogger(int capacity, int maxMessageLength = 8192)
+        public InMemoryLogger(int capacity, int maxMessageLength = DefaultMaxMessageLength)
             : this(capacity, LogLevel.Info, maxMessageLength)
         {
         }
@@ -41,7 +41,7 @@ namespace Okta.Devices.SDK
         /// <param name="capacity">Capacity of the cache.</param>
         /// <param name="logLevel">The log level to initialize the logger to.</param>
         /// <param name="maxMessageLength">Maximum message length in bytes. Default: 8192 bytes.</param>
-        public InMemoryLogger(int capacity, LogLevel logLevel, int maxMessageLength = 8192)
+        public InMemoryLogger(int capacity, LogLevel logLevel, int maxMessageLength = DefaultMaxMessageLength)
             : base(logLevel, maxMessageLength)
         {
             if (capacity < 1)

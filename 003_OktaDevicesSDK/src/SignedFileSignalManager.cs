@@ -70,7 +70,7 @@ namespace Okta.Devices.SDK
             completionSource = new TaskCompletionSource<bool>();
             // Callers see a defined error instead of null until the first read finishes.
             CachedSignal = PluginSignal.CreateError(
-                pluginConfiguration, unchecked((int)0x80004006), "Not done initializing.");
+                pluginConfiguration, IntegrationErrorCodes.IntegrationNotReady, "Not done initializing.");
             EnsureBackgroundProcessing();
         }
 

@@ -18,7 +18,7 @@ namespace Okta.Devices.SDK.Serialization
         /// By default, with no explicit lifetimes, the token allows 150 seconds of validity and 150
         /// seconds of back-dating. These are passed to the base payload.
         /// </summary>
-        public DeviceKeyTokenPayload(string subject, string issuer, string audience, string keyId, string id = null, DateTime? issuedAt = default, int validSeconds = 150, int backDatingSeconds = 150)
+        public DeviceKeyTokenPayload(string subject, string issuer, string audience, string keyId, string id = null, DateTime? issuedAt = default, int validSeconds = DefaultTokenValiditySeconds, int backDatingSeconds = DefaultTokenBackDatingSeconds)
             : base(subject, issuer, audience,  id, issuedAt, validSeconds, backDatingSeconds)
         {
             KeyId = keyId;

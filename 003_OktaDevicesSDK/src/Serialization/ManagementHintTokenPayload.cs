@@ -52,7 +52,7 @@ namespace Okta.Devices.SDK.Serialization
         /// </param>
         public ManagementHintTokenPayload(string subject, string issuer, string audience, string nonce,
                                           string backgroundCheckResult = default, DateTime? backgroundCheckValidUntil = default,
-                                          string id = default, DateTime? issuedAt = default, int validSeconds = 150, int backDatingSeconds = 150) : 
+                                          string id = default, DateTime? issuedAt = default, int validSeconds = DefaultTokenValiditySeconds, int backDatingSeconds = DefaultTokenBackDatingSeconds) : 
             base(subject, issuer, audience, id, issuedAt, validSeconds, backDatingSeconds)
         {
             // A null nonce is left out of the JSON because EmitDefaultValue is false.
