@@ -193,7 +193,7 @@ namespace Okta.Devices.SDK
 
             await EnsureTableCreatedOrMigrated<T>().ConfigureAwait(false);
 
-            return (List<T>)await dbConnection.GetAllWithChildrenAsync<T>().ConfigureAwait(false);
+            return await dbConnection.GetAllWithChildrenAsync<T>().ConfigureAwait(false);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -216,9 +216,7 @@ namespace Okta.Devices.SDK.Authentication
             }
 
             // userPresence refers to the Enrollment Bootstrapping key.
-            var result = await this.GetEnrollmentBootstrappingDeviceKeyAccessToken(enrollment.AuthenticatorEnrollmentId, enrollment.UserId, orgUrl, orgUrl.GetKeyRequesterName(enrollment.ExternalUrl), correlationId, credentialId).ConfigureAwait(false);
-
-            return result;
+            return await this.GetEnrollmentBootstrappingDeviceKeyAccessToken(enrollment.AuthenticatorEnrollmentId, enrollment.UserId, orgUrl, orgUrl.GetKeyRequesterName(enrollment.ExternalUrl), correlationId, credentialId).ConfigureAwait(false);
         }
 
         /// <inheritdoc />
@@ -269,9 +267,7 @@ namespace Okta.Devices.SDK.Authentication
 
             // Here the client instance id is the issuer and the device id is the subject, signed
             // with the organization's device key.
-            var result = await this.GetDeviceKeyAccessToken(organizationInformation.ClientInstanceId, deviceId, organizationInformation.InternalUrl, organizationInformation.GetKeyRequesterName(externalUrl), correlationId, organizationInformation.DeviceKey).ConfigureAwait(false);
-
-            return result;
+            return await this.GetDeviceKeyAccessToken(organizationInformation.ClientInstanceId, deviceId, organizationInformation.InternalUrl, organizationInformation.GetKeyRequesterName(externalUrl), correlationId, organizationInformation.DeviceKey).ConfigureAwait(false);
         }
 
         private string SignManagementAttestationWithSigner(X509Certificate2 signingCertificate, IBindingEvent bindingEvent)
@@ -355,10 +351,8 @@ namespace Okta.Devices.SDK.Authentication
 
         private async Task<string> GetClientInstanceIdForOrganization(IDeviceEnrollment enrollment)
         {
-            string result = null;
             var org = await this.StorageManager.TryGetDataAsync<OrganizationInformation>(enrollment.OrganizationId).ConfigureAwait(false);
-            result = org?.ClientInstanceId;
-            return result;
+            return org?.ClientInstanceId;
         }
 
         private async Task<DeviceAttestationPayload> GenerateDeviceAttestation(IBindingEvent bindingEvent)

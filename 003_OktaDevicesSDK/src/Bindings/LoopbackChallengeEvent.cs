@@ -198,11 +198,10 @@ namespace Okta.Devices.SDK.Bindings
                 // only the status code.
                 if (!string.IsNullOrEmpty(Result.ErrorMessage) && Result.GetTelemetryEventStatus() != TelemetryEventStatus.SecurityValidationFailure)
                 {
-                    Dictionary<string, string> map = new Dictionary<string, string>
+                    IDictionary<string, string> responseObject = new Dictionary<string, string>
                     {
                         { "error", Result.ErrorMessage },
                     };
-                    IDictionary<string, string> responseObject = map;
                     LazyResponseSerializer.Value.WriteObject(listenerContext.Response.OutputStream, responseObject);
                 }
 
