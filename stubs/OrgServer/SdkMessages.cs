@@ -1,5 +1,5 @@
 // Stand-in for the identity server (stubs/OrgServer): the JSON the device SDK sends and reads, as its
-// payload classes (003_OktaDevicesSDK/src/Serialization) name the members.
+// payload classes (Okta.Devices.SDK/src/Serialization) name the members.
 using System.Runtime.Serialization;
 
 namespace OrgServer
