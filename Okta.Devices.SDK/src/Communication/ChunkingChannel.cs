@@ -125,7 +125,6 @@ namespace Okta.Devices.SDK.Communication
             }
 
             this.logger.WriteDebugEx("Exiting method.");
-            reading = false;
 
             return returnValue;
         }
