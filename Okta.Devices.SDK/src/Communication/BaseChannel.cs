@@ -107,25 +107,20 @@ namespace Okta.Devices.SDK.Communication
                 throw new ObjectDisposedException(nameof(BaseChannel));
             }
 
-            bool send = false;
             TaskCompletionSource<byte[]> tcs = null;
             this.Logger.WriteDebugEx("Data provided.");
             lock (this.dataLock)
             {
                 // A waiting reader takes the data directly. Its task is completed after the lock
                 // is released.
-                if (this.awaitingData.TryDequeue(out tcs))
-                {
-                    send = true;
-                }
-                else
+                if (!this.awaitingData.TryDequeue(out tcs))
                 {
                     this.Logger.WriteDebugEx("Enqueueing provided data.");
                     this.providedData.Enqueue(data);
                 }
             }
 
-            if (send)
+            if (tcs != null)
             {
                 this.Logger.WriteDebugEx("Sending provided data directly to caller.");
 
