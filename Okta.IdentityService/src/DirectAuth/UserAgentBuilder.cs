@@ -69,7 +69,12 @@ namespace Okta.IdentityService.DirectAuth
             string manufacturer = deviceInfo.Value.Manufacturer;
             string model = deviceInfo.Value.Model;
             sb.Append(NormalizeUserAgentComponent(platform, UserAgentComponentMaxLength) + "/" + osVersion + " ");
-            sb.Append(NormalizeUserAgentComponent(manufacturer, UserAgentComponentMaxLength) + "/" + NormalizeUserAgentComponent(model, UserAgentComponentMaxLength) + " ");
+            // A machine that tells no manufacturer or model is left out, since an empty product or
+            // version is no valid User-Agent token.
+            if (!string.IsNullOrEmpty(manufacturer) && !string.IsNullOrEmpty(model))
+            {
+                sb.Append(NormalizeUserAgentComponent(manufacturer, UserAgentComponentMaxLength) + "/" + NormalizeUserAgentComponent(model, UserAgentComponentMaxLength) + " ");
+            }
 
             return sb.ToString();
         }
