@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
+using System.Threading.Tasks;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using Okta.DeviceAccess.Installer.CustomActions;
@@ -62,6 +64,24 @@ namespace Security.Tests.Service
             Assert.Equal(ActionResult.Success, result);
             Assert.False(Directory.Exists(StorageFolder));
             Assert.Null(Registry.LocalMachine.OpenSubKey(RegistryPath));
+        }
+
+        [Fact]
+        public void StartWhileTheLogonPipeIsTakenReturnsAndTheListenerTakesThePipeOnceItIsFree()
+        {
+            var service = new StartableBraviVik();
+            using (new NamedPipeServerStream("OktaDeviceAccessPipe", PipeDirection.InOut, 1))
+            {
+                var start = Task.Run(() => service.Start());
+                Assert.Same(start, Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(10))).Result);
+            }
+
+            using (var client = new NamedPipeClientStream(".", "OktaDeviceAccessPipe", PipeDirection.InOut))
+            {
+                client.Connect(15000);
+            }
+
+            service.Stop();
         }
 
         private static string ReadShared(string path, long offset)

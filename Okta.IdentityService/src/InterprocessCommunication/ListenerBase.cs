@@ -19,6 +19,7 @@ namespace Okta.IdentityService.InterprocessCommunication
 {
     internal abstract class ListenerBase : IDisposable
     {
+        private static readonly TimeSpan RestartDelay = TimeSpan.FromSeconds(5);
         private readonly ILogger logger;
         private readonly IDpapiHelper dpApiHelper;
         private readonly IAnalyticsManager analyticsManager;
@@ -74,9 +75,9 @@ namespace Okta.IdentityService.InterprocessCommunication
                 if (!isServiceStopped)
                 {
                     logger.WriteInfoEx("restarting pipe...");
-                    // Start retries itself until it succeeds or the service is stopped. Each
-                    // failure is tracked before the retry.
-                    Start();
+                    // Start retries itself after a pause, on another thread, until it succeeds or
+                    // the service is stopped. Each failure is tracked before the retry.
+                    Task.Delay(RestartDelay).ContinueWith(_ => Start());
                 }
             }
         }
