@@ -47,8 +47,8 @@ namespace Okta.IdentityService.InterprocessCommunication
                     PipeAccessRights.FullControl,
                     AccessControlType.Allow));
 
-            // When onlyAllowAdmins is true, SYSTEM is the only account given access;
-            // administrators do not receive a rule either.
+            // When onlyAllowAdmins is true, SYSTEM and the administrators are the only accounts
+            // given access.
             if (!onlyAllowAdmins)
             {
                 pipeSecurity.AddAccessRule(
@@ -56,13 +56,13 @@ namespace Okta.IdentityService.InterprocessCommunication
                         new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), // Built-in users
                         PipeAccessRights.FullControl,
                         AccessControlType.Allow));
-
-                pipeSecurity.AddAccessRule(
-                        new PipeAccessRule(
-                            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), // Local admins
-                            PipeAccessRights.FullControl,
-                            AccessControlType.Allow));
             }
+
+            pipeSecurity.AddAccessRule(
+                    new PipeAccessRule(
+                        new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), // Local admins
+                        PipeAccessRights.FullControl,
+                        AccessControlType.Allow));
 
             // One instance allows one client at a time. Message mode keeps each request as one
             // read unit, and the 2048-byte buffers size the kernel buffers.
