@@ -9,10 +9,6 @@ using Okta.IdentityService.DataContracts;
 using Okta.IdentityService.Helpers;
 using Okta.IdentityService.InterprocessCommunication;
 using Okta.IdentityService.LogonProvider;
-using Okta.IdentityService.MfaUserChallenge;
-using Okta.IdentityService.OnlineFactorManager;
-using Okta.Idx.Sdk;
-using Okta.Idx.Sdk.Configuration;
 using OtpNet;
 using Security.Tests.Sdk;
 using Xunit;
@@ -56,12 +52,14 @@ namespace Security.Tests.Service
         }
 
         [Fact]
-        public async Task IdxLogonOffersOktaVerifyPushAndCodeAndChecksTheCode()
+        public async Task IdxLogonOffersEveryEnrolledAuthenticatorAndChecksTheOktaVerifyCode()
         {
             this.PointServiceAtOrg(false, ClientSecret);
             var (sessionId, challenges) = await this.StartAliceLogonAsync();
 
-            Assert.Equal(new[] { "pushExternal", "totpOTP" }, challenges.Select(x => x.Id.Substring(0, 4) + x.UserResponseType));
+            Assert.Equal(
+                new[] { "Okta Verify push notification:External", "Okta Verify one-time password:OTP", "Google Authenticator one-time password:OTP", "Phone sms:OTP", "Email to alice@example.com:ExternalWithOtp" },
+                challenges.Select(x => x.ChallengeName + ":" + x.UserResponseType));
             Assert.All(challenges, x => Assert.Equal(MfaChallengeType.Online, x.ChallengeType));
             var code = challenges[1];
             Assert.Equal(ChallengeResponseValidationResult.Success, (await this.provider.InitChallengeAsync(sessionId, code.Id)).Item1);
@@ -82,24 +80,16 @@ namespace Security.Tests.Service
             Assert.Equal(ChallengeResponseValidationResult.Success, await this.provider.ValidateUserResponseAsync(sessionId, push.Id, string.Empty));
         }
 
-        /// <summary>
-        /// The session lists only Okta Verify factors, so the phone factor is taken from the org's
-        /// answer and handed to the service's online challenge as the session hands it a factor.
-        /// </summary>
         [Fact]
         public async Task IdxSmsCodeSentByTheOrgSucceeds()
         {
             this.PointServiceAtOrg(false, ClientSecret);
-            var idx = new IdxClient(new IdxConfiguration { Issuer = this.org.Url, ClientId = ClientId, ClientSecret = ClientSecret });
-            var phone = (await idx.AuthenticateAsync(new AuthenticationOptions { Username = "alice" })).Authenticators.Single(x => x.Name == "Phone");
-            var factorManager = ServiceTestContainer.Get<IOnlineFactorManager>();
-            await factorManager.GetAllOnlineFactorsAsync("alice");
-            var challenge = ServiceTestContainer.Get<IOnlineMfaUserChallenge>();
-            challenge.Initialize(factorManager, new OnlineFactor { Method = "sms", Authenticator = phone.Name, AuthenticatorId = phone.Id, EnrollmentId = phone.EnrollmentId, Profile = phone.Profile, FactorType = FactorType.Passcode }, "alice");
+            var (sessionId, challenges) = await this.StartAliceLogonAsync();
+            var phone = challenges.Single(x => x.ChallengeName == "Phone sms");
 
-            Assert.Equal(ChallengeResponseValidationResult.Success, (await challenge.InitChallengeAsync()).Item1);
+            Assert.Equal(ChallengeResponseValidationResult.Success, (await this.provider.InitChallengeAsync(sessionId, phone.Id)).Item1);
             var sms = this.org.WaitForLine("SMS to +1 555 0100 (alice): code ");
-            Assert.Equal(ChallengeResponseValidationResult.Success, await challenge.ValidateResponseAsync(sms.Substring(sms.Length - 6)));
+            Assert.Equal(ChallengeResponseValidationResult.Success, await this.provider.ValidateUserResponseAsync(sessionId, phone.Id, sms.Substring(sms.Length - 6)));
         }
 
         [Fact]

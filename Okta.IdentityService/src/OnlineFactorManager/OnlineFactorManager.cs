@@ -377,8 +377,8 @@ namespace Okta.IdentityService.OnlineFactorManager
         }
 
         /// <summary>
-        /// Only Okta Verify produces factors here. For any other authenticator the list is empty,
-        /// and the caller then skips that authenticator.
+        /// Okta Verify, Google Authenticator, phone and email produce factors here. For any other
+        /// authenticator the list is empty, and the caller then skips that authenticator.
         /// </summary>
         private IList<IOnlineFactor> ConvertToOnlineFactor(IAuthenticator authenticator)
         {
@@ -401,13 +401,25 @@ namespace Okta.IdentityService.OnlineFactorManager
                     onlineFactors.Add(GetOnlineFactorFromAuthenticator(authenticator, "push", FactorType.Poll, 1));
                 }
             }
+            else if (authenticator.Name.ToUpper() == GOOGLE_AUTHENTICATOR)
+            {
+                onlineFactors.Add(GetOnlineFactorFromAuthenticator(authenticator, "totp", FactorType.Passcode, 1));
+            }
+            else if (authenticator.Name.ToUpper() == PHONE_AUTHENTICATOR)
+            {
+                onlineFactors.Add(GetOnlineFactorFromAuthenticator(authenticator, "sms", FactorType.Passcode, 1));
+            }
+            else if (authenticator.Name.ToUpper() == EMAIL_AUTHENTICATOR)
+            {
+                onlineFactors.Add(GetOnlineFactorFromAuthenticator(authenticator, "email", FactorType.PasscodeOrPoll, 1));
+            }
 
             return onlineFactors;
         }
 
         /// <summary>
-        /// Method must stay "push" or "totp". SelectAuthenticatorAsync and AuthenticateAsync
-        /// compare it to "push", ignoring case, and treat anything else as a code.
+        /// For Okta Verify, Method must stay "push" or "totp". SelectAuthenticatorAsync and
+        /// AuthenticateAsync compare it to "push", ignoring case, and treat anything else as a code.
         /// </summary>
         private IOnlineFactor GetOnlineFactorFromAuthenticator(IAuthenticator authenticator, string method, FactorType factorType, int sequence)
         {
