@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -6,6 +7,7 @@ using Okta.DeviceAccess.Core.Configuration;
 using Okta.DeviceAccess.Core.Logging;
 using Okta.DeviceAccess.Core.Telemetry;
 using Okta.Devices.SDK;
+using Okta.Devices.SDK.Telemetry;
 using Xunit;
 
 namespace Security.Tests.Core
@@ -59,6 +61,19 @@ namespace Security.Tests.Core
             }
         }
 
+        [Fact]
+        public void SdkTimedOperationThatIsPausedResumesOnStartAndStillEnds()
+        {
+            var tracker = new OperationTracker();
+            var operation = new TelemetryContext(new InMemoryLogger(100), tracker).StartTimedOperation("Pairing");
+
+            Assert.True(operation.Pause());
+            Assert.False(operation.Pause());
+            Assert.True(operation.Start());
+            Assert.True(operation.End());
+            Assert.False(operation.IsTracking);
+        }
+
         /// <summary>
         /// The exporter reports finished activities on the thread pool.
         /// </summary>
@@ -76,6 +91,23 @@ namespace Security.Tests.Core
             }
 
             return log;
+        }
+
+        private sealed class OperationTracker : ITelemetryTracker
+        {
+            public ConcurrentQueue<ITelemetryOperationData> Operations { get; } = new ConcurrentQueue<ITelemetryOperationData>();
+
+            public void TrackEvent(ITelemetryEventData telemetryEvent)
+            {
+            }
+
+            public void TrackOperation(ITelemetryOperationData telemetryOperation) => this.Operations.Enqueue(telemetryOperation);
+
+            public void TrackScenario(ITelemetryOperationData telemetryOperation) => this.Operations.Enqueue(telemetryOperation);
+
+            public void TrackError(ITelemetryErrorReport telemetryErrorReport)
+            {
+            }
         }
 
         private sealed class TestLogConfiguration : ILogConfiguration

@@ -27,6 +27,10 @@ namespace Okta.Devices.SDK.Telemetry.Internal
         /// grandchild shares whatever bag its parent resolved to.
         /// </summary>
         private readonly TelemetryOperation rootScenario;
+        /// <summary>
+        /// Set by Pause and cleared by Start, so End still ends a paused operation.
+        /// </summary>
+        private bool paused;
 
         public TelemetryOperation(string name, TelemetryOperation parent = null, bool isScenario = false)
         {
@@ -119,6 +123,7 @@ namespace Okta.Devices.SDK.Telemetry.Internal
             }
 
             this.InProgress = true;
+            this.paused = false;
             return true;
         }
 
@@ -128,13 +133,15 @@ namespace Okta.Devices.SDK.Telemetry.Internal
         /// <returns>True if the operation was paused, or false if it is already completed or paused</returns>
         public virtual bool Pause()
         {
-            // A base operation has no timer, so pausing only validates state. It stays InProgress,
-            // and End relies on this check to reject operations not started or already ended.
+            // A paused operation is no longer InProgress, so a later Start resumes it. End relies
+            // on this check, and on paused, to reject operations not started or already ended.
             if (this.IsFinished || !this.InProgress)
             {
                 return false;
             }
 
+            this.InProgress = false;
+            this.paused = true;
             return true;
         }
 
@@ -146,12 +153,13 @@ namespace Okta.Devices.SDK.Telemetry.Internal
         {
             // End reuses Pause so the timed subclass stops its stopwatch before the operation is
             // marked finished.
-            if (!this.Pause())
+            if (!this.Pause() && !this.paused)
             {
                 return false;
             }
 
             this.InProgress = false;
+            this.paused = false;
             this.IsFinished = true;
 
             return true;
