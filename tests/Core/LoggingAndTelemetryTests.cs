@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Okta.DeviceAccess.Core.Configuration;
 using Okta.DeviceAccess.Core.Logging;
 using Okta.DeviceAccess.Core.Telemetry;
@@ -72,6 +73,29 @@ namespace Security.Tests.Core
             Assert.True(operation.Start());
             Assert.True(operation.End());
             Assert.False(operation.IsTracking);
+        }
+
+        [Fact]
+        public async Task SdkOperationsOfConcurrentChildTasksAllEndAndLeaveTheParentCurrent()
+        {
+            var logger = new InMemoryLogger(100000);
+            var tracker = new OperationTracker();
+            var context = new TelemetryContext(logger, tracker);
+            using (context.StartOperation("Parent"))
+            {
+                await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(() =>
+                {
+                    for (var i = 0; i < 2000; i++)
+                    {
+                        context.StartOperation("Child").Dispose();
+                    }
+                })));
+                context.StartOperation("Last").Dispose();
+            }
+
+            Assert.Equal(8002, tracker.Operations.Count);
+            Assert.DoesNotContain("unknown operation", logger.ToString());
+            Assert.Contains(tracker.Operations, x => x.Name == "Last" && x.Path == "Parent/Last");
         }
 
         /// <summary>

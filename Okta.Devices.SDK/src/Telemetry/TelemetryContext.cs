@@ -22,6 +22,11 @@ namespace Okta.Devices.SDK.Telemetry
         private readonly AsyncLocal<LinkedList<TelemetryOperation>> currentOperations = new AsyncLocal<LinkedList<TelemetryOperation>>();
 
         /// <summary>
+        /// Guards the operation stacks, which child flows share with the flow that made them.
+        /// </summary>
+        private readonly object operationsLock = new object();
+
+        /// <summary>
         /// The logger.
         /// </summary>
         private readonly ILogger logger;
@@ -56,7 +61,16 @@ namespace Okta.Devices.SDK.Telemetry
         /// <value>
         /// The current operation.
         /// </value>
-        private TelemetryOperation CurrentOperation => currentOperations.Value?.Count > 0 ? currentOperations.Value.Last.Value : null;
+        private TelemetryOperation CurrentOperation
+        {
+            get
+            {
+                lock (this.operationsLock)
+                {
+                    return currentOperations.Value?.Count > 0 ? currentOperations.Value.Last.Value : null;
+                }
+            }
+        }
 
         /// <summary>
         /// Writes the information.
@@ -248,9 +262,12 @@ namespace Okta.Devices.SDK.Telemetry
             // Remove takes this exact node, so operations may end out of order. When this flow has
             // never created a stack, the null-conditional yields null rather than false, and no
             // warning is written.
-            if (this.currentOperations.Value?.Remove(operation) == false)
+            lock (this.operationsLock)
             {
-                this.WriteWarningEx(string.Format("Calling end operation for unknown operation. Status: {0}", status));
+                if (this.currentOperations.Value?.Remove(operation) == false)
+                {
+                    this.WriteWarningEx(string.Format("Calling end operation for unknown operation. Status: {0}", status));
+                }
             }
 
             if (operation.IsDiscarded)
@@ -306,12 +323,15 @@ namespace Okta.Devices.SDK.Telemetry
             // A list created here is therefore seen only by this flow and the flows it starts
             // later. A list that already existed is shared by reference with child flows, so their
             // pushes and pops land in it too.
-            if (this.currentOperations.Value == null)
+            lock (this.operationsLock)
             {
-                this.currentOperations.Value = new LinkedList<TelemetryOperation>();
-            }
+                if (this.currentOperations.Value == null)
+                {
+                    this.currentOperations.Value = new LinkedList<TelemetryOperation>();
+                }
 
-            this.currentOperations.Value.AddLast(operation);
+                this.currentOperations.Value.AddLast(operation);
+            }
 
             // The handle ends the operation through EndOperation, so its removal follows the same
             // rules as an explicit end.
