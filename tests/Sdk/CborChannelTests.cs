@@ -74,6 +74,22 @@ namespace Security.Tests.Sdk
         }
 
         [Fact]
+        public async Task ReadCancelledWhileWaitingReturnsNullAndTheNextReadGetsTheData()
+        {
+            using var channel = new ProvidedChannel();
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+
+            var read = channel.Read(cancellation.Token);
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Null(await read);
+
+            channel.Provide(new byte[] { 7 });
+            var next = channel.Read(CancellationToken.None);
+            Assert.Same(next, await Task.WhenAny(next, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal(new byte[] { 7 }, await next);
+        }
+
+        [Fact]
         public void ModelWithUnknownKeysIsRejected()
         {
             var bytes = new CborUserWithInvalidKeys("00u1", "ann@example.com", "Ann", "Lee").Serialize();
@@ -83,6 +99,14 @@ namespace Security.Tests.Sdk
 
         private ChunkingChannel Chunking(IChannel wire, TimeSpan writeTimeout) =>
             new ChunkingChannel(this.logger, wire, ChunkingChannel.DefaultChunkSize, writeTimeout, ChunkingChannel.DefaultReadTimeout, ChunkingChannel.DefaultNumberOfRetries);
+
+        /// <summary>
+        /// A channel whose data comes through Provide, as a callback based authenticator's does.
+        /// </summary>
+        private sealed class ProvidedChannel : BaseChannel
+        {
+            public override Task Write(byte[] data) => Task.CompletedTask;
+        }
 
         /// <summary>
         /// A wire that gives back what is written to it, or, made as a pair, gives one end what the

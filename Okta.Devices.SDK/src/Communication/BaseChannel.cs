@@ -83,13 +83,23 @@ namespace Okta.Devices.SDK.Communication
             if (awaitResponse)
             {
                 this.Logger.WriteDebugEx("Waiting for data to be provided.");
-                var result = await tcs.Task.ConfigureAwait(false);
-                // Cancellation is checked only after data arrives. The data goes back through
-                // Provide, so the next reader or the queue gets it and it is not lost.
+                byte[] result;
+                // A cancellation while waiting ends the wait with no data.
+                using (cancellationToken.Register(() => tcs.TrySetResult(null)))
+                {
+                    result = await tcs.Task.ConfigureAwait(false);
+                }
+
+                // Data that arrived for a cancelled read goes back through Provide, so the next
+                // reader or the queue gets it and it is not lost.
                 if (cancellationToken.IsCancellationRequested)
                 {
                     this.Logger.WriteInfoEx("Cancellation token cancelled after getting data from task completion source. Enqueueing data and returning null.");
-                    this.Provide(result);
+                    if (result != null)
+                    {
+                        this.Provide(result);
+                    }
+
                     return null;
                 }
 
@@ -124,9 +134,11 @@ namespace Okta.Devices.SDK.Communication
             {
                 this.Logger.WriteDebugEx("Sending provided data directly to caller.");
 
+                // A reader whose wait was cancelled has already ended, so the data is provided again.
                 if (!tcs.TrySetResult(data))
                 {
                     OktaAuthenticator.Logger.WriteWarningEx("Failed to set TaskCompletionSource Result.");
+                    this.Provide(data);
                 }
             }
         }
