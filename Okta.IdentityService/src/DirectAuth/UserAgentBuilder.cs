@@ -69,8 +69,8 @@ namespace Okta.IdentityService.DirectAuth
             string manufacturer = deviceInfo.Value.Manufacturer;
             string model = deviceInfo.Value.Model;
             sb.Append(NormalizeUserAgentComponent(platform, UserAgentComponentMaxLength) + "/" + osVersion + " ");
-            // A machine that tells no manufacturer or model is left out, since an empty product or
-            // version is no valid User-Agent token.
+            // The device is left out where the machine tells no manufacturer or model, since an
+            // empty product or version is no valid User-Agent token.
             if (!string.IsNullOrEmpty(manufacturer) && !string.IsNullOrEmpty(model))
             {
                 sb.Append(NormalizeUserAgentComponent(manufacturer, UserAgentComponentMaxLength) + "/" + NormalizeUserAgentComponent(model, UserAgentComponentMaxLength) + " ");
