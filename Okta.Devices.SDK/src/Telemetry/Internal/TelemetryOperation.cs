@@ -158,7 +158,6 @@ namespace Okta.Devices.SDK.Telemetry.Internal
                 return false;
             }
 
-            this.InProgress = false;
             this.paused = false;
             this.IsFinished = true;
 
